@@ -12,6 +12,7 @@ using ADBC = Autodesk.AutoCAD.DatabaseServices.DBObjectCollection;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 using ApplicationHost = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Peltaren.Services;
+using Exception = System.Exception;
 #pragma warning disable CS0618
 
 namespace Peltaren

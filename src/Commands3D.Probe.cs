@@ -5,7 +5,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.ApplicationServices;
-using BrepLoop = Autodesk.AutoCAD.BoundaryRepresentation.Loop;
+using BrepLoop = Autodesk.AutoCAD.BoundaryRepresentation.BoundaryLoop;
 using BrepFace = Autodesk.AutoCAD.BoundaryRepresentation.Face;
 using BrepEdge = Autodesk.AutoCAD.BoundaryRepresentation.Edge;
 

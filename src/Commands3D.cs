@@ -130,7 +130,7 @@ namespace Peltaren
             // 同编号多块 → 只保留一块去铺开，数量标在板下
             int foundTotal = panels.Count;
             var processed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var uniqueList = new List<(ObjectId id, string code, string rn, int qty)>();
+            var uniqueList = new List<(ObjectId id, string code, string roleName, int qty)>();
             // OrderBy and ThenBy are stable, so among panels with the same code the first one
             // found is the one copied. Later ones only add to the quantity.
             foreach (var p in panels.OrderBy(x => x.maj).ThenBy(x => x.min))
@@ -315,12 +315,12 @@ namespace Peltaren
                                         // When either face has holes, the face with more holes
                                         // should be up; on a tie the one with the larger displayed
                                         // value wins. When neither has holes, the face with the
-                                        // larger maxArea wins. The 1e-6 margin stops flips on
+                                        // larger OuterPerim wins. The 1e-6 margin stops flips on
                                         // near-equal values.
-                                        bool shouldFlip = (uF.holes + dF.holes) > 0
-                                            ? (dF.holes > uF.holes || (dF.holes == uF.holes && dF.displayed > uF.displayed + 1e-6))
-                                            : (dF.maxArea > uF.maxArea + 1e-6);
-                                        try { System.IO.File.AppendAllText(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "peltaren_debug.txt"), $"[FLIP] upZ={upFace.avgZ:0.0} upR={uF.holes} upRA={uF.displayed:0.0} upS={uF.maxArea:0.0} | downZ={downFace.avgZ:0.0} downR={dF.holes} downRA={dF.displayed:0.0} downS={dF.maxArea:0.0} flip={shouldFlip}\n"); } catch { }
+                                        bool shouldFlip = (uF.HoleCount + dF.HoleCount) > 0
+                                            ? (dF.HoleCount > uF.HoleCount || (dF.HoleCount == uF.HoleCount && dF.HoleDiameterSum > uF.HoleDiameterSum + 1e-6))
+                                            : (dF.OuterPerim > uF.OuterPerim + 1e-6);
+                                        try { System.IO.File.AppendAllText(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "peltaren_debug.txt"), $"[FLIP] upZ={upFace.avgZ:0.0} upR={uF.HoleCount} upRA={uF.HoleDiameterSum:0.0} upS={uF.OuterPerim:0.0} | downZ={downFace.avgZ:0.0} downR={dF.HoleCount} downRA={dF.HoleDiameterSum:0.0} downS={dF.OuterPerim:0.0} flip={shouldFlip}\n"); } catch { }
                                         if (shouldFlip)
                                         {
                                             // A half turn about Y through the placement point

@@ -6,7 +6,7 @@ using System.Windows.Shapes;
 using GdiRectangle = System.Drawing.Rectangle;
 using MessageBox = System.Windows.MessageBox;
 using NPoint = Autodesk.AutoCAD.Geometry.Point2d;
-using NRect = Autodesk.AutoCAD.Geometry.Extents2d;
+using NRect = Autodesk.AutoCAD.DatabaseServices.Extents2d;
 using Newtonsoft.Json;
 using Peltaren;
 using Peltaren.Services;

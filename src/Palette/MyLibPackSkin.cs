@@ -225,7 +225,7 @@ namespace Peltaren.Palette {
    return b;
   }
 
-  public static TextBlock Txt(string s, double size, Brush fg, bool wrap) {
+  public static TextBlock Txt(string s, double size, Brush fg, bool wrap = false) {
    return new TextBlock{Text=s, FontSize=size, Foreground=fg, TextWrapping= wrap ? TextWrapping.Wrap : TextWrapping.NoWrap};
   }
 

@@ -274,7 +274,7 @@ namespace Peltaren.Palette {
                 }
                 // 跟随系统 DPI（PointToScreen 给的是物理像素，要换成 WPF 逻辑单位）
                 try {
-                    System.Windows.Media.DpiScale ds = System.Windows.Media.VisualTreeHelper.GetDpi(_w);
+                    System.Windows.DpiScale ds = System.Windows.Media.VisualTreeHelper.GetDpi(_w);
                     // Only a plausible scale is accepted; otherwise the previous value, starting
                     // at 1.0, is kept.
                     if (ds.DpiScaleX > 0.1 && ds.DpiScaleX < 10.0) _dpi = ds.DpiScaleX;

@@ -108,7 +108,7 @@ namespace Peltaren.Palette
                     // parts are skipped.
                     string keys = Peltaren.Services.StepAssembly.FormatKeys(step.Keys, "+");
                     if (keys.Length == 0) continue;
-                    foreach (string part in keys.Split('+', StringSplitOptions.None))
+                    foreach (string part in keys.Split(new[] { '+' }, StringSplitOptions.None))
                     {
                         string k = (part ?? "").Trim();
                         if (k.Length == 0) continue;

@@ -55,7 +55,7 @@ namespace Peltaren.Services
                 e.FilePath, e.BlockName, "PELTAREN_MY_" + e.Id, e.LayerName,
                 e.BaseSet, e.BaseX, e.BaseY, e.BaseZ,
                 e.LeadSet, e.LeadDeg, e.LeadLenK,
-                keepLocalBase: false, preserveWorldPos: false);
+                modelOnly: false, baseAutoBottomCenter: false);
 
             BaseCaptureResult c;
             try

@@ -7,7 +7,6 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.AutoCAD.Runtime;
 
-using Peltaren.Infra;
 
 namespace Peltaren.Services
 {

@@ -12,7 +12,6 @@ namespace Peltaren.Services;
 
 internal static partial class StepLineArt
 {
-    public const string AppHwTmp = "PELTAREN_LINART_TMP";
 
     /// <summary>
     /// Appends the pieces to the given space on the STEP layer, stamps each with the temporary

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Text;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 
 namespace Peltaren.Services
 {

@@ -8,6 +8,7 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Internal;
+using Exception = System.Exception;
 
 namespace Peltaren.Services
 {

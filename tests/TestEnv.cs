@@ -1,0 +1,25 @@
+using System;
+using System.IO;
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    internal sealed class ModuleInitializerAttribute : Attribute { }
+}
+
+namespace Peltaren.Tests
+{
+    /// <summary>Points the per-user folders (Mono reads XDG_*) and %TEMP% at one fresh folder before any test runs.</summary>
+    internal static class TestEnv
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "peltaren-tests-" + Guid.NewGuid().ToString("N"));
+
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Init()
+        {
+            Directory.CreateDirectory(Root);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "local"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+        }
+    }
+}
