@@ -62,6 +62,11 @@ namespace Autodesk.AutoCAD.ApplicationServices
         {
             _docs.Add(doc);
             DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(doc));
+            Activate(doc);
+        }
+        // The user switches to another open drawing.
+        internal void Activate(Document doc)
+        {
             MdiActiveDocument = doc;
             HostApplicationServices.WorkingDatabase = doc.Database;
             DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(doc));
