@@ -1457,5 +1457,27 @@ namespace Peltaren
 
         private static readonly string[] EdgeBandPresets =
             { "2长2短", "2长1短", "1长2短", "1长1短", "2长", "2短", "1长", "1短" };
+
+        /// <summary>从 o（含自身）往上找第一个 T：可视元素走可视树，其余走逻辑树。</summary>
+        internal static T FindAncestor<T>(DependencyObject o) where T : DependencyObject
+        {
+            while (o != null && !(o is T))
+                o = o is Visual || o is System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(o) : LogicalTreeHelper.GetParent(o);
+            return o as T;
+        }
+
+        /// <summary>在 root 的可视子树里深度优先找第一个满足 pick 的 T（pick 为空 = 第一个 T）。</summary>
+        internal static T FindIn<T>(DependencyObject root, Func<T, bool> pick) where T : DependencyObject
+        {
+            if (root == null) return null;
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
+            {
+                var c = VisualTreeHelper.GetChild(root, i);
+                if (c is T t && (pick == null || pick(t))) return t;
+                var hit = FindIn(c, pick);
+                if (hit != null) return hit;
+            }
+            return null;
+        }
     }
 }

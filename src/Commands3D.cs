@@ -37,6 +37,12 @@ namespace Peltaren
             var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             if (!Services.ExpiryGuard.Allow()) return;
+            SpreadPanelsCore(doc);
+        }
+
+        /// <summary>板件平铺的主体（授权检查之后）。</summary>
+        public void SpreadPanelsCore(Document doc)
+        {
             var db = doc.Database;
             var ed = doc.Editor;
 
