@@ -14,6 +14,7 @@ using Autodesk.AutoCAD.Windows;
 
 using Peltaren.Services;
 using static Peltaren.Services.HoleLibrary;
+using static Peltaren.Commands3D.WpfPanels;
 
 namespace Peltaren
 {

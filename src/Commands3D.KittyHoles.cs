@@ -7,6 +7,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Windows;
 using Peltaren.Services;
+using static Peltaren.Commands3D.WpfPanels;
 
 namespace Peltaren
 {

@@ -12,6 +12,7 @@ using static Peltaren.Services.ModelMeta;
 using Brep = Autodesk.AutoCAD.BoundaryRepresentation.Brep;
 using ObjectId = Autodesk.AutoCAD.DatabaseServices.ObjectId;
 using Core = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using static Peltaren.Commands3D.WpfPanels;
 
 namespace Peltaren;
 
@@ -37,19 +38,25 @@ public partial class Commands3D
     const byte Faded = 220;
 
     static bool _slotCutIntent;
-    static LorvitorPalette _holeSelPs;
-    static HoleSelectDialog _holeSelDlg;
     static bool _holePlaceIntent;
     static Autodesk.AutoCAD.Windows.PaletteSet _holerowPs;
     static System.Windows.Forms.UserControl _holerowHost;
-    static System.Windows.Forms.Integration.ElementHost _holerowElem;
-    static HoleTemplateManager _tplMgr;
-    static HoleTimelineDialog _holerowDlg;
     static List<Autodesk.AutoCAD.GraphicsInterface.Drawable> _holerowPreview;
     static Autodesk.AutoCAD.Windows.PaletteSet _hingePs;
     static System.Windows.Forms.UserControl _hingeHost;
-    static System.Windows.Forms.Integration.ElementHost _hingeElem;
-    static HingeCupDialog _hingeDlg;
+
+    // The WPF-typed panel state has a class of its own (reached through `using static`): a class whose
+    // fields name WPF types cannot load where WPF is absent, and Commands3D must load for its other commands.
+    internal static class WpfPanels
+    {
+        internal static LorvitorPalette _holeSelPs;
+        internal static HoleSelectDialog _holeSelDlg;
+        internal static System.Windows.Forms.Integration.ElementHost _holerowElem;
+        internal static HoleTemplateManager _tplMgr;
+        internal static HoleTimelineDialog _holerowDlg;
+        internal static System.Windows.Forms.Integration.ElementHost _hingeElem;
+        internal static HingeCupDialog _hingeDlg;
+    }
     static bool _HingeLastAxisByPick;
     static bool _HingeSideMismatch;
     static bool BoreAxisAmbiguous;

@@ -14,6 +14,7 @@ using AcGi = Autodesk.AutoCAD.GraphicsInterface;
 using AcGe = Autodesk.AutoCAD.Geometry;
 using AcR = Autodesk.AutoCAD.Runtime;
 using AcEd = Autodesk.AutoCAD.EditorInput;
+using static Peltaren.Commands3D.WpfPanels;
 #endregion
 
 namespace Peltaren
