@@ -219,22 +219,29 @@ namespace Peltaren
             }
             catch { }
 
+            ExportChosen(doc, artIds, dlg.Formats, dlg.OutDir, dlg.BaseName, dlg.BasePointMode, dlg.BasePoint);
+        }
+
+        /// <summary>面板确定之后的活：勾选的格式逐个导出，最后打回执（不碰 WPF，可单独跑）。</summary>
+        public static void ExportChosen(Document doc, ObjectId[] artIds, List<ExportFormatItem> formats, string outDir, string dlgBaseName, string bpMode, Point3d bp)
+        {
+            Editor ed = doc.Editor;
             // ④ 逐个导出
             var done = new List<string>();
             int okCount = 0;
             var chosen = new List<ExportFormatItem>();
             // If no format is checked, nothing is exported and the summary reads 0 / 0.
-            foreach (var f in dlg.Formats) if (f.Checked) chosen.Add(f);
+            foreach (var f in formats) if (f.Checked) chosen.Add(f);
 
-            string baseName = dlg.BaseName;
+            string baseName = dlgBaseName;
             if (string.IsNullOrEmpty(baseName)) baseName = SafeBaseName(doc);
 
             foreach (var f in chosen)
             {
                 // The unique name is taken right before each format is exported. IGES and DWG get
                 // separate extensions, so they never collide with each other.
-                string path = UniquePath(dlg.OutDir, baseName, f.Key);
-                bool ok = ExportOnce(doc, artIds, f.Key, path, dlg.BasePointMode, dlg.BasePoint, ed);
+                string path = UniquePath(outDir, baseName, f.Key);
+                bool ok = ExportOnce(doc, artIds, f.Key, path, bpMode, bp, ed);
                 if (ok) { okCount++; done.Add("  ✔ " + f.Key + "  →  " + path); }
                 else { done.Add("  ✘ " + f.Key + "  导出失败（见上方命令行提示）"); }
             }

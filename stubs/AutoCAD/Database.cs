@@ -181,6 +181,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId OwnerId { get { return ownerId; } }
         public bool IsErased { get { return erased; } }
         public bool IsWriteEnabled { get { return db == null || writeOpens > 0; } }
+        public AnnotativeStates Annotative { get; set; }
 
         // Called when the object has just become database-resident (handle, database and owner set).
         internal virtual void OnAdded() { }
