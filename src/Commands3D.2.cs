@@ -331,6 +331,12 @@ namespace Peltaren
             var doc = Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             if (!Services.ExpiryGuard.Allow()) return;
+            ViewPairCore(doc);
+        }
+
+        /// <summary>俯视 + 侧视线框的主体（授权检查之后）。</summary>
+        public void ViewPairCore(Document doc)
+        {
             var db = doc.Database;
             var ed = doc.Editor;
 

@@ -25,6 +25,12 @@ public partial class Commands3D
         var doc = AcadApp.DocumentManager.MdiActiveDocument;
         if (doc == null) return;
         if (!Peltaren.Services.ExpiryGuard.Allow()) return;
+        FlatShotViewCore(doc);
+    }
+
+    /// <summary>隐藏其余产品实体后按方向出 FLATSHOT 的主体（授权检查之后）。</summary>
+    public void FlatShotViewCore(Document doc)
+    {
         var db = doc.Database;
         var ed = doc.Editor;
 

@@ -14,7 +14,7 @@ using Peltaren.Services;
 
 namespace Peltaren
 {
-    public class CommandsDraw
+    public partial class CommandsDraw
     {
         public const string BUILD_TAG = "2026-08-09T07-15-POLY3D-OFFSET-v99";
         internal const string LAYOUT_NAME = "Peltaren工程图";
@@ -34,6 +34,12 @@ namespace Peltaren
             Document doc = Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             if (!ExpiryGuard.Allow()) return;
+            DrawShopDrawingCore(doc);
+        }
+
+        /// <summary>单板工程图选板的主体（授权检查之后）。</summary>
+        public void DrawShopDrawingCore(Document doc)
+        {
             Database db = doc.Database;
             Editor ed = doc.Editor;
 
@@ -73,6 +79,12 @@ namespace Peltaren
             Document doc = Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             if (!ExpiryGuard.Allow()) return;
+            PlaceModelSpaceCore(doc);
+        }
+
+        /// <summary>缓存投影放到模型空间的主体（授权检查之后）。</summary>
+        public void PlaceModelSpaceCore(Document doc)
+        {
             Editor ed = doc.Editor;
             if (!ShopDrawActive || SelectedPanelId.IsNull) { ed.WriteMessage("\n没有可用的工程图板件，请先点击「工程图」选择板件。"); return; }
             // ContainsKey throws on a null key, so this check relies on a direction having been

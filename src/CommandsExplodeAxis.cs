@@ -77,6 +77,12 @@ namespace Peltaren
             var doc = Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             if (!ExpiryGuard.Allow()) return;
+            ExplodeAxisCore(doc);
+        }
+
+        /// <summary>三轴爆炸的主体（授权检查之后）。</summary>
+        public void ExplodeAxisCore(Document doc)
+        {
             var db = doc.Database;
             var ed = doc.Editor;
 

@@ -659,7 +659,7 @@ namespace Peltaren
         /// <summary>
         /// This transaction only reads, so Commit and Abort have the same effect.
         /// </summary>
-        static ObjectId ModelSpaceId(Database db)
+        internal static ObjectId ModelSpaceId(Database db)
         {
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
