@@ -127,6 +127,14 @@ namespace Peltaren
             Database db = doc.Database;
             if (db == null) return false;
             if (!Services.ExpiryGuard.Allow()) { detail = "授权已到期 ⇒ 预览停止"; return false; }
+            return RedrawDimsCore(doc, out detail);
+        }
+
+        /// <summary>预览重画的主体（授权检查之后）。</summary>
+        public static bool RedrawDimsCore(Autodesk.AutoCAD.ApplicationServices.Document doc, out string detail)
+        {
+            detail = "";
+            Database db = doc.Database;
             // 设置跟着最新写盘走（改了就立刻看见；加载失败保持内存里的现值）
             try { _cfg = Services.ViewsFlatSettings.Load(); } catch { }
 
@@ -402,6 +410,12 @@ namespace Peltaren
             Autodesk.AutoCAD.ApplicationServices.Document doc = AcadApp.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             if (!Services.ExpiryGuard.Allow()) return;
+            AutoDimCore(doc);
+        }
+
+        /// <summary>事后标注的主体（授权检查之后）。</summary>
+        public void AutoDimCore(Autodesk.AutoCAD.ApplicationServices.Document doc)
+        {
             Editor ed = doc.Editor;
             Database db = doc.Database;
             // Focus is best effort. Failing to move it must not block the command.

@@ -450,6 +450,12 @@ namespace Peltaren
 
             // If the guard refuses, the command returns silently.
             if (!Peltaren.Services.ExpiryGuard.Allow()) return;
+            ShowMarksCore(doc);
+        }
+
+        /// <summary>打印视图标记的主体（授权检查之后）。</summary>
+        public void ShowMarksCore(Document doc)
+        {
 
             Editor ed = doc.Editor;
             Database db = doc.Database;

@@ -1807,7 +1807,7 @@ namespace Peltaren.Services
             }
         }
 
-        static ViewProfile BrepFallback(Solid3d solid, Vector3d right, Vector3d up, Point3d center, Vector3d viewDir)
+        internal static ViewProfile BrepFallback(Solid3d solid, Vector3d right, Vector3d up, Point3d center, Vector3d viewDir)
         {
             Vector3d vd = viewDir.GetNormal();
             var prof = new ViewProfile();

@@ -604,7 +604,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             AssertWrite();
             if (db == null) throw new AcEx("eNoDatabase");
             if (string.IsNullOrEmpty(record.name) && !(record is BlockTableRecord)) throw new AcEx("eInvalidInput");
-            if (record is BlockTableRecord && string.IsNullOrEmpty(record.name)) record.name = "*U" + db.nextHandle;
+            if (record is BlockTableRecord && (string.IsNullOrEmpty(record.name) || record.name == "*U")) record.name = "*U" + db.nextHandle;   // *U: next anonymous name
             if (record.name.Substring(record.name.StartsWith("*", StringComparison.Ordinal) ? 1 : 0).IndexOfAny("<>/\\\":;?*|,=`".ToCharArray()) >= 0) throw new AcEx("eInvalidSymbolTableName");
             if (Find(record.name) != null) throw new AcEx("eDuplicateRecordName");
             var id = db.AddObject(record, ObjectId);
