@@ -105,6 +105,12 @@ namespace Peltaren
             Document doc = AcAp.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             if (!ExpiryGuard.Allow()) return;
+            PackBox3DCore(doc);
+        }
+
+        /// <summary>三维整箱的主体（授权检查之后）。</summary>
+        public void PackBox3DCore(Document doc)
+        {
 
             Database db = doc.Database;
             Editor ed = doc.Editor;
@@ -468,6 +474,12 @@ namespace Peltaren
             Document doc = AcAp.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             if (!ExpiryGuard.Allow()) return;
+            PackSteps3DCore(doc);
+        }
+
+        /// <summary>三维分步的主体（授权检查之后）。</summary>
+        public void PackSteps3DCore(Document doc)
+        {
 
             Database db = doc.Database;
             Editor ed = doc.Editor;
@@ -557,6 +569,12 @@ namespace Peltaren
             Document doc = AcAp.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             if (!ExpiryGuard.Allow()) return;
+            PackEditCore(doc);
+        }
+
+        /// <summary>排布微调的主体（授权检查之后；窗口是 WPF）。</summary>
+        public void PackEditCore(Document doc)
+        {
 
             Database db = doc.Database;
             Editor ed = doc.Editor;
@@ -971,6 +989,12 @@ namespace Peltaren
             Document doc = AcAp.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             if (!ExpiryGuard.Allow()) return;
+            PackMaterialListCore(doc);
+        }
+
+        /// <summary>包材清单的主体（授权检查之后）。</summary>
+        public void PackMaterialListCore(Document doc)
+        {
 
             Database db = doc.Database;
             Editor ed = doc.Editor;
@@ -1108,6 +1132,12 @@ namespace Peltaren
             Document doc = AcAp.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             if (!ExpiryGuard.Allow()) return;
+            PackStepsLineArtCore(doc);
+        }
+
+        /// <summary>步骤线稿的主体（授权检查之后）。</summary>
+        public void PackStepsLineArtCore(Document doc)
+        {
 
             Database db = doc.Database;
             Editor ed = doc.Editor;
