@@ -188,6 +188,12 @@ namespace Peltaren
             var doc = Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             if (!Services.ExpiryGuard.Allow()) return;
+            FlipPanelsCore(doc);
+        }
+
+        /// <summary>板件翻转的主体（授权检查之后）。</summary>
+        public void FlipPanelsCore(Document doc)
+        {
             var db = doc.Database;
             var ed = doc.Editor;
 

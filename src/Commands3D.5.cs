@@ -21,6 +21,12 @@ namespace Peltaren
             var doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             if (!ExpiryGuard.Allow()) return;
+            BatchCutHolesCore(doc);
+        }
+
+        /// <summary>批量打孔的主体（授权检查之后）。</summary>
+        public void BatchCutHolesCore(Autodesk.AutoCAD.ApplicationServices.Document doc)
+        {
             Database db = doc.Database;
             Editor ed = doc.Editor;
             // 焦点交还：命令经跳转执行时，文档窗口可能尚未拿到焦点。

@@ -443,7 +443,7 @@ namespace Peltaren
             return new HoleSpec
             {
                 BlockName = blockName,
-                Kind = kind == "M" ? HoleKind.MiniFix : kind == "C" ? HoleKind.CounterBore : kind == "B" ? HoleKind.Blind : HoleKind.Through,
+                Kind = kind == "M" ? HoleKind.Minifix : kind == "C" ? HoleKind.Counterbore : kind == "B" ? HoleKind.Blind : HoleKind.Through,
                 Label = "自定义",
             };
         }
@@ -473,6 +473,12 @@ namespace Peltaren
             var doc = Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             if (!ExpiryGuard.Allow()) return;
+            EmbedBoardCore(doc);
+        }
+
+        /// <summary>内嵌板的主体（授权检查之后）。</summary>
+        public void EmbedBoardCore(Document doc)
+        {
             var db = doc.Database; var ed = doc.Editor;
             try { Autodesk.AutoCAD.Internal.Utils.SetFocusToDwgView(); } catch { }
             // The arrow is cleared in finally so it is removed even when RunEmbed throws; the

@@ -125,22 +125,18 @@ namespace Peltaren
                     // on screen while the dialog is up.
                     ClearEmbedArrow();
                     pd = BuildPanelData(cav, sign,pref);
-                    var dialog = new EmbedPanelDialog(pd);
-                    var okFlag = ACApp.ShowModalWindow(dialog);
-                    // A flip request is checked before the OK result, because the dialog may close
-                    // without confirming when flip is pressed.
-                    if (dialog.FlipRequested)
+                    int asked = AskEmbedParams(pd, out res);
+                    if (asked == 0)
                     {
                         sign = -sign;
                         ed.WriteMessage($"\n   ⇒ 方向已翻转：{DirText(cav.DirAxis, sign)}（箭头已重画）");
                         continue; // 从 DrawEmbedArrow 再来
                     }
-                    if (okFlag != true || !dialog.Confirmed)
+                    if (asked < 0)
                     {
                         ed.WriteMessage("\n【内嵌板】已取消，图上没有任何改动。");
                         return;
                     }
-                    res = dialog.Result!;
                     break;
                 }
             }
@@ -335,6 +331,20 @@ namespace Peltaren
                 AddArrowLine(back - u * (barb * 0.6), tip);
                 AddArrowLine(p0 + u * (barb * 0.45), p0 - u * (barb * 0.45)); // 起点小横杠
             }
+        }
+
+        /// <summary>参数对话框：1 = 确定（res 为所填参数），0 = 要求翻转方向，-1 = 取消。窗口只在这里，主流程不碰 WPF。</summary>
+        private static int AskEmbedParams(EmbedPanelData pd, out EmbedParam res)
+        {
+            res = null!;
+            var dialog = new EmbedPanelDialog(pd);
+            var okFlag = ACApp.ShowModalWindow(dialog);
+            // A flip request is checked before the OK result, because the dialog may close
+            // without confirming when flip is pressed.
+            if (dialog.FlipRequested) return 0;
+            if (okFlag != true || !dialog.Confirmed) return -1;
+            res = dialog.Result!;
+            return 1;
         }
 
         /// <summary>

@@ -34,7 +34,12 @@ namespace Peltaren
             {
                 return;
             }
+            PlaceHoleWithPanel(doc);
+        }
 
+        // 面板（WPF）只在这一层碰：命令本身在没有 WPF 的地方也能走到授权检查。
+        private void PlaceHoleWithPanel(Document doc)
+        {
             Database db = doc.Database;
             Editor ed = doc.Editor;
             try { Autodesk.AutoCAD.Internal.Utils.SetFocusToDwgView(); } catch { }
@@ -55,6 +60,16 @@ namespace Peltaren
             // The specs are read once, before the loop. Every hole placed in this run uses the
             // same block, even if the panel is changed meanwhile.
             Dictionary<string, object> dict = _holeSelDlg.ExportCurrentParams();
+            PlaceHoleCore(doc, dict);
+            // 收工还原：放孔后回到本面板，随时换规格再放。
+            RestoreHolePanel();
+        }
+
+        /// <summary>单孔放置的主体（面板给出孔型与参数之后）：建孔块，逐个择点插入。</summary>
+        public void PlaceHoleCore(Document doc, Dictionary<string, object> dict)
+        {
+            Database db = doc.Database;
+            Editor ed = doc.Editor;
             using (doc.LockDocument())
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
@@ -324,8 +339,6 @@ namespace Peltaren
 
             // Regen runs after the transaction is disposed, so the committed blocks are shown.
             try { ed.Regen(); } catch { }
-            // 收工还原：放孔后回到本面板，随时换规格再放。
-            RestoreHolePanel();
         }
 
         // ─── 孔参数选择面板（LorvitorPalette）──

@@ -42,6 +42,7 @@ public partial class Commands3D
     static Autodesk.AutoCAD.Windows.PaletteSet _holerowPs;
     static System.Windows.Forms.UserControl _holerowHost;
     static List<Autodesk.AutoCAD.GraphicsInterface.Drawable> _holerowPreview;
+    static HoleTimelineDialog _holerowDlg;   // not a WPF type: its view is built only when the palette hosts it
     static Autodesk.AutoCAD.Windows.PaletteSet _hingePs;
     static System.Windows.Forms.UserControl _hingeHost;
 
@@ -53,7 +54,6 @@ public partial class Commands3D
         internal static HoleSelectDialog _holeSelDlg;
         internal static System.Windows.Forms.Integration.ElementHost _holerowElem;
         internal static HoleTemplateManager _tplMgr;
-        internal static HoleTimelineDialog _holerowDlg;
         internal static System.Windows.Forms.Integration.ElementHost _hingeElem;
         internal static HingeCupDialog _hingeDlg;
     }

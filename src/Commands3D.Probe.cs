@@ -27,7 +27,12 @@ public partial class Commands3D
         if (doc == null) return;
         // Stops before any selection when Services.ExpiryGuard.Allow() returns false.
         if (!Services.ExpiryGuard.Allow()) return;
+        SlotProbeCore(doc);
+    }
 
+    /// <summary>挖槽探针的主体（授权检查之后）。</summary>
+    public void SlotProbeCore(Document doc)
+    {
         var db = doc.Database;
         var ed = doc.Editor;
         try { Autodesk.AutoCAD.Internal.Utils.SetFocusToDwgView(); } catch { }

@@ -450,7 +450,12 @@ namespace Peltaren
             var doc = AcAp.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             if (!ExpiryGuard.Allow()) return;
+            OpenHingePanel();
+        }
 
+        // 门铰调板（WPF）只在这一层碰：命令本身在没有 WPF 的地方也能走到授权检查。
+        static void OpenHingePanel()
+        {
             // A preview left over from an earlier dialog is cleared before _hingePreview is
             // replaced by a new empty list.
             try { HingeClearPreview(); } catch { }
