@@ -186,6 +186,11 @@ namespace Peltaren.Tests
                     (5, HoleConflict.Kind.OffBoard), (6, HoleConflict.Kind.DeepHollow) }, rep.Hits.Select(h => (h.Index, h.Kind)));
                 Assert.Contains("通孔", rep.Hits[1].Text);
                 Assert.Equal(50, rep.Hits[4].Overlap, 6);
+
+                // the row's spacing: each slot keeps N × 32 to the one before, unless it gives its own mm
+                var slots = new List<HoleTimelineDialog.HoleSlot> { new HoleTimelineDialog.HoleSlot(),
+                    new HoleTimelineDialog.HoleSlot { PrecedingGapN = 2 }, new HoleTimelineDialog.HoleSlot { PrecedingGapN = 3, GapMmOverride = 5 } };
+                Assert.Equal((64.0, 5.0, 69.0), (HoleTimelineDialog.GapMmOf(slots[1]), HoleTimelineDialog.GapMmOf(slots[2]), HoleTimelineDialog.SpanOfSlots(slots)));
                 tr.Commit();
             }
             TestHost.Close(doc);
