@@ -289,10 +289,16 @@ namespace Peltaren
             {
                 // Raising Click runs the same handler as the palette button. If the palette view
                 // does not exist yet, nothing is raised.
-                Peltaren.Palette.PaletteHost.View?.BtnSync.RaiseEvent(
-                    new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+                ClickSync();
             }
             catch { }
+        }
+
+        // WPF 只在这里出现：没有 WPF 的宿主里 ManualSync 照样能跑到这一步（这里抛出，上面接住）
+        private static void ClickSync()
+        {
+            Peltaren.Palette.PaletteHost.View?.BtnSync.RaiseEvent(
+                new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
         }
 
         /// <summary>命令行 PELTAREN_LICENSE — 打开插件面板。</summary>
@@ -316,6 +322,12 @@ namespace Peltaren
             Document? doc = Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             if (!ExpiryGuard.Allow()) return;
+            MakeSixViewsCore(doc);
+        }
+
+        /// <summary>MK6V 的主体（授权检查之后）。</summary>
+        public void MakeSixViewsCore(Document doc)
+        {
             Database db = doc.Database;
             Editor ed = doc.Editor;
             // 图纸单位设为毫米
@@ -892,7 +904,12 @@ namespace Peltaren
             Document? doc = Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             if (!ExpiryGuard.Allow()) return;
+            WipeoutToBackCore(doc);
+        }
 
+        /// <summary>WPT 的主体（授权检查之后）。</summary>
+        public void WipeoutToBackCore(Document doc)
+        {
             var pso = new PromptSelectionOptions
             {
                 MessageForAdding = "\n选择要添加遮罩的图形：",
@@ -972,11 +989,7 @@ namespace Peltaren
                         ms.AppendEntity(wipeout);
                         wtr.AddNewlyCreatedDBObject(wipeout, true);
                         // 让「白色图块遮罩」面板选项跟上实际状态
-                        try
-                        {
-                            Peltaren.Palette.PaletteView.SyncWipeoutFromCad();
-                            Peltaren.Palette.PaletteView.RefreshGallerySwitches();
-                        }
+                        try { SyncPaletteWipeout(); }
                         catch { }
 
                         // 将遮罩放到图形下方（其他图形在遮罩上方）
@@ -1002,6 +1015,13 @@ namespace Peltaren
                 }
             }
             catch (Exception ex) { return (false, ex.Message); }
+        }
+
+        // 面板开关跟随（WPF）：单独成方法，没有 WPF 的宿主里 DoWipeoutToBack 照样能跑（这里抛出，调用处接住）
+        private static void SyncPaletteWipeout()
+        {
+            Peltaren.Palette.PaletteView.SyncWipeoutFromCad();
+            Peltaren.Palette.PaletteView.RefreshGallerySwitches();
         }
     }
 }

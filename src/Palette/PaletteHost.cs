@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using System.Windows.Threading;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using ElementHost = System.Windows.Forms.Integration.ElementHost;
+using static Peltaren.Palette.PaletteHost.WpfTabs;
 
 namespace Peltaren.Palette;
 
@@ -15,13 +16,10 @@ public class PaletteHost
 {
     private static readonly Guid PaletteGuid = new Guid("{D4E5F6A7-8B9C-0123-CDEF-234567890124}");
     private static PaletteSet? _paletteSet;
-    private static PaletteView? _view;
     private static UserControl? _hostControl;
     private static Autodesk.AutoCAD.Windows.Palette? _tabLibrary;
     private static Autodesk.AutoCAD.Windows.Palette? _tabMyLib;
-    private static MyLibraryPanel? _myLibView;
     private static Autodesk.AutoCAD.Windows.Palette? _tabFunction;
-    private static FunctionPanel? _funcView;
     private static Autodesk.AutoCAD.Windows.Palette? _tabHw3D;
     private static Hw3DTabHost? _hw3dTab;
     private static bool _startupWantShow;
@@ -34,7 +32,15 @@ public class PaletteHost
     private const int Hw3DTabIndex = 3;
     private const double FooterFallbackDip = 80d;
 
-    private static readonly List<StatusFooter> _footers = new List<StatusFooter>();
+    // The WPF-typed page state has a class of its own (reached through `using static`): a class whose fields
+    // name WPF types cannot load where WPF is absent (Mono), and the start needs PaletteHost to load.
+    internal static class WpfTabs
+    {
+        internal static PaletteView? _view;
+        internal static MyLibraryPanel? _myLibView;
+        internal static FunctionPanel? _funcView;
+        internal static readonly List<StatusFooter> _footers = new List<StatusFooter>();
+    }
     private static readonly System.Drawing.Color FooterShellColor = System.Drawing.Color.FromArgb(33, 40, 48);
     private static string _lastFooterNote = "";
 
@@ -381,7 +387,26 @@ public class PaletteHost
             // 强制 FILEDIA=1，选文件时用系统对话框而不是命令行输路径。
             try { Application.SetSystemVariable("FILEDIA", 1); } catch { }
             if (_paletteSet == null)
+                CreatePaletteSet(activateTab);
+            else
             {
+                // On later calls the existing set is reshown and redocked to the left, and the
+                // requested tab is applied; -1 keeps the current tab.
+                _paletteSet.Visible = true;
+                _paletteSet.Dock = Autodesk.AutoCAD.Windows.DockSides.Left;
+                try { ApplyTab(activateTab); }
+                catch { }
+            }
+        }
+        catch (Exception ex)
+        {
+            Application.ShowAlertDialog("peltaren 面板打开失败: " + ex.Message);
+        }
+    }
+
+    // 建面板与四页：单独成方法，WPF 不在（Mono）时 ShowPaletteCore 的 catch 照样接得住
+    private static void CreatePaletteSet(int activateTab)
+    {
                 _hostControl = new System.Windows.Forms.UserControl
                 {
                     Dock = System.Windows.Forms.DockStyle.Fill,
@@ -487,21 +512,6 @@ public class PaletteHost
                     try { ApplyTab(activateTab); }
                     catch { }
                 }));
-            }
-            else
-            {
-                // On later calls the existing set is reshown and redocked to the left, and the
-                // requested tab is applied; -1 keeps the current tab.
-                _paletteSet.Visible = true;
-                _paletteSet.Dock = Autodesk.AutoCAD.Windows.DockSides.Left;
-                try { ApplyTab(activateTab); }
-                catch { }
-            }
-        }
-        catch (Exception ex)
-        {
-            Application.ShowAlertDialog("peltaren 面板打开失败: " + ex.Message);
-        }
     }
 
     /// <summary>隐藏面板</summary>

@@ -40,6 +40,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public event CommandEventHandler CommandEnded;
         public event EventHandler ImpliedSelectionChanged;
         public DocumentLock LockDocument() => new DocumentLock();
+        public void CloseAndDiscard() => Core.Application.DocumentManager.Close(this);
         // The string runs after the current command; a space or newline acts as Enter.
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand)
         {
@@ -139,7 +140,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         {
             ["FILEDIA"] = (short)1, ["CMDDIA"] = (short)1, ["CMDECHO"] = (short)1, ["OSMODE"] = (short)4133,
             ["3DOSMODE"] = (short)11, ["POLARMODE"] = (short)0, ["UCSFOLLOW"] = (short)0, ["UCSNAME"] = "",
-            ["CVPORT"] = (short)2, ["PICKFIRST"] = (short)1, ["VSCURRENT"] = "2dWireframe", ["LOCALE"] = "ENU",
+            ["CVPORT"] = (short)2, ["PICKFIRST"] = (short)1, ["VSCURRENT"] = "2dWireframe", ["LOCALE"] = "ENU", ["WIPEOUTFRAME"] = (short)1,
         };
         static readonly Dictionary<string, Func<object>> ReadOnly = new Dictionary<string, Func<object>>(StringComparer.OrdinalIgnoreCase)
         {

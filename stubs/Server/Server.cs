@@ -7,6 +7,7 @@
 //   library/regen/<code>.dxf     written by /library/regen-thumbs (the stand-in stores the DXF; it renders no views)
 //   plugin/version.json          {"version","releaseNotes","notify"}; sizes come from plugin/lorvitor.dll and plugin/bundle.zip
 //   plugin/feature-perms.json    served as is
+//   plugin/settings.json         served as is: the About window's keys (about_title, about_author, about_qrcode, ...)
 //   hole-viz/<kind>.png|.json    hole reference images; PUT /hole-viz/json/<kind> rewrites the JSON
 // Run: mono PeltarenServerStub.exe <folder> [port, default 5081]; tests use StubServer.Start(folder) (free port) and Stop().
 using System;
@@ -116,6 +117,7 @@ namespace Peltaren.ServerStub
                     case "/plugin/version": PluginVersion(ctx); return;
                     case "/plugin/download": Serve(ctx, Path.Combine("plugin", req.QueryString["fmt"] == "zip" ? "bundle.zip" : "lorvitor.dll")); return;
                     case "/plugin/feature-perms": Serve(ctx, Path.Combine("plugin", "feature-perms.json")); return;
+                    case "/plugin/settings": Serve(ctx, Path.Combine("plugin", "settings.json")); return;
                     case "/hole-viz/manifest": HoleVizManifest(ctx); return;
                 }
                 if (path.StartsWith("/library/thumb/") && m == "GET") { Serve(ctx, Path.Combine("library", "thumbs", Name(path, "/library/thumb/"))); return; }
