@@ -122,7 +122,7 @@ namespace Autodesk.AutoCAD
         }
 
         // A new block of the entities (moved by m), referenced at the origin of the current space on the layer.
-        static ObjectId PutBlock(Database db, Transaction tr, string name, List<Entity> ents, Matrix3d m, Point3d at, string layer)
+        static ObjectId PutBlock(Database db, Transaction tr, string name, List<Entity> ents, Matrix3d m, Point3d at, string layer, bool modelSpace = false)
         {
             var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
             var btr = new BlockTableRecord { Name = name };
@@ -130,7 +130,7 @@ namespace Autodesk.AutoCAD
             tr.AddNewlyCreatedDBObject(btr, true);
             foreach (Entity e in ents) { e.TransformBy(m); btr.AppendEntity(e); tr.AddNewlyCreatedDBObject(e, true); }
             var br = new BlockReference(at, bid);
-            var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+            var space = (BlockTableRecord)tr.GetObject(modelSpace ? SymbolUtilityServices.GetBlockModelSpaceId(db) : db.CurrentSpaceId, OpenMode.ForWrite);
             space.AppendEntity(br);
             tr.AddNewlyCreatedDBObject(br, true);
             if (layer != null) br.Layer = layer;
@@ -178,7 +178,7 @@ namespace Autodesk.AutoCAD
 
         // SOLPROF (only in a layout): the selected solids seen in the current view, projected onto the view plane
         // through the origin; visible edges in a block on layer PV-<viewport>, hidden ones on PH-<viewport> (or with
-        // the visible ones when not separated). The blocks go in the current space. Tangential edges are not drawn.
+        // the visible ones when not separated). The blocks go in model space, as from the viewport it is run in. Tangential edges are not drawn.
         static void SolProf(Document doc)
         {
             Editor ed = doc.Editor;
@@ -215,7 +215,7 @@ namespace Autodesk.AutoCAD
                         lt.Add(rec);
                         tr.AddNewlyCreatedDBObject(rec, true);
                     }
-                    PutBlock(db, tr, "", ents, m, Point3d.Origin, layer);
+                    PutBlock(db, tr, "", ents, m, Point3d.Origin, layer, true);
                 }
                 tr.Commit();
                 ed.WriteMessage("\n" + vis.Count + " visible and " + hid.Count + " hidden profile lines.");
