@@ -69,6 +69,12 @@ public partial class Commands3D
         var doc = Core.DocumentManager.MdiActiveDocument;
         if (doc == null) return;
         if (!ExpiryGuard.Allow()) return;
+        TagPanelsCore(doc);
+    }
+
+    // The work after the guard has a method of its own: its WPF dialogs keep it from loading where WPF is absent.
+    public void TagPanelsCore(Autodesk.AutoCAD.ApplicationServices.Document doc)
+    {
         var db = doc.Database;
         var ed = doc.Editor;
         try { Autodesk.AutoCAD.Internal.Utils.SetFocusToDwgView(); } catch { }
@@ -167,6 +173,12 @@ public partial class Commands3D
         var doc = Core.DocumentManager.MdiActiveDocument;
         if (doc == null) return;
         if (!ExpiryGuard.Allow()) return;
+        DefinePanelsCore(doc);
+    }
+
+    // The work after the guard has a method of its own: its WPF dialogs keep it from loading where WPF is absent.
+    public void DefinePanelsCore(Autodesk.AutoCAD.ApplicationServices.Document doc)
+    {
         var db = doc.Database;
         var ed = doc.Editor;
         try { Autodesk.AutoCAD.Internal.Utils.SetFocusToDwgView(); } catch { }

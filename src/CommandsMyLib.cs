@@ -392,7 +392,7 @@ namespace Peltaren
 
                 if (firstOk != null)
                 {
-                    var svc = Peltaren.Palette.PaletteView.InsertService;
+                    var svc = PaletteInsertService();
                     // Base-point capture needs the palette's insert service; without it the
                     // entries stay stored and only this step is skipped.
                     if (svc == null)
@@ -425,8 +425,13 @@ namespace Peltaren
             }
 
             // 刷面板
-            try { var v = Peltaren.Palette.PaletteHost.View; if (v != null) v.ReloadMyLibrary(); } catch { }
+            try { ReloadPaletteLibrary(); } catch { }
         }
+
+        // The palette (WPF) is reached only from these methods, so the command runs where WPF is absent.
+        static Services.BlockInsertService PaletteInsertService() { try { return PaletteViewInsertService(); } catch { return null; } }
+        static Services.BlockInsertService PaletteViewInsertService() => Peltaren.Palette.PaletteView.InsertService;
+        static void ReloadPaletteLibrary() { var v = Peltaren.Palette.PaletteHost.View; if (v != null) v.ReloadMyLibrary(); }
 
         static bool ContainsDef(List<DefHit> list, ObjectId defId)
         {
