@@ -160,6 +160,15 @@ namespace Peltaren
         [CommandMethod("LORVITOR_3D_HINGEEDGE", CommandFlags.Modal)]
         public void HingeCmdEdge()
         {
+            if (HingePanelOpen()) HingeCmdEdgeWithPanel();
+        }
+
+        // The hinge panel is WPF: whether it is open is asked apart, so its callbacks return quietly where WPF is absent.
+        static bool HingePanelOpen() { try { return HingeDlgOpen(); } catch { return false; } }
+        static bool HingeDlgOpen() => _hingeDlg != null;
+
+        void HingeCmdEdgeWithPanel()
+        {
             var dlg = _hingeDlg;
             if (dlg == null) return;
             var doc = Application.DocumentManager.MdiActiveDocument;
@@ -284,6 +293,11 @@ namespace Peltaren
         [CommandMethod("LORVITOR_3D_HINGEOK", CommandFlags.Modal)]
         public void HingeCmdConfirm()
         {
+            if (HingePanelOpen()) HingeCmdConfirmWithPanel();
+        }
+
+        void HingeCmdConfirmWithPanel()
+        {
             var dlg = _hingeDlg;
             if (dlg == null) return;
             var doc = Application.DocumentManager.MdiActiveDocument;
@@ -339,7 +353,7 @@ namespace Peltaren
         [CommandMethod("LORVITOR_3D_HINGEREFRESH")]
         public void HingeCmdRefresh()
         {
-            if (_hingeDlg == null) return;
+            if (!HingePanelOpen()) return;
             var doc = Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             if (!ExpiryGuard.Allow()) return;
