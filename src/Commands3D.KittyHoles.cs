@@ -60,13 +60,12 @@ namespace Peltaren
             // The specs are read once, before the loop. Every hole placed in this run uses the
             // same block, even if the panel is changed meanwhile.
             Dictionary<string, object> dict = _holeSelDlg.ExportCurrentParams();
-            PlaceHoleCore(doc, dict);
-            // 收工还原：放孔后回到本面板，随时换规格再放。
-            RestoreHolePanel();
+            // 收工还原：放孔后回到本面板，随时换规格再放（尺寸为 0 没落孔时不还原）。
+            if (PlaceHoleCore(doc, dict)) RestoreHolePanel();
         }
 
-        /// <summary>单孔放置的主体（面板给出孔型与参数之后）：建孔块，逐个择点插入。</summary>
-        public void PlaceHoleCore(Document doc, Dictionary<string, object> dict)
+        /// <summary>单孔放置的主体（面板给出孔型与参数之后）：建孔块，逐个择点插入；没建成孔块时返回 false。</summary>
+        public bool PlaceHoleCore(Document doc, Dictionary<string, object> dict)
         {
             Database db = doc.Database;
             Editor ed = doc.Editor;
@@ -89,7 +88,7 @@ namespace Peltaren
                     tr.Commit();
                     ed.WriteMessage("\n这一段尺寸填了 0（＝不打这一段），本次没有落孔。把该尺寸改回正数即可继续放置。");
                     try { Autodesk.AutoCAD.Internal.Utils.SetFocusToDwgView(); } catch { }
-                    return;
+                    return false;
                 }
                 try { ed.Regen(); } catch { }
 
@@ -339,6 +338,7 @@ namespace Peltaren
 
             // Regen runs after the transaction is disposed, so the committed blocks are shown.
             try { ed.Regen(); } catch { }
+            return true;
         }
 
         // ─── 孔参数选择面板（LorvitorPalette）──

@@ -85,11 +85,10 @@ namespace Peltaren.Tests
         [Fact]
         public async Task RegenFetchesTheBlockConvertsItAndUploadsTheDxf()
         {
-            // accoreconsole stand-in: "converts" by copying the drawing to the DXF path the script names, then writes the sentinel.
+            // the host's script console is stubs/AcCoreConsole, put where ThumbRegen looks for it
             string pf = Path.Combine(TestEnv.Root, "pf"), exe = Path.Combine(pf, "Autodesk", "AutoCAD 2099", "accoreconsole.exe");
             Directory.CreateDirectory(Path.GetDirectoryName(exe));
-            File.WriteAllText(exe, "#!/bin/sh\ncp \"$2\" \"$(sed -n 's/.*DXFOUT\" \"\\([^\"]*\\)\".*/\\1/p' \"$4\")\"\n"
-                + "echo DONE > \"$(sed -n 's/.*(open \"\\([^\"]*\\)\".*/\\1/p' \"$4\")\"\n");
+            File.Copy(Path.Combine(TestEnv.RepoRoot, "stubs", "AcCoreConsole", "accoreconsole.sh"), exe, true);
             Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
             string oldPf = Environment.GetEnvironmentVariable("ProgramFiles");
             Environment.SetEnvironmentVariable("ProgramFiles", pf);

@@ -14,6 +14,9 @@ namespace Peltaren.Tests
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "peltaren-tests-" + Guid.NewGuid().ToString("N"));
 
+        /// <summary>The repository's root (tests run from tests/bin/Debug/net48).</summary>
+        public static string RepoRoot => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
+
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Init()
         {

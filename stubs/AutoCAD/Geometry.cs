@@ -265,8 +265,8 @@ namespace Autodesk.AutoCAD.Geometry
     {
         private readonly List<double> _items = new List<double>();
         public int Add(double d) { _items.Add(d); return _items.Count - 1; }
-        public int Count => _items.Count;
-        public double this[int i] { get => _items[i]; set => _items[i] = value; }
+        internal int Count => _items.Count;
+        internal double this[int i] { get => _items[i]; set => _items[i] = value; }
     }
 
     public class IntegerCollection { }
