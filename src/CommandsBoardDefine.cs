@@ -113,14 +113,7 @@ namespace Peltaren
             Edit(db, tr =>
             {
                 ModelMeta.EnsureRegApp(db, tr);
-                var rat = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForRead);
-                if (!rat.Has(AppName))
-                {
-                    rat.UpgradeOpen();
-                    var rec = new RegAppTableRecord { Name = AppName };
-                    rat.Add(rec);
-                    tr.AddNewlyCreatedDBObject(rec, true);
-                }
+                ShopDrawing.EnsureRegApp(db, AppName);
                 for (int i = 0; i < rows.Count; i++)
                 {
                     var r = rows[i];

@@ -216,7 +216,7 @@ namespace Peltaren.Services
             var label = new BlockReference(at, EnsureLabelDef(db, tr, letter)) { ScaleFactors = new Scale3d(h, h, h), Layer = EnsureLayer(db, tr, LabelLayer) };
             space.AppendEntity(label);
             tr.AddNewlyCreatedDBObject(label, true);
-            EnsureRegApp(db, tr, LabelApp);
+            ShopDrawing.EnsureRegApp(db, LabelApp);
             label.XData = new ResultBuffer(new TypedValue((int)DxfCode.ExtendedDataRegAppName, LabelApp),
                 new TypedValue((int)DxfCode.ExtendedDataAsciiString, code));
         }
@@ -264,16 +264,6 @@ namespace Peltaren.Services
             lt.Add(rec);
             tr.AddNewlyCreatedDBObject(rec, true);
             return name;
-        }
-
-        internal static void EnsureRegApp(Database db, Transaction tr, string app)
-        {
-            var rt = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForRead);
-            if (rt.Has(app)) return;
-            rt.UpgradeOpen();
-            var rec = new RegAppTableRecord { Name = app };
-            rt.Add(rec);
-            tr.AddNewlyCreatedDBObject(rec, true);
         }
 
         /// <summary>实体上某个应用的第 index 个字符串 XData（没有就 null）。</summary>

@@ -89,7 +89,8 @@ namespace Peltaren.Services
             double width = w.Sum(), x0 = topLeft.X, y = topLeft.Y, z = topLeft.Z;
             using (var tr = db.TransactionManager.StartTransaction())
             {
-                EnsureLayerAndApp(db, tr);
+                BlockInsertService.EnsureLayer(db, tr, TableLayer);
+                ShopDrawing.EnsureRegApp(db, AppTag);
                 var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
                 Action<Entity> add = e =>
                 {
@@ -129,26 +130,6 @@ namespace Peltaren.Services
                 tr.Commit();
             }
             return made;
-        }
-
-        private static void EnsureLayerAndApp(Database db, Transaction tr)
-        {
-            var rat = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForRead);
-            if (!rat.Has(AppTag))
-            {
-                rat.UpgradeOpen();
-                var rec = new RegAppTableRecord { Name = AppTag };
-                rat.Add(rec);
-                tr.AddNewlyCreatedDBObject(rec, true);
-            }
-            var lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
-            if (!lt.Has(TableLayer))
-            {
-                lt.UpgradeOpen();
-                var rec = new LayerTableRecord { Name = TableLayer };
-                lt.Add(rec);
-                tr.AddNewlyCreatedDBObject(rec, true);
-            }
         }
 
         /// <summary>表名（XData 里记的），不是本插件画的表返回 null。</summary>

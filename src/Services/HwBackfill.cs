@@ -12,19 +12,7 @@ namespace Peltaren.Services
         {
             if (ent == null || string.IsNullOrEmpty(app)) return;
             // 应用名要先登记进图纸的 RegApp 表，XData 才挂得上
-            Database db = ent.Database;
-            Transaction tr = db == null ? null : db.TransactionManager.TopTransaction;
-            if (tr != null)
-            {
-                var t = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForRead);
-                if (!t.Has(app))
-                {
-                    t.UpgradeOpen();
-                    var rec = new RegAppTableRecord { Name = app };
-                    t.Add(rec);
-                    tr.AddNewlyCreatedDBObject(rec, true);
-                }
-            }
+            ShopDrawing.EnsureRegApp(ent.Database, app);
             ent.XData = new ResultBuffer(new TypedValue(1001, app), new TypedValue(1000, text ?? ""));
         }
 

@@ -49,7 +49,7 @@ namespace Peltaren.Services
             if (!EnsureTemplateBlock(db, tr, tmpl)) return null;
             var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
             var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
-            BlockInsertService.EnsureRegApp(db, tr, CardApp);
+            ShopDrawing.EnsureRegApp(db, CardApp);
             // 编码按字母反查编号表，编号同步时凭它找新字母
             string code = LetterAssignments.Map.FirstOrDefault(kv => kv.Value == letter).Key ?? "";
             var card = new BlockReference(at, bt[tmpl.BlockName]);

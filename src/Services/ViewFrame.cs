@@ -60,7 +60,7 @@ namespace Peltaren.Services
             double cx = (views.MinPoint.X + views.MaxPoint.X) * 0.5, cy = (views.MinPoint.Y + views.MaxPoint.Y) * 0.5;
             double x0 = cx - fw * 0.5, y0 = cy - fh * 0.5, pad = fw * 10.0 / PaperW;   // 内框：A4 的 10mm 页边
             var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
-            string frameLay = EnsureLayer(db, tr, "LORVITOR_FRAME"), infoLay = EnsureLayer(db, tr, "LORVITOR_INFO");
+            string frameLay = BlockInsertService.EnsureLayer(db, tr, "LORVITOR_FRAME"), infoLay = BlockInsertService.EnsureLayer(db, tr, "LORVITOR_INFO");
             ObjectId style = ObjectId.Null;
             try { style = ViewDim.EnsureDimTextStyle(db, tr, out _); } catch { }
             Action<Entity> add = e => { ids.Add(ms.AppendEntity(e)); tr.AddNewlyCreatedDBObject(e, true); };
@@ -107,19 +107,6 @@ namespace Peltaren.Services
             var t = new DBText { TextString = s, Height = h, Position = new Point3d(x, y, 0), Layer = layer };
             if (!style.IsNull) t.TextStyleId = style;
             return t;
-        }
-
-        internal static string EnsureLayer(Database db, Transaction tr, string name)
-        {
-            var lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
-            if (!lt.Has(name))
-            {
-                lt.UpgradeOpen();
-                var rec = new LayerTableRecord { Name = name };
-                lt.Add(rec);
-                tr.AddNewlyCreatedDBObject(rec, true);
-            }
-            return name;
         }
     }
 }
