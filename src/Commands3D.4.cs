@@ -135,7 +135,7 @@ namespace Peltaren
             FlatShotWired(new Point3d(0, -1, 0), "侧视");
         }
 
-        private void FlatShotWired(Point3d vp, string viewName)
+        public void FlatShotWired(Point3d vp, string viewName)
         {
             var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
@@ -183,9 +183,9 @@ namespace Peltaren
             // the same db.
             onEnd = (s, e) =>
             {
-                // Detaches on the first CommandEnded of any command, which should be VPOINT since
-                // it runs first in the queued string. The hidden entities may then be restored
-                // before FLATSHOT scans the drawing.
+                // VPOINT also raises CommandEnded. Only the end of FLATSHOT restores the objects and
+                // detaches the handler.
+                if (e.GlobalCommandName != "FLATSHOT") return;
                 doc.CommandEnded -= onEnd;
                 try
                 {

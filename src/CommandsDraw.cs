@@ -87,10 +87,9 @@ namespace Peltaren
         {
             Editor ed = doc.Editor;
             if (!ShopDrawActive || SelectedPanelId.IsNull) { ed.WriteMessage("\n没有可用的工程图板件，请先点击「工程图」选择板件。"); return; }
-            // ContainsKey throws on a null key, so this check relies on a direction having been
-            // chosen before the command runs; with CachedProfiles null the second test is never
-            // reached.
-            if (CachedProfiles == null || !CachedProfiles.ContainsKey(PendingPlaceDir)) { ed.WriteMessage("\n没有【" + PendingPlaceDir + "】方向的投影数据，请重新选择板件提取。"); return; }
+            // No direction chosen yet, no profiles or none for that direction all take the message
+            // (ContainsKey would throw on a null key).
+            if (CachedProfiles == null || PendingPlaceDir == null || !CachedProfiles.ContainsKey(PendingPlaceDir)) { ed.WriteMessage("\n没有【" + PendingPlaceDir + "】方向的投影数据，请重新选择板件提取。"); return; }
             try { Utils.SetFocusToDwgView(); } catch { }
             ViewProfile prof = CachedProfiles[PendingPlaceDir];
 
