@@ -176,6 +176,7 @@ namespace Peltaren
                                 ms.AppendEntity(cutter);
                                 tr.AddNewlyCreatedDBObject(cutter, true);
                                 board.Solid.BooleanOperation(BooleanOperationType.BoolSubtract, cutter);
+                                cutter.Erase();   // 差集后刀体已空，擦掉不留空实体
                             }
                             catch
                             {

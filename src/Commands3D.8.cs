@@ -44,18 +44,26 @@ namespace Peltaren
         static bool HingeGeometry(Database db, HingeCupDialog dlg,
             out Vector3d xAxis, out Vector3d yAxis, out Vector3d zAxis,
             out List<Point3d> centers, out string err)
+            => HingeGeometryOf(dlg.EdgePt1, dlg.EdgePt2, dlg.BoardSidePt, dlg.BoreDirPt, dlg.EdgeDist, dlg.ComputeLayout(out var lay), lay, dlg.Params,
+                out xAxis, out yAxis, out zAxis, out centers, out err);
+
+        /// <summary>同上，取面板上的拾取点、距板边、排布与孔参数（不碰面板类型：无 WPF 处也能算）。</summary>
+        public static bool HingeGeometryOf(Point3d? edgePt1, Point3d? edgePt2, Point3d? boardSidePt, Point3d? boreDirPt, double edgeDist,
+            List<double> offsets, string lay, Dictionary<string, object> prm,
+            out Vector3d xAxis, out Vector3d yAxis, out Vector3d zAxis,
+            out List<Point3d> centers, out string err)
         {
             // Every out value gets a default first, so callers can read the axes safely even when
             // false is returned.
             xAxis = Vector3d.XAxis; yAxis = Vector3d.YAxis; zAxis = Vector3d.ZAxis;
             centers = new List<Point3d>();
             err = null;
-            if (!dlg.EdgePt1.HasValue || !dlg.EdgePt2.HasValue || !dlg.BoardSidePt.HasValue || !dlg.BoreDirPt.HasValue)
+            if (!edgePt1.HasValue || !edgePt2.HasValue || !boardSidePt.HasValue || !boreDirPt.HasValue)
             { err = "请先拾取边线（四次点击：两端点 + 板件侧 + 板件侧核对点）。"; return false; }
-            var p0 = dlg.EdgePt1.Value;
-            var p1 = dlg.EdgePt2.Value;
-            var bs = dlg.BoardSidePt.Value;
-            var pb = dlg.BoreDirPt.Value;
+            var p0 = edgePt1.Value;
+            var p1 = edgePt2.Value;
+            var bs = boardSidePt.Value;
+            var pb = boreDirPt.Value;
             var d = p1 - p0;
             if (d.Length < 0.5)
             { err = "边线两点距离过近(<0.5mm)，定不出板长 —— 请开对象捕捉(OSNAP)捕捉板的真实端点后重拾。"; return false; }
@@ -79,7 +87,7 @@ namespace Peltaren
             var ya = yp.GetNormal();
             // 孔轴：第 4 点在开孔面哪一侧，孔就朝哪一侧钻；分不出时退回兜底轴。
             Vector3d za; bool axisFromPick = false;
-            var pb2 = dlg.EdgeDist;                                   // 杯心距板边
+            var pb2 = edgeDist;                                       // 杯心距板边
             // The bore side is judged from an approximate cup centre, the edge midpoint pushed
             // edgeDist into the board, so a fourth point lying near the hole face still gives a
             // clear sign along nHole.
@@ -95,10 +103,10 @@ namespace Peltaren
             // This flag is set before the layout and cup-radius checks, so it is updated even when
             // the method then returns false.
             _HingeLastAxisByPick = axisFromPick;
-            xAxis = xa; yAxis = inBoard; zAxis = za;
-            var offsets = dlg.ComputeLayout(out var lay);
+            // The hinge block holds its screw holes at local +Y (= Z × X), so local X is inBoard × za:
+            // the screws sit on the board side of the cup whichever edge point was picked first.
+            xAxis = inBoard.CrossProduct(za); yAxis = inBoard; zAxis = za;
             if (offsets == null) { err = lay ?? "排布参数不成立。"; return false; }
-            var edgeDist = dlg.EdgeDist;
             // The layout offsets are cumulative: the first is measured from p0 and each later one
             // is the gap from the previous cup; offsets {100, 300, 300} put cups at 100, 400 and
             // 700 along the edge.
@@ -108,13 +116,13 @@ namespace Peltaren
                 if (i > 0) along += offsets[i];
                 centers.Add(p0 + xa * along + inBoard * edgeDist);
             }
-            var cupR = dlg.Params.ContainsKey("CupDia") ? Convert.ToDouble(dlg.Params["CupDia"]) / 2.0 : 17.5; // 杯孔半径
+            var cupR = prm.ContainsKey("CupDia") ? Convert.ToDouble(prm["CupDia"]) / 2.0 : 17.5; // 杯孔半径
             // A cup of radius cupR centred edgeDist in from the edge reaches the board side when
             // edgeDist < cupR; with the 17.5 fallback radius, an edge distance of 17 is rejected
             // and 17.5 just touches the edge.
             if (edgeDist - cupR < 0) { err = string.Format(CultureInfo.InvariantCulture,
-                    "杯孔越界：距板边 {0} < 杯孔半径 {1} ⇒ 杯孔会切到板侧。请增大「距板边」或减小「杯孔直径」。",
-                    HingeCupDialog.Fmt(edgeDist), HingeCupDialog.Fmt(cupR)); return false; }
+                    "杯孔越界：距板边 {0:0.###} < 杯孔半径 {1:0.###} ⇒ 杯孔会切到板侧。请增大「距板边」或减小「杯孔直径」。",
+                    edgeDist, cupR); return false; }
             var mid = p0 + xa * (d.Length * 0.5);
             var boreVec = pb - mid;
             var perpBore = boreVec - xa * boreVec.DotProduct(xa);

@@ -64,11 +64,11 @@ namespace Peltaren.Tests
             Assert.Equal((8.0, 15.0, 300.0, 200.0), (Math.Round(lb.OpenDia, 6), Math.Round(lb.Depth, 6), lb.Center.X, lb.Center.Y));
             using (var tr = db.TransactionManager.StartTransaction())
             {
-                // the blocks were exploded and erased, the cutters used up: only the two boards keep a body
+                // the blocks were exploded and erased, the used-up cutters erased too: model space holds the two boards alone
                 var left = ((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead)).Cast<ObjectId>()
                     .Select(id => tr.GetObject(id, OpenMode.ForRead)).ToList();
-                Assert.Equal(2, left.Count(o => o is Solid3d s && !s.IsNull));
-                Assert.DoesNotContain(left, o => o is BlockReference);
+                Assert.Equal(new[] { a, b }, left.Select(o => o.ObjectId));
+                Assert.All(left, o => Assert.False(((Solid3d)o).IsNull));
                 tr.Commit();
             }
             TestHost.Close(doc);

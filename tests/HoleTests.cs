@@ -78,21 +78,29 @@ namespace Peltaren.Tests
         }
 
         [Fact]
-        public void HingeCupsCarryTheirScrewHolesAlongTheEdge()
+        public void HingeScrewHolesSitOnTheBoardSideWhicheverEdgePointComesFirst()
         {
             Document doc = TestHost.Open("Hinge.dwg");
             Database db = doc.Database;
+            var hinge = new Dictionary<string, object> { ["CupDia"] = 35.0 };
             using (var tr = db.TransactionManager.StartTransaction())
             {
-                // as LORVITOR_3D_HINGEOK: the cup centre, the bore axis, the edge direction as local X
+                // as LORVITOR_3D_HINGEOK on a door in y 0..400, z 0..18: the edge y = 0 picked both ways, the board side, then its back
                 string blk = HoleLibrary.EnsureHoleBlockHg(db, tr, 35, 12, 5, 12, 48, 9.5);
-                BlockReference br = HoleLibrary.InsertHole(db, tr, blk, new Point3d(100, 22.5, 18), -Vector3d.ZAxis, Vector3d.XAxis);
-                var p = Pieces(br).OrderBy(e => e.MinPoint.X).ToList();
-                Assert.Equal(3, p.Count);
-                Near(new Point3d(73.5, 10.5, 6), p[0].MinPoint);    // screws at x ∓ 24, 9.5 off the cup centre along Z × X
-                Near(new Point3d(82.5, 5, 6), p[1].MinPoint);       // cup Ø35 × 12
-                Near(new Point3d(121.5, 10.5, 6), p[2].MinPoint);
-                Assert.Equal(Kind.HingeCup, HoleLibrary.KindOf(br.Name));
+                foreach (var (a, b) in new[] { (new Point3d(0, 0, 18), new Point3d(800, 0, 18)), (new Point3d(800, 0, 18), new Point3d(0, 0, 18)) })
+                {
+                    Assert.True(Commands3D.HingeGeometryOf(a, b, new Point3d(400, 200, 18), new Point3d(400, 200, 0), 22.5, new List<double> { 200, 400 }, null,
+                        hinge, out Vector3d x, out _, out Vector3d z, out List<Point3d> centers, out _));
+                    foreach (Point3d c in centers)
+                    {
+                        var p = Pieces(HoleLibrary.InsertHole(db, tr, blk, c, z, x)).OrderBy(e => e.MinPoint.X).ToList();
+                        Assert.Equal(3, p.Count);
+                        Near(new Point3d(c.X - 17.5, 5, 6), p[1].MinPoint);                 // cup Ø35 × 12, 22.5 in from the edge
+                        Near(new Point3d(c.X - 26.5, 29.5, 6), p[0].MinPoint);              // screws at x ∓ 24, 9.5 further into the board
+                        Near(new Point3d(c.X + 26.5, 34.5, 18), p[2].MaxPoint);
+                    }
+                }
+                Assert.Equal(Kind.HingeCup, HoleLibrary.KindOf(blk));
                 tr.Commit();
             }
             TestHost.Close(doc);
