@@ -585,7 +585,8 @@ public partial class Commands3D
                     V = r.V.TransformBy(m),
                     Width = r.Width,
                     Length = r.Length,
-                    Depth = r.Depth
+                    Depth = r.Depth,
+                    Through = r.Through
                 });
             }
             // Width, length and depth are copied unchanged, which holds only for rigid transforms.

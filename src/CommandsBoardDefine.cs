@@ -137,7 +137,7 @@ namespace Peltaren
             return $"[板件定义] 已写入 {n} 块板 / {rows.Count} 行（编码 = {(pre.Length > 0 ? pre + "-" : "")}编号）。";
         }
 
-        /// <summary>整图（only 为空）或 only 里带板件定义的三维实体；产物图层上的副本不算。</summary>
+        /// <summary>整图（only 为空）或 only 里带板件定义的三维实体；产物图层与平铺层上的副本不算。</summary>
         public static List<DefineBoard> CollectDefinedBoards(Database db, IEnumerable<ObjectId> only)
         {
             return ReadBoards(db, only, true);
@@ -155,7 +155,8 @@ namespace Peltaren
                     try
                     {
                         var s = tr.GetObject(id, OpenMode.ForRead) as Solid3d;
-                        if (s == null || s.IsErased || StepAssembly.IsProductLayer(s.Layer)) continue;
+                        // 平铺副本（PELTAREN_SPREAD）带着原板的数据，不是另一块板：与平铺收板时一样跳过
+                        if (s == null || s.IsErased || StepAssembly.IsProductLayer(s.Layer) || s.Layer == "PELTAREN_SPREAD") continue;
                         var b = new DefineBoard { Id = id, Transp = s.Transparency, Shown = s.Visible };
                         bool has = ParseRoleFromXData(s.XData?.AsArray(), out b.Seq, out b.Name, out b.Resolved);
                         if (definedOnly && !has) continue;

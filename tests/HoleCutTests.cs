@@ -75,7 +75,7 @@ namespace Peltaren.Tests
         }
 
         [Fact]
-        public void FlipTurnsTheBoardAndItsHoleListAboutY()
+        public void FlipTurnsTheBoardAndItsHoleAndSlotListsAboutY()
         {
             Document doc = TestHost.Open("Flip.dwg");
             Database db = doc.Database;
@@ -85,6 +85,8 @@ namespace Peltaren.Tests
             {
                 ShopDrawing.WriteHoleManifest((Solid3d)tr.GetObject(a, OpenMode.ForWrite), new List<ShopDrawing.HoleMeta> {
                     new ShopDrawing.HoleMeta { Name = "PL_HOLE_B8_12", Pos = new Point3d(100, 50, 18), Axis = -Vector3d.ZAxis, Dia = 8, Depth = 12 } });
+                ShopDrawing.ReplaceSlotManifest((Solid3d)tr.GetObject(a, OpenMode.ForWrite), new List<ShopDrawing.SlotMeta> { new ShopDrawing.SlotMeta {
+                    Center = new Point3d(300, 380, 18), Normal = -Vector3d.ZAxis, U = Vector3d.XAxis, V = Vector3d.YAxis, Width = 8, Length = 600, Depth = 18, Through = true } });
                 tr.Commit();
             }
             TestHost.Answer("ALL");
@@ -93,6 +95,8 @@ namespace Peltaren.Tests
             Assert.Contains("已垂直翻转 1 块板件", said);
             HoleRec h = Read(db, a, ShopDrawing.ExtractHolesFromManifest).Single();
             Assert.True(h.Center.DistanceTo(new Point3d(500, 50, 0)) < 1e-6 && (h.Axis - Vector3d.ZAxis).Length < 1e-9, h.Center + " " + h.Axis);
+            ShopDrawing.SlotMeta slot = Read(db, a, ShopDrawing.ExtractSlotsFromManifest).Single();
+            Assert.True(slot.Through && slot.Center.DistanceTo(new Point3d(300, 380, 0)) < 1e-6, slot.Through + " " + slot.Center);
             Assert.True(Read(db, a, s => s.GeometricExtents.MinPoint).DistanceTo(Point3d.Origin) < 1e-6);
             TestHost.Close(doc);
         }
