@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
+using Peltaren.ServerStub;
 using Peltaren.Services;
 using Xunit;
 
@@ -66,6 +67,27 @@ namespace Peltaren.Tests
 
             // the card page the WebView2 host opens
             Assert.Contains("postMessage", File.ReadAllText(Path.Combine(Hw3DWebFiles.Ensure(), Hw3DWebFiles.HtmlName)));
+        }
+
+        [Fact]
+        public void RefreshFillsTheSnapshotFromTheServerStandInAndDownloadsThePart()
+        {
+            string lib = FreshLibrary(), folder = Path.Combine(TestEnv.Root, "hw3d-server"), files = Path.Combine(folder, "hw3d", "files");
+            Directory.CreateDirectory(files);
+            SavePart(files, Rod, new Point3d(-5, -5, -20), new Point3d(5, 5, 20));
+            File.WriteAllText(Path.Combine(folder, "hw3d", "models.json"), "{\"models\":[{\"id\":5,\"title\":\"三合一杆\",\"hw_code\":\"JGJ-MF-R-8-33-01\",\"dwg_name\":\""
+                + Rod + ".dwg\",\"cats\":[{\"id\":3,\"slug\":\"mf\",\"name\":\"三合一\"}]},{\"id\":6,\"title\":\"锁扣\",\"hw_code\":\"" + Cam + "\"}]}");
+            using (var server = StubServer.Start(folder))
+            {
+                PluginSettings.Hw3DListUrl = server.Url + "/wp-json/velbelio/v1/cad-models";
+                var res = Hw3DLibrary.FetchAll();
+                Assert.True(res.Ok, res.Error);
+                Hw3DLibrary.SaveCache(res);
+                Assert.Equal(new[] { "三合一杆", "锁扣" }, Hw3DLibrary.LoadCache().Models.ConvertAll(m => m.Title));
+                Assert.Equal(Path.Combine(lib, Rod + ".dwg"), Hw3DLibrary.EnsureLocalDwg(res.Models[0], out string err));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(files, Rod + ".dwg")), File.ReadAllBytes(Path.Combine(lib, Rod + ".dwg")));
+                Assert.True(Hw3DLibrary.CanInsert(res.Models[0]));
+            }
         }
 
         [Fact]

@@ -18,7 +18,7 @@ namespace Peltaren.Services
         /// <summary>站点根。列表接口 / 款详情页都从这里拼。</summary>
         public const string V2Base = "https://v2.cad-library.example";
 
-        /// <summary>列表接口。</summary>
+        /// <summary>列表接口（默认；实际用 PluginSettings.Hw3DListUrl）。</summary>
         public const string ListApi = "https://v2.cad-library.example/wp-json/velbelio/v1/cad-models";
 
         /// <summary>插件标识。</summary>
@@ -41,7 +41,7 @@ namespace Peltaren.Services
             var res = new ListResult();
             try
             {
-                string url = ListApi + "?per_page=100";
+                string url = PluginSettings.Hw3DListUrl + "?per_page=100";
                 string json = await _http.Value.GetStringAsync(url).ConfigureAwait(false);
                 Fill(res, json);
             }
@@ -59,7 +59,7 @@ namespace Peltaren.Services
             var res = new ListResult();
             try
             {
-                string url = ListApi + "?per_page=100";
+                string url = PluginSettings.Hw3DListUrl + "?per_page=100";
                 using (var resp = _http.Value.GetAsync(url).ConfigureAwait(false).GetAwaiter().GetResult())
                 {
                     // The body is read before the status check so that on an HTTP error Raw still

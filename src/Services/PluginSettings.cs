@@ -15,6 +15,7 @@ public static class PluginSettings
     public class Settings
     {
         public string ServerUrl     { get; set; } = "https://toolbox.plugin-portal.example";
+        public string Hw3DListUrl   { get; set; } = Hw3DLibrary.ListApi;   // 3D 款库清单接口
         public string BuyUrl        { get; set; } = "https://v2.plugin-portal.example/";
         public string ClaimUrl      { get; set; } = "https://v2.plugin-portal.example/account/?tab=plugin#pluginClaimBox";
         public bool   KeyPadZeros            { get; set; } = true;
@@ -57,6 +58,12 @@ public static class PluginSettings
     {
         get => Load().ServerUrl;
         set { var s = Load(); s.ServerUrl = value; Save(s); }
+    }
+
+    public static string Hw3DListUrl
+    {
+        get => Load().Hw3DListUrl;
+        set { var s = Load(); s.Hw3DListUrl = value; Save(s); }
     }
 
     public static string BuyUrl

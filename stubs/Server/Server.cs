@@ -9,6 +9,10 @@
 //   plugin/feature-perms.json    served as is
 //   plugin/settings.json         served as is: the About window's keys (about_title, about_author, about_qrcode, ...)
 //   hole-viz/<kind>.png|.json    hole reference images; PUT /hole-viz/json/<kind> rewrites the JSON
+//   hw3d/models.json             the 3D catalogue's list (PluginSettings.Hw3DListUrl = <url>/wp-json/velbelio/v1/cad-models), in
+//                                Hw3DLibrary's form {"count","models":[{"id","title","hw_code","dwg_name","cats",...}]}; sent with count,
+//                                and for a model whose hw3d/files/<dwg_name> exists its has_dwg, dwg_size, updated_at (file time) and
+//                                dwg_url; a <dwg_name stem>.png there gives has_preview and preview_url. hw3d/files/<name> is /hw3d/file/<name>
 // Run: mono PeltarenServerStub.exe <folder> [port, default 5081]; tests use StubServer.Start(folder) (free port) and Stop().
 using System;
 using System.Collections.Generic;
@@ -119,9 +123,11 @@ namespace Peltaren.ServerStub
                     case "/plugin/feature-perms": Serve(ctx, Path.Combine("plugin", "feature-perms.json")); return;
                     case "/plugin/settings": Serve(ctx, Path.Combine("plugin", "settings.json")); return;
                     case "/hole-viz/manifest": HoleVizManifest(ctx); return;
+                    case "/wp-json/velbelio/v1/cad-models": Hw3DList(ctx); return;
                 }
                 if (path.StartsWith("/library/thumb/") && m == "GET") { Serve(ctx, Path.Combine("library", "thumbs", Name(path, "/library/thumb/"))); return; }
                 if (path.StartsWith("/hole-viz/file/") && m == "GET") { Serve(ctx, Path.Combine("hole-viz", Name(path, "/hole-viz/file/"))); return; }
+                if (path.StartsWith("/hw3d/file/") && m == "GET") { Serve(ctx, Path.Combine("hw3d", "files", Name(path, "/hw3d/file/"))); return; }
                 if (path.StartsWith("/hole-viz/json/") && m == "PUT")
                 {
                     var o = JObject.Parse(new StreamReader(req.InputStream, Encoding.UTF8).ReadToEnd());
@@ -225,6 +231,31 @@ namespace Peltaren.ServerStub
                     kinds.Add(k);
                 }
             Json(ctx, 200, new JObject { ["kinds"] = kinds });
+        }
+
+        // ===== 3D catalogue =====
+
+        /// <summary>hw3d/models.json with the count, and each model's dwg and preview facts and URLs taken from hw3d/files.</summary>
+        private void Hw3DList(HttpListenerContext ctx)
+        {
+            JObject o;
+            lock (_lock) o = JObject.Parse(File.ReadAllText(Full(Path.Combine("hw3d", "models.json"))));
+            var models = o["models"] as JArray ?? new JArray();
+            foreach (var mo in models.OfType<JObject>())
+            {
+                string dwg = (string)mo["dwg_name"] ?? "", png = Path.ChangeExtension(dwg, ".png");
+                var f = new FileInfo(Full(Path.Combine("hw3d", "files", dwg)));
+                if (f.Exists)
+                {
+                    mo["has_dwg"] = true;
+                    mo["dwg_size"] = f.Length;
+                    mo["updated_at"] = f.LastWriteTimeUtc.ToString("yyyy-MM-dd HH:mm:ss");
+                    mo["dwg_url"] = Url + "/hw3d/file/" + Uri.EscapeDataString(dwg);
+                }
+                if (File.Exists(Full(Path.Combine("hw3d", "files", png)))) { mo["has_preview"] = true; mo["preview_url"] = Url + "/hw3d/file/" + Uri.EscapeDataString(png); }
+            }
+            o["count"] = models.Count;
+            Json(ctx, 200, o);
         }
 
         // ===== helpers =====
