@@ -33,11 +33,16 @@ namespace Peltaren
             catch { return "0.0.0"; }
         }
 
+        /// <summary>插件的服务端客户端：启动时建，授权服务与面板共用。</summary>
+        internal static PeltarenHttpClient Http { get; private set; }
+
         public void Initialize()
         {
             try
             {
                 try { Application.SetSystemVariable("FILEDIA", 1); } catch { }
+                // 授权：启动即建一次客户端与授权服务（读本地授权），命令、云端刷新与面板共用
+                try { Http = new PeltarenHttpClient(); new LicenseService(Http); FeaturePermissions.Attach(Http); } catch { }
 
                 // 首启种子：用内置数据初始化后台镜像
                 try { HoleVizResources.EnsureSeeded(); } catch { }
@@ -63,7 +68,7 @@ namespace Peltaren
                 try { PaletteHost.RestoreFromPreferences(); } catch { }
 
                 Editor? ed = Application.DocumentManager.MdiActiveDocument?.Editor;
-                ed?.WriteMessage("\n星桥信息咨询工作室 www.studio.example LORVITOR CAD 家具制图插件 已就绪 输入命令AJUN即可呼出插件面板\n");
+                ed?.WriteMessage("\n星桥信息咨询工作室 www.studio.example LORVITOR CAD 家具制图插件 已就绪 输入命令lorvitor即可呼出插件面板\n");
             }
             catch { /* UI 可用性：初始化失败不影响图纸打开 */ }
         }

@@ -76,7 +76,13 @@ namespace Peltaren
             // The command stops silently here when ExpiryGuard refuses; any message is left to
             // that guard.
             if (!Services.ExpiryGuard.Allow()) return;
+            RunCore(doc, wholeSelection);
+        }
 
+        /// <summary>取块 / 框选入库的主体（授权检查之后）。</summary>
+        public static void RunCore(Document doc, bool wholeSelection)
+        {
+            string btn = wholeSelection ? "本图框选" : "本图取块";
             Editor ed = doc.Editor;
             Database db = doc.Database;
 

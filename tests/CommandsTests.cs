@@ -41,8 +41,14 @@ namespace Peltaren.Tests
             PreferencesService.Load().PanelVisibleOnExit = true;   // the last session ended with the palette open
             PreferencesService.Save();
             Document doc = TestHost.Open();
+            TestHost.Activate(doc);
             var app = new Commands();
-            Assert.Contains("已就绪", Said(app.Initialize));
+            LicenseService before = LicenseService.Current;
+            Assert.Contains("已就绪 输入命令lorvitor即可呼出插件面板", Said(app.Initialize));
+            // the start reads the licence state itself, with no palette; with no stored licence a guarded command stops
+            Assert.NotNull(LicenseService.Current);
+            Assert.NotSame(before, LicenseService.Current);
+            Assert.Contains(FeaturePermissions.NotActivatedText, Said(app.MakeSixViews));
             // the palette is tried once the host is idle; here it cannot open, and that is all
             Assert.Contains("面板打开失败", Said(AcApp.RaiseIdle));
 

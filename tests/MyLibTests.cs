@@ -49,10 +49,21 @@ namespace Peltaren.Tests
             return e;
         }
 
+        // LORVITOR_MYLIB_TAKE / PACK right behind their licence check: the entries that the run added to the library.
+        static List<MyLibraryEntry> Run(Autodesk.AutoCAD.ApplicationServices.Document doc, bool whole, string answer)
+        {
+            MyLibrary.EnsureLoaded();
+            var before = MyLibrary.Entries.Select(e => e.Id).ToList();
+            TestHost.Answer(answer);
+            CommandsMyLib.RunCore(doc, whole);
+            return MyLibrary.Entries.Where(e => !before.Contains(e.Id)).ToList();
+        }
+
         [Fact]
         public void TakeStoresTheBlockAsDrawnAroundItsOwnOrigin()
         {
-            var db = new Database(true, true);
+            var doc = TestHost.Open("Take.dwg");
+            Database db = doc.Database;
             ObjectId refId;
             using (var tr = db.TransactionManager.StartTransaction())
             {
@@ -66,35 +77,25 @@ namespace Peltaren.Tests
                 refId = Add(db, tr, SymbolUtilityServices.GetBlockModelSpaceId(db), br);
                 tr.Commit();
             }
-            // as CommandsMyLib.Run does for one picked reference
-            MyLibrary.EnsureLoaded();
-            string id = MyLibrary.NewId();
-            MyLibStore.StoreResult sr;
-            using (var tr = db.TransactionManager.StartTransaction())
-            {
-                var br = (BlockReference)tr.GetObject(refId, OpenMode.ForRead);
-                sr = MyLibStore.StoreBlockDef(tr, br.BlockTableRecord, id, br.BlockTransform, false);
-                tr.Commit();
-            }
-            Assert.True(sr.Ok, sr.Error);
-            Assert.Equal(2, sr.EntityCount);
-            Assert.StartsWith(MyLibStore.BlocksDir, sr.FilePath);
-            Assert.True(MyLibrary.Add(MyLibStore.MakeEntry(id, sr, "HINGE", "", "", ""), out string err), err);
-            Assert.Equal(1, MyLibStore.FillPreviews(new List<MyLibStore.StoreOutcome> { new MyLibStore.StoreOutcome { Ok = true, EntryId = id } }));
-            Assert.True(MyLibraryPreview.Get(id).HasVector);
+            MyLibraryEntry e = Run(doc, false, refId.Handle.ToString()).Single();
+            Assert.Equal("HINGE", e.Name);
+            Assert.StartsWith(MyLibStore.BlocksDir, e.FilePath);
+            Assert.True(MyLibraryPreview.Get(e.Id).HasVector);
 
             // turned a quarter as in the drawing, not moved to where the reference stands
-            var box = ExtentsOf(sr.FilePath, out int n);
+            var box = ExtentsOf(e.FilePath, out int n);
             Assert.Equal(2, n);
             Near(new Point3d(-30, 0, 0), box.MinPoint);
             Near(new Point3d(0, 100, 0), box.MaxPoint);
+            TestHost.Close(doc);
         }
 
         [Fact]
         public void PackCentresTheSelectionAndLaysATiltedSheetFlat()
         {
-            var db = new Database(true, true);
-            var ids = new ObjectIdCollection();
+            var doc = TestHost.Open("Pack.dwg");
+            Database db = doc.Database;
+            var ids = new List<ObjectId>();
             var tilt = new Vector3d(0, -1, 1).GetNormal();   // 45° off the XY plane
             using (var tr = db.TransactionManager.StartTransaction())
             {
@@ -103,11 +104,13 @@ namespace Peltaren.Tests
                 ids.Add(Add(db, tr, ms, new Circle(new Point3d(2000, 300, 300), tilt, 20)));
                 tr.Commit();
             }
-            var e = Store(db, ids, "斜板");
+            PreferencesService.SaveMyLibPlanar(true);   // the panel's switch: lay planar shapes flat
+            MyLibraryEntry e = Run(doc, true, string.Join(" ", ids.Select(i => i.Handle.ToString()))).Single();
             var box = ExtentsOf(e.FilePath, out int n);
             Assert.Equal(2, n);
             Near(new Point3d(-40, -40, 0), box.MinPoint);
             Near(new Point3d(40, 40, 0), box.MaxPoint);
+            TestHost.Close(doc);
         }
 
         [Fact]

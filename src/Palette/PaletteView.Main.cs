@@ -53,11 +53,10 @@ namespace Peltaren.Palette
         public PaletteView()
         {
             InitializeComponent();
-            // 插件的服务都在这里建：授权状态从此可读，ExpiryGuard / 门禁才有依据
-            _http = new PeltarenHttpClient();
+            // 客户端与授权服务由启动（Commands.Initialize）建好，面板用同一份
+            _http = Commands.Http;
             _cache = new CacheService();
-            _license = new LicenseService(_http);
-            FeaturePermissions.Attach(_http);
+            _license = LicenseService.Current;
             _sync = new SyncService(_http, _cache, _license);
             _sync.OnProgress = (msg, a, b) => Dispatcher.BeginInvoke(new Action(() => ActionStatus.Text = msg));
             _update = new PluginUpdateService(_http, Commands.PluginVersion);
