@@ -281,14 +281,14 @@ namespace Peltaren.Services
             {
                 Contact c = cross.FirstOrDefault(x => x.Axis == 0) ?? cross[0];
                 bool aNew = !sp.PickedInstalled[sp.Picked.IndexOf(c.A)];
-                groups[1].Sep = unit(c.Axis) * (aNew ? -c.DirA : c.DirA) * sep;
+                groups[1].Sep = unit(c.Axis) * (aNew ? c.DirA : -c.DirA) * sep;
                 plan.Applied = 1;
             }
             else if (!mixed)
             {
                 var seen = new HashSet<string>();
                 foreach (Contact c in cross)
-                    foreach (var side in new[] { Tuple.Create(gOf(c.A), -c.DirA), Tuple.Create(gOf(c.B), c.DirA) })
+                    foreach (var side in new[] { Tuple.Create(gOf(c.A), c.DirA), Tuple.Create(gOf(c.B), -c.DirA) })
                     {
                         if (!seen.Add(side.Item1.Id + "|" + c.Axis + "|" + side.Item2)) { plan.Deduped++; continue; }
                         side.Item1.Sep += unit(c.Axis) * side.Item2 * (sep / 2);

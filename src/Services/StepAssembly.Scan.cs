@@ -116,7 +116,7 @@ namespace Peltaren.Services
         }
 
         /// <summary>两两找贴合面：某轴上一块的面贴着另一块的面（间隙 ≤ ContactTol），另两轴重叠都 ≥ ContactMinOv。
-        /// DirA = +1 表示 B 在 A 的正方向一侧。顺带把跨过这个面、同轴对齐的孔配成对。</summary>
+        /// DirA = 板A 在贴合面法向的 +1 / -1 侧（B 在 A 的正方向一侧时为 -1）。顺带把跨过这个面、同轴对齐的孔配成对。</summary>
         public static List<Contact> FindContacts(List<PanelInfo> panels)
         {
             var list = new List<Contact>();
@@ -128,14 +128,14 @@ namespace Peltaren.Services
                     if (a == null || b == null) continue;
                     for (int ax = 0; ax < 3; ax++)
                     {
-                        int dir = Math.Abs(a.Hi(ax) - b.Lo(ax)) <= ContactTol ? 1 : Math.Abs(b.Hi(ax) - a.Lo(ax)) <= ContactTol ? -1 : 0;
+                        int dir = Math.Abs(a.Hi(ax) - b.Lo(ax)) <= ContactTol ? -1 : Math.Abs(b.Hi(ax) - a.Lo(ax)) <= ContactTol ? 1 : 0;
                         if (dir == 0) continue;
                         int u = (ax + 1) % 3, v = (ax + 2) % 3;
                         double ov1 = Math.Min(a.Hi(u), b.Hi(u)) - Math.Max(a.Lo(u), b.Lo(u));
                         double ov2 = Math.Min(a.Hi(v), b.Hi(v)) - Math.Max(a.Lo(v), b.Lo(v));
                         if (ov1 < ContactMinOv || ov2 < ContactMinOv) continue;
                         var c = new Contact { A = a, B = b, Axis = ax, DirA = dir, Ov1 = ov1, Ov2 = ov2,
-                            PlaneAt = dir > 0 ? (a.Hi(ax) + b.Lo(ax)) / 2 : (a.Lo(ax) + b.Hi(ax)) / 2 };
+                            PlaneAt = dir < 0 ? (a.Hi(ax) + b.Lo(ax)) / 2 : (a.Lo(ax) + b.Hi(ax)) / 2 };
                         PairHoles(c);
                         list.Add(c);
                         break;

@@ -301,7 +301,7 @@ namespace Peltaren.Services
                     HoleLibrary.LocalCyl lcCam = HoleLibrary.MfCam(lockDia, lockDepth, thick, rodDepth);
                     Vector3d camAxisW = FaceNormalWorld(lcCam, bm);
                     camDirAx[AxSignIndex(camAxisW)]++;
-                    hr.CamDirCos = MinCos(hr.CamDirCos, DirCos(camAxisW, hr.ThinOf(panels, br.Position)));
+                    hr.CamDirCos = MinCos(hr.CamDirCos, DirCos(camAxisW, hr.ThinOfPanel(plugHost)));
                     if (camAxisW.Length < 1e-9) hr.CamDirDeg++;
                     double mouthGap = CamMouthGap(br.Position, rodDepth, thick, lcCam, bm, placePlug);
                     if (mouthGap > hr.CamMouthGapMax) hr.CamMouthGapMax = mouthGap;
@@ -1517,10 +1517,8 @@ namespace Peltaren.Services
                 if (zDir.Length > 1e-9) zDir = zDir.GetNormal();
                 if (xDir.Length < 1e-9 || zDir.Length < 1e-9) return -1;
                 // The expected cam mouth is built from blockOrigin, which is already in world
-                // space, and then transformed by bm again. The gap is purely a diagnostic value;
-                // −1 means a direction collapsed.
+                // space. The gap is purely a diagnostic value; −1 means a direction collapsed.
                 Point3d expect = blockOrigin + xDir * rodDepth + zDir * (thick / 2);
-                expect = expect.TransformBy(bm);
                 expect = expect.TransformBy(place);
                 Point3d mouth = (lcCam.Center + lcCam.Axis * (lcCam.Len / 2)).TransformBy(bm);
                 mouth = mouth.TransformBy(place);
