@@ -14,16 +14,6 @@ namespace Peltaren.Tests
     [Collection("host")]
     public class CommandsTests
     {
-        private static string Said(Action run)
-        {
-            var old = System.Console.Out;
-            var sw = new StringWriter();
-            System.Console.SetOut(sw);
-            try { run(); }
-            finally { System.Console.SetOut(old); }
-            return sw.ToString();
-        }
-
         private static string H(ObjectId id) => id.Handle.ToString();
 
         private static ObjectId Add(Transaction tr, BlockTableRecord ms, Entity e)
@@ -44,13 +34,13 @@ namespace Peltaren.Tests
             TestHost.Activate(doc);
             var app = new Commands();
             LicenseService before = LicenseService.Current;
-            Assert.Contains("已就绪 输入命令lorvitor即可呼出插件面板", Said(app.Initialize));
+            Assert.Contains("已就绪 输入命令lorvitor即可呼出插件面板", TestHost.Output(app.Initialize));
             // the start reads the licence state itself, with no palette; with no stored licence a guarded command stops
             Assert.NotNull(LicenseService.Current);
             Assert.NotSame(before, LicenseService.Current);
-            Assert.Contains(FeaturePermissions.NotActivatedText, Said(app.MakeSixViews));
+            Assert.Contains(FeaturePermissions.NotActivatedText, TestHost.Output(app.MakeSixViews));
             // the palette is tried once the host is idle; here it cannot open, and that is all
-            Assert.Contains("面板打开失败", Said(AcApp.RaiseIdle));
+            Assert.Contains("面板打开失败", TestHost.Output(AcApp.RaiseIdle));
 
             string prefs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "lorvitor", "preferences.json");
             File.Delete(prefs);
@@ -65,14 +55,14 @@ namespace Peltaren.Tests
         {
             Document doc = TestHost.Open();
             var app = new Commands();
-            string said = Said(app.TogglePalette);
+            string said = TestHost.Output(app.TogglePalette);
             Assert.Contains("LORVITOR CAD 家具制图插件 " + Commands.PluginVersion, said);
             Assert.Contains("[alert]", said);
             Environment.SetEnvironmentVariable("LORVITOR_DIAG", "1");
-            try { said = Said(app.TogglePalette); }
+            try { said = TestHost.Output(app.TogglePalette); }
             finally { Environment.SetEnvironmentVariable("LORVITOR_DIAG", null); }
             Assert.Contains("[诊断] 版本 = " + typeof(Commands).Assembly.GetName().Version, said);
-            Assert.Contains("面板打开失败", Said(app.Relicense));
+            Assert.Contains("面板打开失败", TestHost.Output(app.Relicense));
             TestHost.Close(doc);
         }
 
@@ -119,7 +109,7 @@ namespace Peltaren.Tests
                 tr.Commit();
             }
             TestHost.Answer(H(a));
-            Assert.Contains("✓ WPT 完成", Said(() => new Commands().WipeoutToBackCore(doc)));
+            Assert.Contains("✓ WPT 完成", TestHost.Output(() => new Commands().WipeoutToBackCore(doc)));
             using (var tr = db.TransactionManager.StartTransaction())
             {
                 var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -15,15 +14,6 @@ namespace Peltaren.Tests
     [Collection("host")]
     public class HoleCutTests
     {
-        static string Output(Action run)
-        {
-            var w = new StringWriter();
-            TextWriter o = Console.Out;
-            Console.SetOut(w);
-            try { run(); } finally { Console.SetOut(o); }
-            return w.ToString();
-        }
-
         static T Read<T>(Database db, ObjectId id, Func<Solid3d, T> f)
         {
             using (var tr = db.TransactionManager.StartTransaction())
@@ -50,7 +40,7 @@ namespace Peltaren.Tests
                 tr.Commit();
             }
             TestHost.Answer("ALL");
-            string said = Output(() => new Commands3D().BatchCutHolesCore(doc));
+            string said = TestHost.Output(() => new Commands3D().BatchCutHolesCore(doc));
 
             Assert.Contains("识别板件 2 块、孔 4 个", said);
             Assert.Contains("全部孔已消耗", said);
@@ -90,7 +80,7 @@ namespace Peltaren.Tests
                 tr.Commit();
             }
             TestHost.Answer("ALL");
-            string said = Output(() => new Commands3D().FlipPanelsCore(doc));
+            string said = TestHost.Output(() => new Commands3D().FlipPanelsCore(doc));
 
             Assert.Contains("已垂直翻转 1 块板件", said);
             HoleRec h = Read(db, a, ShopDrawing.ExtractHolesFromManifest).Single();
@@ -118,7 +108,7 @@ namespace Peltaren.Tests
                 tr.Commit();
             }
             TestHost.Answer("ALL");
-            string said = Output(() => new Commands3D().SlotProbeCore(doc));
+            string said = TestHost.Output(() => new Commands3D().SlotProbeCore(doc));
 
             Assert.Contains("共 2 块", said);
             Assert.Contains("真实相交体积  28800", said);
@@ -137,7 +127,7 @@ namespace Peltaren.Tests
             TestHost.Box(db, new Point3d(18, 382, 0), new Point3d(482, 400, 200));
             // one click flips the arrow, Esc ends before the parameter window
             TestHost.Answer("ALL", "250,200,100", "*cancel*");
-            string said = Output(() => new Commands3D().EmbedBoardCore(doc));
+            string said = TestHost.Output(() => new Commands3D().EmbedBoardCore(doc));
 
             Assert.Contains("认出 1 个围蔽空间", said);
             Assert.Contains("内空：464 × 364", said);

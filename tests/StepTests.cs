@@ -116,13 +116,10 @@ namespace Peltaren.Tests
         {
             Document doc = HwDefineTests.HoledCabinet(out _, out _);
             TestHost.Answer("-3", "1 3");
-            var said = new System.IO.StringWriter();
-            System.IO.TextWriter o = System.Console.Out;
-            System.Console.SetOut(said);
-            try { CommandsStep.Run(doc); } finally { System.Console.SetOut(o); }
-            Assert.Contains("按「杆安装孔那一侧」判到 2 条", said.ToString());
-            Assert.Contains("锁扣 cos=1.000", said.ToString());              // the cam faces along its own board's thickness
-            Assert.Contains("实际位置与出厂公式的偏差 0.00 mm", said.ToString());  // and sits at the cam mouth
+            string said = TestHost.Output(() => CommandsStep.Run(doc));
+            Assert.Contains("按「杆安装孔那一侧」判到 2 条", said);
+            Assert.Contains("锁扣 cos=1.000", said);              // the cam faces along its own board's thickness
+            Assert.Contains("实际位置与出厂公式的偏差 0.00 mm", said);  // and sits at the cam mouth
             TestHost.Close(doc);
         }
     }

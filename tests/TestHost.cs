@@ -22,6 +22,16 @@ namespace Peltaren.Tests
 
         public static void Close(Document doc) => AcApp.DocumentManager.Close(doc);
 
+        /// <summary>What a run writes to the command line (Editor.WriteMessage goes to standard output).</summary>
+        public static string Output(System.Action run)
+        {
+            var w = new System.IO.StringWriter();
+            System.IO.TextWriter old = System.Console.Out;
+            System.Console.SetOut(w);
+            try { run(); } finally { System.Console.SetOut(old); }
+            return w.ToString();
+        }
+
         /// <summary>Answers for the next prompts, one a line, as typed at the console.</summary>
         public static void Answer(params string[] lines) => HostInput.PushFront(lines);
 

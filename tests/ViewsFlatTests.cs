@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -49,22 +48,13 @@ namespace Peltaren.Tests
             using (var tr = db.TransactionManager.StartTransaction()) { int n = OnLayer(db, tr, layer).Count; tr.Commit(); return n; }
         }
 
-        static string Output(Action run)
-        {
-            var w = new StringWriter();
-            TextWriter old = Console.Out;
-            Console.SetOut(w);
-            try { run(); } finally { Console.SetOut(old); }
-            return w.ToString();
-        }
-
         [Fact]
         public void ThreeViewsRunOnlyInALayoutAndRecordWhereEachViewLies()
         {
             var doc = NewDrawing(out ObjectId board, out _);
             Database db = doc.Database;
             LayoutManager.Current.CurrentLayout = "Model";
-            Assert.Contains("当前在 Model 空间", Output(() => new CommandsViewsFlat().ThreeViewsCore(doc)));
+            Assert.Contains("当前在 Model 空间", TestHost.Output(() => new CommandsViewsFlat().ThreeViewsCore(doc)));
 
             ThreeViews(doc, board);
             using (var tr = db.TransactionManager.StartTransaction())
@@ -159,9 +149,9 @@ namespace Peltaren.Tests
         public void MarksListEachViewAndItsTaggedBlocks()
         {
             var doc = NewDrawing(out ObjectId board, out _);
-            Assert.Contains("没有任何三视图标记", Output(() => new CommandsViewsFlat().ShowMarksCore(doc)));
+            Assert.Contains("没有任何三视图标记", TestHost.Output(() => new CommandsViewsFlat().ShowMarksCore(doc)));
             var cmd = ThreeViews(doc, board);
-            string s = Output(() => cmd.ShowMarksCore(doc));
+            string s = TestHost.Output(() => cmd.ShowMarksCore(doc));
             Assert.Contains("[左视] 方向 1.00,0.00,0.00", s);
             Assert.Contains("G1|前视 → 1 块", s);
         }
