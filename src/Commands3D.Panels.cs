@@ -22,7 +22,7 @@ namespace Peltaren;
 public partial class Commands3D
 {
     const string Letters = "ABCDEFGHIJKLMNOPQRSTUVWXYZ";
-    const string SPREAD_LAYER = "PELTAREN_SPREAD";
+    internal const string SPREAD_LAYER = "PELTAREN_SPREAD";
     const string SPREAD_TXT_LAYER = "PELTAREN_SPREAD_TXT";
     const double SpreadGap = 500d;
     const double LabelGap = 8d;

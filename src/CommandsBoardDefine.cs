@@ -156,7 +156,7 @@ namespace Peltaren
                     {
                         var s = tr.GetObject(id, OpenMode.ForRead) as Solid3d;
                         // 平铺副本（PELTAREN_SPREAD）带着原板的数据，不是另一块板：与平铺收板时一样跳过
-                        if (s == null || s.IsErased || StepAssembly.IsProductLayer(s.Layer) || s.Layer == "PELTAREN_SPREAD") continue;
+                        if (s == null || s.IsErased || StepAssembly.IsProductLayer(s.Layer) || s.Layer == Commands3D.SPREAD_LAYER) continue;
                         var b = new DefineBoard { Id = id, Transp = s.Transparency, Shown = s.Visible };
                         bool has = ParseRoleFromXData(s.XData?.AsArray(), out b.Seq, out b.Name, out b.Resolved);
                         if (definedOnly && !has) continue;
