@@ -112,15 +112,25 @@ namespace Peltaren.Tests
         }
 
         [Fact]
-        public void HardwareCheckReadsTheCamsThatTheHoleLayoutPlaced()
+        public void HardwareComesFromTheHoleBlocksAndAfterCuttingFromTheHoleListsAlike()
         {
-            Document doc = HwDefineTests.HoledCabinet(out _, out _);
-            TestHost.Answer("-3", "1 3");
-            string said = TestHost.Output(() => CommandsStep.Run(doc));
-            Assert.Contains("按「杆安装孔那一侧」判到 2 条", said);
-            Assert.Contains("锁扣 cos=1.000", said);              // the cam faces along its own board's thickness
-            Assert.Contains("实际位置与出厂公式的偏差 0.00 mm", said);  // and sits at the cam mouth
-            TestHost.Close(doc);
+            var drawn = new List<List<(int, string, Extents3d)>>();
+            foreach (bool cut in new[] { false, true })
+            {
+                Document doc = HwDefineTests.HoledCabinet(out _, out _);
+                TestHost.Answer("ALL");
+                if (cut) new Commands3D().BatchCutHolesCore(doc);
+                TestHost.Answer("-3", "1 3");
+                string said = TestHost.Output(() => CommandsStep.Run(doc));
+                Assert.Contains("本步备好：杆 2 根、锁扣 2 个", said);   // one rod and one cam per Minifix hole pair
+                if (!cut) Assert.Contains("按「杆安装孔那一侧」判到 2 条", said);   // the blocks pair by the install-hole side
+                Assert.Contains("锁扣 cos=1.000", said);              // the cam faces along its own board's thickness
+                Assert.Contains("实际位置与出厂公式的偏差 0.00 mm", said);  // and sits at the cam mouth
+                drawn.Add(Copies(doc.Database));
+                TestHost.Close(doc);
+            }
+            // from the hole lists the rods and cams land exactly where the blocks put them
+            Assert.Equal(drawn[0].Select(c => c.Item3.ToString()), drawn[1].Select(c => c.Item3.ToString()));
         }
     }
 }

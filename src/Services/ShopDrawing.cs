@@ -2035,7 +2035,7 @@ namespace Peltaren.Services
         }
 
         /// <summary>
-        /// 清单孔与几何孔配对：配上的以几何为准、保留清单的块名和内径；
+        /// 清单孔与几何孔配对：配上的以几何为准、保留清单的孔口、朝板内的轴向、块名和内径；
         /// 配不上的清单孔计入 dropped；未配上的几何孔原样保留。
         /// </summary>
         public static List<HoleRec> MergeMeasuredWithListed(List<HoleRec> listed, List<HoleRec> measured, out int dropped)
@@ -2089,8 +2089,8 @@ namespace Peltaren.Services
                         HoleRec m = measured[bestIdx];
                         result.Add(new HoleRec
                         {
-                            Center = m.Center,
-                            Axis = m.Axis,
+                            Center = h.Center,
+                            Axis = h.Axis,
                             Kind = m.Kind,
                             OpenDia = m.OpenDia > 0.01 ? m.OpenDia : h.OpenDia,
                             InnerDia = h.InnerDia,

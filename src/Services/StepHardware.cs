@@ -584,7 +584,7 @@ namespace Peltaren.Services
                         HoleLibrary.LocalCyl lcCam3 = HoleLibrary.MfCam(c.LockDia, c.LockDepth, c.Thick, c.RodDepth);
                         Vector3d camAxis3 = FaceNormalWorld(lcCam3, place);
                         camDirAx[AxSignIndex(camAxis3)]++;
-                        hr.CamDirCos = MinCos(hr.CamDirCos, DirCos(camAxis3, hr.ThinOf(panels, c.O)));
+                        hr.CamDirCos = MinCos(hr.CamDirCos, DirCos(camAxis3, camAnchored ? hr.ThinOfPanel(camHostMf) : hr.ThinOf(panels, c.O)));
                         if (camAxis3.Length < 1e-9) hr.CamDirDeg++;
                         double mouthGap3 = CamMouthGap(c.O, c.RodDepth, c.Thick, lcCam3, place, placeCam);
                         if (mouthGap3 > hr.CamMouthGapMax) hr.CamMouthGapMax = mouthGap3;
