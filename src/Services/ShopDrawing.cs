@@ -1711,7 +1711,10 @@ namespace Peltaren.Services
                     // skips the hole.
                     double boreLen = h.Depth > 1e-6 ? h.Depth : fallbackLen;
                     if (boreLen < 1e-6) continue;
-                    AddBoreRect(prof, u, v, nur, nua, pur, pua, boreLen, h.OpenDia / 2.0);
+                    // Block and list records stand at the opening, so their bore runs from it into the
+                    // board; measured holes (mid-bore) and the Minifix block (joint point) stay centred.
+                    double mid = h.Src == "几何" || h.Src == "孔块" && h.Kind == HoleLibrary.HoleKind.Minifix ? 0.0 : boreLen / 2.0;
+                    AddBoreRect(prof, u + nur * mid, v + nua * mid, nur, nua, pur, pua, boreLen, h.OpenDia / 2.0);
                 }
             }
         }
@@ -1719,8 +1722,8 @@ namespace Peltaren.Services
         static void AddBoreRect(ViewProfile prof, double u, double v, double nur, double nua,
             double pur, double pua, double len, double half)
         {
-            // The rectangle is centred on the hole centre and stretches half the bore length each
-            // way along the axis.
+            // The rectangle is centred on (u, v), the bore's middle, and stretches half the bore
+            // length each way along the axis.
             double hl = len / 2.0;
             double u0 = u - nur * hl;
             double v0 = v - nua * hl;
