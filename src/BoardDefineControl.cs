@@ -292,6 +292,11 @@ namespace Peltaren
                 _status.Text = "请先勾选至少两行再合并（同规格可互换的板才能同号）。";
                 return;
             }
+            if (checkedRows.Select(SamePartKey).Distinct().Count() > 1)
+            {
+                _status.Text = "勾选的行规格/材料/封边不一致，不能合并为同号。";
+                return;
+            }
             // Merging reorders and, for new definitions, renumbers every row, so older undo
             // records would point at numbers that no longer apply.
             ResetSeqUndo();   // 重排 = 面板上的一次新起点，旧的撤销记录作废
@@ -348,11 +353,11 @@ namespace Peltaren
             {
                 var seq = row.Seq;
                 var ids = row.Ids.ToList();
-                Rows.Remove(row);
                 // 编辑已有：第 1 块沿用原编号，其余每块取「当前表中最大编号 + 1」起的新号。
                 int next = _editExisting
                     ? Rows.Select(r => SeqNum(r.Seq)).Where(n => n > 0).DefaultIfEmpty(0).Max() + 1
                     : 0;
+                Rows.Remove(row);
                 for (int i = 0; i < ids.Count; i++)
                 {
                     var r = new DefineRowVm
