@@ -78,7 +78,7 @@ namespace Peltaren
             var watch = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
             watch.Tick += (s, e) =>
             {
-                if (_ps == null) { watch.Stop(); return; }
+                if (_ps == null || _ps != ps) { watch.Stop(); return; }
                 if (_ps.Visible && _ctrl != null)
                 {
                     // 面板可见 → 按图纸选择集同步列表框高亮
