@@ -657,6 +657,7 @@ namespace Peltaren
                             }
                         }
                         int removed = 0;
+                        if (blockIds.Count > 0)
                         foreach (ObjectId id in origIds)
                         {
                             try
@@ -1005,13 +1006,11 @@ namespace Peltaren
                         foreach (ObjectId id in entityIds) toTop.Add(id);
                         if (toTop.Count > 0)
                         {
-                            // The selected entities are first raised to the top, then the wipeout
-                            // is placed just below the first selected id, which leaves it under
-                            // the selection and above everything else.
+                            // The wipeout is raised to the top first, then the selected entities
+                            // are raised above it, which leaves it under the whole selection and
+                            // above everything else.
+                            dot.MoveToTop(new ObjectIdCollection { wipeout.ObjectId });
                             dot.MoveToTop(toTop);
-                            dot.MoveBelow(
-                                new ObjectIdCollection { wipeout.ObjectId },
-                                System.Linq.Enumerable.First(System.Linq.Enumerable.Cast<ObjectId>(toTop)));
                         }
 
                         wtr.Commit();

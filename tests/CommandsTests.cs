@@ -97,6 +97,39 @@ namespace Peltaren.Tests
         }
 
         [Fact]
+        public void SixViewsUnderACodeWhoseBlocksExistKeepsTheSelectedSource()
+        {
+            Document doc = TestHost.Open();
+            Database db = doc.Database;
+            ObjectId[] Lines()
+            {
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
+                    var ids = new[] { Add(tr, ms, new Line(new Point3d(0, 0, 0), new Point3d(40, 20, 0))),
+                                      Add(tr, ms, new Line(new Point3d(100, 0, 0), new Point3d(130, 10, 0))) };
+                    tr.Commit();
+                    return ids;
+                }
+            }
+            var first = Lines();
+            TestHost.Answer(H(first[0]), "0,0", H(first[1]), "100,0", "cn-sk-15mm");
+            new Commands().MakeSixViewsCore(doc);
+            // the same code again: its six blocks are there already, so nothing new is made and nothing is cleared
+            var again = Lines();
+            TestHost.Answer(H(again[0]), "0,0", H(again[1]), "100,0", "cn-sk-15mm");
+            new Commands().MakeSixViewsCore(doc);
+
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                Assert.All(again, id => Assert.False(tr.GetObject(id, OpenMode.ForRead, true).IsErased));
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+                Assert.Equal(6, ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).Count(o => !o.IsErased && o is BlockReference));
+            }
+            TestHost.Close(doc);
+        }
+
+        [Fact]
         public void WipeoutGoesBehindTheSelectionWithATwoUnitMargin()
         {
             Document doc = TestHost.Open();
