@@ -82,7 +82,7 @@ public partial class Commands3D
                     if (selected.Contains(id)) continue;
                     // Every non-selected model-space object is opened for write, including ones
                     // skipped below.
-                    var ent = tr.GetObject(id, OpenMode.ForWrite) as AcadEntity;
+                    var ent = tr.GetObject(id, OpenMode.ForWrite, false, true) as AcadEntity;
                     if (ent == null) continue;
                     // Only product-layer entities are hidden. Everything else stays on screen
                     // during FLATSHOT.
@@ -109,6 +109,8 @@ public partial class Commands3D
             if (e.GlobalCommandName == "FLATSHOT")
             {
                 doc.CommandEnded -= onEnd;
+                doc.CommandCancelled -= onEnd;
+                doc.CommandFailed -= onEnd;
                 try
                 {
                     using (var tr = db.TransactionManager.StartTransaction())
@@ -117,7 +119,7 @@ public partial class Commands3D
                         // hidden in step 3.
                         foreach (var id in hidden)
                         {
-                            var ent = tr.GetObject(id, OpenMode.ForWrite) as AcadEntity;
+                            var ent = tr.GetObject(id, OpenMode.ForWrite, false, true) as AcadEntity;
                             if (ent != null) ent.Visible = true;
                         }
                         tr.Commit();
@@ -128,6 +130,8 @@ public partial class Commands3D
             }
         };
         doc.CommandEnded += onEnd;
+        doc.CommandCancelled += onEnd;
+        doc.CommandFailed += onEnd;
 
         // 5) VPOINT 视角方向 → 自动触发 FLATSHOT
         // _.FLATSHOT 会自动弹出对话框，用户确认后点插入位置
@@ -352,9 +356,9 @@ public partial class Commands3D
             {
                 // 投影后圆心
                 var pc = proj(arc.Center);
-                // A full circle is drawn at its true radius in the target plane, with no
-                // foreshortening. Partial arcs fall through to sampling.
-                if (IsFullCircle(arc))
+                // A full circle parallel to the target plane is drawn at its true radius. Other
+                // circles and partial arcs fall through to sampling.
+                if (IsFullCircle(arc) && arc.Normal.IsParallelTo(planeNormal))
                 {
                     // 整圆 → 椭圆（法向为 planeNormal）
                     var axis = planeNormal.GetPerpendicularVector().GetNormal() * arc.Radius;
@@ -388,7 +392,8 @@ public partial class Commands3D
         try
         {
             // 1) 圆型环 → 圆或椭圆
-            if (TryGetCircle(loop, out var center3d, out var radius))
+            if (TryGetCircle(loop, out var center3d, out var radius)
+                && IsRoundAfterProjection(loop, proj, center3d, radius))
             {
                 var c = proj(center3d);
                 if (radius > 1e-9)
@@ -409,6 +414,12 @@ public partial class Commands3D
             {
                 var p1 = le.Vertex1.Point;
                 var p2 = le.Vertex2.Point;
+                // Edges may run against the loop, so each is oriented to continue from the previous point.
+                if (rawPts.Count == 2 && rawPts[1].DistanceTo(p1) > 1e-8 && rawPts[1].DistanceTo(p2) > 1e-8)
+                    rawPts.Reverse();
+                if (rawPts.Count > 0 && rawPts[rawPts.Count - 1].DistanceTo(p1) > 1e-8
+                    && rawPts[rawPts.Count - 1].DistanceTo(p2) <= 1e-8)
+                { var t = p1; p1 = p2; p2 = t; }
                 // Only consecutive duplicates are dropped. A vertex shared by neighbouring edges
                 // is kept once.
                 if (rawPts.Count == 0 || rawPts[rawPts.Count - 1].DistanceTo(p1) > 1e-8)
@@ -508,6 +519,18 @@ public partial class Commands3D
             return true;
         }
         catch { return false; }
+    }
+
+    // A circular loop stays a circle only when proj keeps every vertex at the radius from the centre.
+    private static bool IsRoundAfterProjection(BoundaryLoop loop, Func<Point3d, Point3d> proj, Point3d center, double radius)
+    {
+        var c = proj(center);
+        foreach (Edge le in loop.Edges)
+        {
+            if (Math.Abs(proj(le.Vertex1.Point).DistanceTo(c) - radius) > radius * 1.5e-2) return false;
+            if (Math.Abs(proj(le.Vertex2.Point).DistanceTo(c) - radius) > radius * 1.5e-2) return false;
+        }
+        return true;
     }
 
     // ── DouglasPeucker 折线化简（闭合多边形）

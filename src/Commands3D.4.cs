@@ -164,7 +164,7 @@ namespace Peltaren
                         // Every model-space entity outside the selection is opened for write
                         // before the layer check. A failure here aborts the whole hide pass, but
                         // entities already hidden are still restored by onEnd.
-                        var obj = tr.GetObject(id, OpenMode.ForWrite) as Entity;
+                        var obj = tr.GetObject(id, OpenMode.ForWrite, false, true) as Entity;
                         // Only visible product-layer entities are hidden and recorded. Objects
                         // that were already invisible stay hidden when visibility is restored.
                         if (obj == null || !StepAsmSvc.IsProductLayer(obj.Layer) || !obj.Visible) continue;
@@ -187,13 +187,15 @@ namespace Peltaren
                 // detaches the handler.
                 if (e.GlobalCommandName != "FLATSHOT") return;
                 doc.CommandEnded -= onEnd;
+                doc.CommandCancelled -= onEnd;
+                doc.CommandFailed -= onEnd;
                 try
                 {
                     using (var tr = db.TransactionManager.StartTransaction())
                     {
                         foreach (ObjectId id in hidden)
                         {
-                            var obj = tr.GetObject(id, OpenMode.ForWrite) as Entity;
+                            var obj = tr.GetObject(id, OpenMode.ForWrite, false, true) as Entity;
                             if (obj != null) obj.Visible = true;
                         }
                         tr.Commit();
@@ -203,6 +205,8 @@ namespace Peltaren
                 catch { }
             };
             doc.CommandEnded += onEnd;
+            doc.CommandCancelled += onEnd;
+            doc.CommandFailed += onEnd;
 
             ed.WriteMessage("\n已设" + viewName + "视图，未选中对象已隐藏。FLATSHOT 对话框点『确定』→ 点插入位置。");
 

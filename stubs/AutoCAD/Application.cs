@@ -38,6 +38,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public string Name { get; internal set; }
         internal readonly Dictionary<Type, object> CommandObjects = new Dictionary<Type, object>();
         public event CommandEventHandler CommandEnded;
+        public event CommandEventHandler CommandCancelled;
+        public event CommandEventHandler CommandFailed;
         public event EventHandler ImpliedSelectionChanged;
         public DocumentLock LockDocument() => new DocumentLock();
         public void CloseAndDiscard() => Core.Application.DocumentManager.Close(this);
@@ -47,6 +49,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
             Autodesk.AutoCAD.HostInput.Send(command);
         }
         internal void OnCommandEnded(string name) { CommandEnded?.Invoke(this, new CommandEventArgs(name)); }
+        internal void OnCommandCancelled(string name) { CommandCancelled?.Invoke(this, new CommandEventArgs(name)); }
+        internal void OnCommandFailed(string name) { CommandFailed?.Invoke(this, new CommandEventArgs(name)); }
         internal void OnImpliedSelectionChanged() { ImpliedSelectionChanged?.Invoke(this, EventArgs.Empty); }
     }
     public class DocumentLock : IDisposable { public void Dispose() { } }

@@ -502,20 +502,21 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal Transaction(Database db, TransactionManager tm) { this.db = db; this.tm = tm; }
 
         public virtual DBObject GetObject(ObjectId id, OpenMode mode) { return GetObject(id, mode, false); }
-        public virtual DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
+        public virtual DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) { return GetObject(id, mode, openErased, false); }
+        public virtual DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
         {
             var o = id.Obj;
             if (o == null || o.db == null) throw new AcEx(o == null ? "eNullObjectId" : "eWasErased");
             if (o.erased && !openErased) throw new AcEx("eWasErased");
-            if (mode == OpenMode.ForWrite) OpenWrite(o);
+            if (mode == OpenMode.ForWrite) OpenWrite(o, forceOpenOnLockedLayer);
             return o;
         }
 
-        internal void OpenWrite(DBObject o)
+        internal void OpenWrite(DBObject o, bool forceOpenOnLockedLayer = false)
         {
             if (writes.Contains(o)) return;
             var e = o as Entity;
-            if (e != null && !isNew.Contains(o) && e.LayerId.Obj is LayerTableRecord l && l.locked) throw new AcEx("eOnLockedLayer");
+            if (e != null && !forceOpenOnLockedLayer && !isNew.Contains(o) && e.LayerId.Obj is LayerTableRecord l && l.locked) throw new AcEx("eOnLockedLayer");
             if (!isNew.Contains(o) && !snaps.ContainsKey(o)) snaps[o] = DbFile.Snapshot(o);
             writes.Add(o); o.writeOpens++;
         }

@@ -82,6 +82,7 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d TransformBy(Matrix3d m) => m.ApplyLinear(this);
         public bool IsZeroLength() => IsZeroLength(Tolerance.Global);
         private bool IsZeroLength(Tolerance t) => Length <= t.EqualVector;
+        public bool IsParallelTo(Vector3d v) => IsParallelTo(v, Tolerance.Global);
         // Parallel when the unit vectors' cross product is within the vector tolerance.
         public bool IsParallelTo(Vector3d v, Tolerance t)
         {
