@@ -449,12 +449,11 @@ namespace Peltaren
                     int segs = 8;
                     for (int i = 0; i <= segs; i++)
                     {
-                        // t runs over 0..1 as a raw curve parameter, not over the curve's own
-                        // interval, so curves with other parameter ranges are sampled only where
-                        // that range overlaps 0..1.
+                        // t runs over 0..1 and is mapped onto the curve's own parameter interval
+                        // before evaluation, so the whole edge is sampled.
                         double t = (double)i / segs;
                         Point3d pt;
-                        try { pt = curve.EvaluatePoint(t); }
+                        try { Interval iv = curve.GetInterval(); pt = curve.EvaluatePoint(iv.LowerBound + (iv.UpperBound - iv.LowerBound) * t); }
                         catch
                         {
                             // If evaluation throws, a straight interpolation between the edge's
@@ -566,7 +565,7 @@ namespace Peltaren
         }
 
         // ---- 备用方法: find SOLPROF blocks (PH-/PV-) & copy into model space ----
-        [CommandMethod("PELTAREN_SOLCOPY")]
+        [CommandMethod("PELTAREN_SOLCOPY", CommandFlags.UsePickSet | CommandFlags.Redraw)]
         public void SolProfCopy()
         {
             Document doc = Application.DocumentManager.MdiActiveDocument;

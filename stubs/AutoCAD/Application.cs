@@ -10,7 +10,7 @@ using Autodesk.AutoCAD.Geometry;
 namespace Autodesk.AutoCAD.Runtime
 {
     public interface IExtensionApplication { void Initialize(); void Terminate(); }
-    [Flags] public enum CommandFlags { Modal = 0, UsePickSet = 2 }
+    [Flags] public enum CommandFlags { Modal = 0, UsePickSet = 2, Redraw = 4 }
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public sealed class CommandMethodAttribute : Attribute
     {
