@@ -159,6 +159,7 @@ namespace Peltaren
                             // the database entity. If cloning fails, only the box is drawn.
                             pr.Ghost = (Entity)e.Clone();
                             pr.Ghost.LayerId = e.LayerId;
+                            pr.GhostVec = pr.CurVec;
                         }
                         catch { pr.Ghost = null; }
 
