@@ -472,9 +472,22 @@ namespace Peltaren
             }
             catch { }
 
-            // This erase covers the whole drawing and includes LORVITOR_FRAME, so every group
-            // loses its annotations and frames. Only the last group is redrawn afterwards.
-            ClearOldDims(ed, db);
+            // With a single group, the erase covers the whole drawing and includes LORVITOR_FRAME.
+            // With several groups, only the last group's range is erased, so the other groups keep
+            // their annotations and frames. Only the last group is redrawn afterwards.
+            if (groups <= 1)
+                ClearOldDims(ed, db);
+            else
+            {
+                bool canLimit = true;
+                try { EraseOldDimsForPreview(db, snap, false, out canLimit); }
+                catch { canLimit = false; }
+                if (!canLimit)
+                {
+                    ed.WriteMessage("\n本图纸有 " + groups + " 组视图，但算不出最后一组线稿的范围 ⇒ 为避免误清别的组的标注，本次未重标。");
+                    return;
+                }
+            }
             RunAutoDim(ed, db, snap, textDiv, null, false);
             if (groups > 1)
                 ed.WriteMessage("\n（本图纸共 " + groups + " 组标记，本次只重标了最后一组）");

@@ -146,6 +146,55 @@ namespace Peltaren.Tests
         }
 
         [Fact]
+        public void DimOnSeveralGroupsKeepsTheOtherGroupsAnnotationsAndFrames()
+        {
+            var doc = NewDrawing(out ObjectId a, out ObjectId b);
+            Database db = doc.Database;
+            LayoutManager.Current.CurrentLayout = "Layout1";
+            TestHost.Answer(a.Handle.ToString() + " " + b.Handle.ToString(), "B", "");
+            var cmd = new CommandsViewsFlat();
+            cmd.ThreeViewsCore(doc);
+            int dims = Count(db, "LORVITOR_DIM"), frames = Count(db, "LORVITOR_FRAME");
+            TestHost.Answer("");
+            cmd.AutoDimCore(doc);
+            Assert.Equal(frames, Count(db, "LORVITOR_FRAME"));
+            Assert.Equal(dims, Count(db, "LORVITOR_DIM"));
+        }
+
+        [Fact]
+        public void OutlineDimensionClearsTheStaggeredTierOfAHoleChainAndHolesAreNotReportedMissing()
+        {
+            var doc = NewDrawing(out ObjectId board, out _);
+            Database db = doc.Database;
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                foreach (double x in new[] { 32.0, 48.0, 300.0, 568.0 })
+                {
+                    var drill = new Solid3d();
+                    drill.CreateFrustum(24, 4, 4, 4);   // Φ8, 12 deep from the top face
+                    drill.TransformBy(Matrix3d.Displacement(new Vector3d(x, 9, 720)));
+                    ((Solid3d)tr.GetObject(board, OpenMode.ForWrite)).BooleanOperation(BooleanOperationType.BoolSubtract, drill);
+                }
+                tr.Commit();
+            }
+            ThreeViews(doc, board);
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                foreach (Entity e in OnLayer(db, tr, "LORVITOR_DIM")) { e.UpgradeOpen(); e.Erase(); }
+                ViewDim.DimResult res = ViewDim.Annotate(db, tr, ViewMarker.Load(db, tr, 1), 0, null, false);
+                Assert.DoesNotContain("没进任何视图", res.Summary());
+                var vert = OnLayer(db, tr, "LORVITOR_DIM").OfType<RotatedDimension>().Where(d => Math.Abs(d.Rotation - Math.PI / 2) < 1e-9).ToList();
+                // the chain along the board's 600 side is staggered: the outline dimension keeps clear of its outer tier's text
+                var chain = vert.Where(d => string.IsNullOrEmpty(d.DimensionText)).ToList();
+                Assert.True(chain.Select(d => d.DimLinePoint.X).Distinct().Count() > 1);
+                double anchor = chain[0].XLine1Point.X;
+                RotatedDimension outline = vert.Where(d => d.DimensionText == "600").OrderBy(d => Math.Abs(d.XLine1Point.X - anchor)).First();
+                Assert.True(outline.DimLinePoint.X <= chain.Min(d => d.DimLinePoint.X) - (ViewDim.TextEscapeK + ViewDim.InnerClearK) * res.TextH + 1e-6);
+                tr.Commit();
+            }
+        }
+
+        [Fact]
         public void MarksListEachViewAndItsTaggedBlocks()
         {
             var doc = NewDrawing(out ObjectId board, out _);
