@@ -225,7 +225,7 @@ namespace Peltaren
                 }
                 if (batch != null)
                     PlaceTasksAtCursor(ed, tasks, extentsDir, batch, round);
-                else if (refresh == null)
+                else if (refresh == null || refresh.Old == null || refresh.Old.Views.Count == 0)
                     CenterTasksOn(tasks, extentsDir, new Point2d(minViewH * 2.0, minViewH * 4.5));
                 else
                 {
