@@ -1103,7 +1103,7 @@ namespace Peltaren
                 {
                     if (!lt.Has(n))
                     {
-                        lt.UpgradeOpen();
+                        if (!lt.IsWriteEnabled) lt.UpgradeOpen();
                         LayerTableRecord rec = new LayerTableRecord { Name = n };
                         lt.Add(rec);
                         tr.AddNewlyCreatedDBObject(rec, true);
