@@ -153,17 +153,18 @@ namespace Peltaren
             _nameBox.TextChanged += (s, e) =>
             {
                 // Setting Text from inside TextChanged re-enters this handler once; the second
-                // pass finds SanitizeName stable (its output contains no illegal chars and is
-                // already trimmed), so the loop ends there.
-                string clean = SanitizeName(_nameBox.Text);
+                // pass finds the text stable (it contains no illegal chars any more), so the loop
+                // ends there. Spaces are kept while typing; SanitizeName trims on confirm.
+                string clean = _nameBox.Text ?? "";
+                foreach (char x in new char[] { '\\', '/', ':', '*', '?', '"', '<', '>', '|' }) clean = clean.Replace(x, '_');
                 if (clean != _nameBox.Text)
                 {
                     // Capture the caret before assigning Text, since replacing the text resets the
                     // caret to the start.
                     int caret = _nameBox.CaretIndex;
                     _nameBox.Text = clean;
-                    // The caret is clamped because trimming or replacing can shorten the text, and
-                    // a CaretIndex past the end would be out of range.
+                    // The caret is clamped so that a CaretIndex past the end, which would be out
+                    // of range, is never set.
                     _nameBox.CaretIndex = Math.Min(caret, clean.Length);
                 }
                 RefreshHint();
