@@ -35,8 +35,8 @@ namespace Peltaren
                 return true;
             }
 
-            // 只有含数字的才可能是公式 —— 纯符号直接拒绝
-            if (!Regex.IsMatch(expr, @"[0-9]"))
+            // 只有含数字或变量名的才可能是公式 —— 纯符号直接拒绝
+            if (!Regex.IsMatch(expr, @"[0-9A-Za-z_]"))
                 return false;
 
             List<string> toks;
