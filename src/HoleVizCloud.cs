@@ -245,8 +245,8 @@ namespace Peltaren
                     if ((DateTime.Now - _lastUpload).TotalSeconds < 2)
                     {
                         // If under 2 s have passed since the last PUT, the timer is re-armed for
-                        // another 900 ms. The pending name is already cleared, so that tick
-                        // returns without uploading.
+                        // another 900 ms. The pending name is put back unless a newer save set one.
+                        lock (_lock) { if (_pendingUploadFile == null) _pendingUploadFile = f; }
                         ScheduleUpload();
                         return;
                     }
