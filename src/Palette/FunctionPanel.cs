@@ -45,6 +45,8 @@ namespace Peltaren.Palette
             {
                 // Controls are handled before TextBlock; any element is scaled only once. The walk
                 // still descends into every child, including a control's template parts.
+                int childCount = VisualTreeHelper.GetChildrenCount(d);
+                for (int i = 0; i < childCount; i++) Visit(VisualTreeHelper.GetChild(d, i));
                 var c = d as Control;
                 if (c != null)
                 {
@@ -59,8 +61,6 @@ namespace Peltaren.Palette
                     if (!_baseFontSizes.ContainsKey(tb)) _baseFontSizes[tb] = tb.FontSize > 0 ? tb.FontSize : 12;
                     tb.FontSize = Math.Round(_baseFontSizes[tb] * _fontScale, 1);
                 }
-                int childCount = VisualTreeHelper.GetChildrenCount(d);
-                for (int i = 0; i < childCount; i++) Visit(VisualTreeHelper.GetChild(d, i));
             }
             try
             {
@@ -404,7 +404,7 @@ namespace Peltaren.Palette
                 var res = doc.Editor.SelectImplied();
                 // Only objects selected before the click are affected. With an empty or failed
                 // implied selection nothing changes, but the preview still refreshes below.
-                if (res.Status != PromptStatus.OK || res.Value.Count == 0) return;
+                if (res.Status == PromptStatus.OK && res.Value.Count > 0)
                 // The document is locked because this runs from a palette event, outside a command
                 // context, and then writes to the database.
                 using (doc.LockDocument())
