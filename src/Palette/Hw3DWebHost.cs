@@ -155,7 +155,15 @@ namespace Peltaren.Palette
         protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);
+            try { if (_ctl != null) { _ctl.ParentWindow = Handle; SyncBounds(); } } catch { }
             EnsureEnvironment();
+        }
+
+        protected override void OnHandleDestroyed(EventArgs e)
+        {
+            // 句柄销毁时把控制器暂挂到消息窗口（HWND_MESSAGE），句柄重建后再挂回来。
+            try { if (_ctl != null) _ctl.ParentWindow = new IntPtr(-3); } catch { }
+            base.OnHandleDestroyed(e);
         }
 
         /// <summary>用户数据目录（给 WebView2 用）。全 CAD 面板共用一份。</summary>
@@ -400,10 +408,11 @@ namespace Peltaren.Palette
                 {
                     try
                     {
-                        // A null event argument is treated as success; only an explicit failure
-                        // turns the whole control off.
+                        // A null event argument is treated as success; a cancelled navigation is
+                        // ignored, and only another explicit failure turns the whole control off.
                         if (e2 != null && !e2.IsSuccess)
                         {
+                            if (e2.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
                             CurrentUrl = null;
                             Fail("打开三维图库页面失败（" + SafeWebError(e2) + "）：https://lorvitor.local/Hw3DCards.html");
                             return;
