@@ -165,7 +165,7 @@ namespace Peltaren.Palette
             };
             _lenBox.KeyDown += (s, e) =>
             {
-                if (e.Key == Key.Enter) { DialogResult = false; }
+                if (e.Key == Key.Enter) { e.Handled = true; if (TryCommit()) DialogResult = true; }
             };
             Grid.SetColumn(_lenBox, 1);
             g.Children.Add(_lenBox);
@@ -262,7 +262,7 @@ namespace Peltaren.Palette
             };
             box.KeyDown += (s, e) =>
             {
-                if (e.Key == Key.Enter) { DialogResult = false; }
+                if (e.Key == Key.Enter) { e.Handled = true; if (TryCommit()) DialogResult = true; }
             };
             Grid.SetRow(box, row);
             Grid.SetColumn(box, col0 + 2);
