@@ -115,6 +115,7 @@ namespace Peltaren.Palette
             // While busy this button only asks for a stop; the window stays open until Finish
             // runs, so the worker never reports back to a closed window.
             _close.Click += (s, e) => { if (_busy) { _cancel = true; _status.Text = "正在收尾…"; } else Close(); };
+            Closing += (s, e) => { if (_busy) { _cancel = true; _status.Text = "正在收尾…"; e.Cancel = true; } };
             var btns = MyLibPackSkin.ButtonRow(_go, _close);
             Grid.SetRow(btns, 8); root.Children.Add(btns);
 
@@ -279,8 +280,8 @@ namespace Peltaren.Palette
             if (!File.Exists(zip)) { Warn("找不到这个文件：\n" + zip); return; }
             if (dir.Length == 0) { Warn("先指定图块文件放哪个目录。"); return; }
 
-            // Covers a path typed by hand without browsing, where PeekNow never ran.
-            if (_man == null) PeekNow();
+            // Re-reads the package so a path typed or edited by hand uses its own manifest.
+            PeekNow();
             if (_man == null) { Warn("这个文件不是「我的图库」的包，没法导入。"); return; }
 
             // Replace mode asks for confirmation with the current and incoming counts; merge mode
