@@ -40,7 +40,13 @@ namespace Peltaren.Palette {
     + "        <ColumnDefinition Width='*'/>\n"
     + "        <ColumnDefinition Width='18'/>\n"
     + "      </Grid.ColumnDefinitions>\n"
-    + "      <TextBox x:Name='PART_EditableTextBox' Grid.Column='0'\n"
+    + "      <ContentPresenter x:Name='ContentSite' Grid.Column='0' IsHitTestVisible='False'\n"
+    + "                        VerticalAlignment='Center' HorizontalAlignment='Left'\n"
+    + "                        TextElement.Foreground='#E6EDF3'\n"
+    + "                        Content='{TemplateBinding SelectionBoxItem}'\n"
+    + "                        ContentTemplate='{TemplateBinding SelectionBoxItemTemplate}'\n"
+    + "                        ContentTemplateSelector='{TemplateBinding ItemTemplateSelector}'/>\n"
+    + "      <TextBox x:Name='PART_EditableTextBox' Grid.Column='0' Visibility='Collapsed'\n"
     + "               Background='Transparent' Foreground='#E6EDF3' BorderThickness='0'\n"
     + "               Padding='0' VerticalContentAlignment='Center'\n"
     + "               CaretBrush='#E6EDF3' SelectionBrush='#3A4250' SelectionTextBrush='#161B22'/>\n"
@@ -70,6 +76,12 @@ namespace Peltaren.Palette {
     + "      </Border>\n"
     + "    </Popup>\n"
     + "  </Grid>\n"
+    + "  <ControlTemplate.Triggers>\n"
+    + "    <Trigger Property='IsEditable' Value='True'>\n"
+    + "      <Setter TargetName='PART_EditableTextBox' Property='Visibility' Value='Visible'/>\n"
+    + "      <Setter TargetName='ContentSite' Property='Visibility' Value='Hidden'/>\n"
+    + "    </Trigger>\n"
+    + "  </ControlTemplate.Triggers>\n"
     + "</ControlTemplate>";
 
   private static ControlTemplate _darkComboTpl;
