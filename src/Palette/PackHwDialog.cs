@@ -448,10 +448,23 @@ namespace Peltaren.Palette
   // and a group separator such as "1,5" fails instead of being read as 15.
   if (!double.TryParse(sb.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out v))
    return false;
-  // Every numeric box must parse to a finite value above zero. Zero, negatives, NaN and infinity
+  // Every size and scale box must parse to a finite value above zero. Zero, negatives, NaN and infinity
   // all count as unreadable, so callers either show a warning or fall back to a stored value.
   if (double.IsNaN(v) || double.IsInfinity(v) || v <= 0) return false;
   return true;
+ }
+
+ // Angles read like TryNum, but zero and negative values are allowed; only NaN and infinity are rejected.
+ private static bool TryAng(string s, out double v)
+ {
+  v = 0;
+  if (string.IsNullOrWhiteSpace(s)) return false;
+  s = s.Trim().Replace('．', '.').Replace('。', '.');
+  var sb = new StringBuilder(s.Length);
+  foreach (char c in s)
+   sb.Append(c >= '\uff10' && c <= '\uff19' ? (char)('0' + (c - '\uff10')) : c);
+  return double.TryParse(sb.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out v)
+      && !double.IsNaN(v) && !double.IsInfinity(v);
  }
 
  private Peltaren.Services.PackLayout.Options Snapshot()
@@ -523,7 +536,7 @@ namespace Peltaren.Palette
   // 这几格没回读出来时，用首选项里上次存下来的那一版补。
   var pr = Peltaren.Services.PreferencesService.Current;
   // Each value resolves in order: the typed value, then the saved preference, then the hard-coded
-  // default. A box left empty or non-positive therefore silently keeps the last saved setting.
+  // default. A box left empty or unreadable therefore silently keeps the last saved setting.
   CornerThk = TryNum(_cThk.Text, out d) ? d : (pr != null ? pr.PackCornerThk : 5);
   CornerArmW= TryNum(_cArm.Text, out d) ? d : (pr != null ? pr.PackCornerArmW : 50);
   EvaThk    = TryNum(_eThk.Text, out d) ? d : (pr != null ? pr.PackEvaThk : 10);
@@ -535,16 +548,16 @@ namespace Peltaren.Palette
   // numbers do.
   FillCarton   = PatOf(_fCarton.Text, pr != null ? pr.PackFillCarton : "ANSI31");
   FillCartonScale = TryNum(_fCartonS.Text, out d) ? d : (pr != null ? pr.PackFillCartonScale : 1);
-  FillCartonAngle = TryNum(_fCartonA.Text, out d) ? d : (pr != null ? pr.PackFillCartonAngle : 0);
+  FillCartonAngle = TryAng(_fCartonA.Text, out d) ? d : (pr != null ? pr.PackFillCartonAngle : 0);
   FillCorner   = PatOf(_fCorner.Text, pr != null ? pr.PackFillCorner : "ANSI37");
   FillCornerScale = TryNum(_fCornerS.Text, out d) ? d : (pr != null ? pr.PackFillCornerScale : 1);
-  FillCornerAngle = TryNum(_fCornerA.Text, out d) ? d : (pr != null ? pr.PackFillCornerAngle : 0);
+  FillCornerAngle = TryAng(_fCornerA.Text, out d) ? d : (pr != null ? pr.PackFillCornerAngle : 0);
   FillEva      = PatOf(_fEva.Text, pr != null ? pr.PackFillEva : "NET");
   FillEvaScale = TryNum(_fEvaS.Text, out d) ? d : (pr != null ? pr.PackFillEvaScale : 1);
-  FillEvaAngle = TryNum(_fEvaA.Text, out d) ? d : (pr != null ? pr.PackFillEvaAngle : 0);
+  FillEvaAngle = TryAng(_fEvaA.Text, out d) ? d : (pr != null ? pr.PackFillEvaAngle : 0);
   FillFoam     = PatOf(_fFoam.Text, pr != null ? pr.PackFillFoam : "HEX");
   FillFoamScale= TryNum(_fFoamS.Text, out d) ? d : (pr != null ? pr.PackFillFoamScale : 1);
-  FillFoamAngle= TryNum(_fFoamA.Text, out d) ? d : (pr != null ? pr.PackFillFoamAngle : 0);
+  FillFoamAngle= TryAng(_fFoamA.Text, out d) ? d : (pr != null ? pr.PackFillFoamAngle : 0);
 
   Accepted = true;
   // Setting DialogResult throws when the window was not opened with ShowDialog. Catching it lets
