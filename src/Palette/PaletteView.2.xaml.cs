@@ -453,8 +453,8 @@ namespace Peltaren.Palette
                     }
                 }
                 // Fallback prefix scan in block-table order; the first non-anonymous match is
-                // returned, so with several variants (e.g. "AB12-F" and "AB123-F" for base "AB12")
-                // which one is picked depends on table order.
+                // returned. The base code must be followed by '-' or '_', so "AB123-F" is not
+                // taken for base "AB12".
                 foreach (Autodesk.AutoCAD.DatabaseServices.ObjectId id in bt)
                 {
                     var btr = tr.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead)
@@ -463,7 +463,7 @@ namespace Peltaren.Palette
                     string name = btr.Name;
                     // With OrdinalIgnoreCase the "-F" test already matches "-f", so the second
                     // EndsWith never adds a match.
-                    if (name.StartsWith(baseCode, StringComparison.OrdinalIgnoreCase)
+                    if ((name.StartsWith(baseCode + "-", StringComparison.OrdinalIgnoreCase) || name.StartsWith(baseCode + "_", StringComparison.OrdinalIgnoreCase))
                         && (name.EndsWith("-F", StringComparison.OrdinalIgnoreCase)
                             || name.EndsWith("-f", StringComparison.OrdinalIgnoreCase)))
                     {

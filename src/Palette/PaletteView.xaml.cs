@@ -213,7 +213,7 @@ namespace Peltaren.Palette
                         var bdef = tr.GetObject(bid, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.BlockTableRecord;
                         if (bdef == null || bdef.IsAnonymous) continue;
                         var bn = bdef.Name;
-                        if (bn.StartsWith(baseCode, StringComparison.OrdinalIgnoreCase)
+                        if ((bn.StartsWith(baseCode + "-", StringComparison.OrdinalIgnoreCase) || bn.StartsWith(baseCode + "_", StringComparison.OrdinalIgnoreCase))
                             && (bn.EndsWith("-F", StringComparison.OrdinalIgnoreCase) || bn.EndsWith("-f", StringComparison.OrdinalIgnoreCase)))
                         { tr.Commit(); return bn; }
                     }
@@ -263,7 +263,7 @@ namespace Peltaren.Palette
                                         var bdef = srcTr.GetObject(bid, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.BlockTableRecord;
                                         if (bdef == null || bdef.IsAnonymous) continue;
                                         var bn = bdef.Name;
-                                        if (bn.StartsWith(baseCode, StringComparison.OrdinalIgnoreCase)
+                                        if ((bn.StartsWith(baseCode + "-", StringComparison.OrdinalIgnoreCase) || bn.StartsWith(baseCode + "_", StringComparison.OrdinalIgnoreCase))
                                             && bn.EndsWith("-F", StringComparison.OrdinalIgnoreCase))
                                         { fName = bn; break; }
                                     }
@@ -294,6 +294,7 @@ namespace Peltaren.Palette
                     // 把提取的实体转移到当前 DWG 作为块定义
                     if (extractedEntities.Count > 0)
                     {
+                        using (doc.LockDocument())
                         using (var tr3 = db.TransactionManager.StartTransaction())
                         {
                             try
