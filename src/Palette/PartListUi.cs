@@ -443,13 +443,28 @@ namespace Peltaren.Palette
                     {
                         var loop = loops.Current;
                         var dirs = new List<Vector3d>();
+                        Point3d prevStart = Point3d.Origin, prevEnd = Point3d.Origin;
                         using (var edges = loop.Edges.GetEnumerator())
                         {
                             while (edges.MoveNext())
                             {
                                 var e = edges.Current;
-                                var d = e.Vertex2.Point - e.Vertex1.Point;
-                                if (d.Length > 1e-9) dirs.Add(d.GetNormal());
+                                var a = e.Vertex1.Point;
+                                var b = e.Vertex2.Point;
+                                // Edges may be stored against the loop direction, so the two edges
+                                // are turned to follow each other end to start.
+                                if (dirs.Count == 1)
+                                {
+                                    if (!a.IsEqualTo(prevEnd) && !b.IsEqualTo(prevEnd)
+                                        && (a.IsEqualTo(prevStart) || b.IsEqualTo(prevStart)))
+                                    {
+                                        dirs[0] = -dirs[0];
+                                        prevEnd = prevStart;
+                                    }
+                                    if (b.IsEqualTo(prevEnd) && !a.IsEqualTo(prevEnd)) { var t = a; a = b; b = t; }
+                                }
+                                var d = b - a;
+                                if (d.Length > 1e-9) { dirs.Add(d.GetNormal()); prevStart = a; prevEnd = b; }
                                 // Only two directions are needed for the cross product, so the
                                 // rest of the loop is not walked.
                                 if (dirs.Count >= 2) break;

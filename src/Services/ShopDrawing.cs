@@ -1599,13 +1599,26 @@ namespace Peltaren.Services
                 foreach (BoundaryLoop loop in face.Loops)
                 {
                     var dirs = new List<Vector3d>();
+                    Point3d prevStart = Point3d.Origin, prevEnd = Point3d.Origin;
                     foreach (Edge edge in loop.Edges)
                     {
                         // The normal comes from the chord of the first two non-degenerate edges,
                         // so on curved faces it is only an estimate, and its sign follows the loop
                         // direction.
-                        Vector3d d = edge.Vertex2.Point - edge.Vertex1.Point;
-                        if (d.Length > 1e-9) dirs.Add(d.GetNormal());
+                        Point3d a = edge.Vertex1.Point, b = edge.Vertex2.Point;
+                        // Edges may be stored against the loop direction, so the two edges are
+                        // turned to follow each other end to start.
+                        if (dirs.Count == 1)
+                        {
+                            if (!a.IsEqualTo(prevEnd) && !b.IsEqualTo(prevEnd) && (a.IsEqualTo(prevStart) || b.IsEqualTo(prevStart)))
+                            {
+                                dirs[0] = -dirs[0];
+                                prevEnd = prevStart;
+                            }
+                            if (b.IsEqualTo(prevEnd) && !a.IsEqualTo(prevEnd)) { Point3d t = a; a = b; b = t; }
+                        }
+                        Vector3d d = b - a;
+                        if (d.Length > 1e-9) { dirs.Add(d.GetNormal()); prevStart = a; prevEnd = b; }
                         if (dirs.Count >= 2) break;
                     }
                     if (dirs.Count >= 2)
