@@ -119,10 +119,10 @@ namespace Peltaren.Palette
             if (!double.TryParse(_heightBox.Text, out double height) || height < 5) height = 25;
             // A rename drops the entry being edited so that the old name does not linger beside
             // the new one.
-            if (_selectedPreset != null && name != _selectedPreset.Name) _presets.Remove(_selectedPreset);
-            // With no row selected, saving under a name that already exists replaces that entry
-            // instead of adding a duplicate.
-            var existing = _selectedPreset ?? _presets.Find(p => p.Name == name);
+            if (_selectedPreset != null && name != _selectedPreset.Name) _presets.Remove(_presets.Find(p => p.Name == _selectedPreset.Name));
+            // Saving under a name that already exists, the edited row's own included, replaces that
+            // entry instead of adding a duplicate.
+            var existing = _presets.Find(p => p.Name == name);
             if (existing != null) _presets.Remove(existing);
             // Only name, scale and label height come from the inputs. CardMode, LtScale, the
             // leader settings and the rest are always reset to these defaults, even when an
@@ -154,7 +154,7 @@ namespace Peltaren.Palette
             { MessageBox.Show("默认预设或当前活动预设不可删除", "提示"); return; }
             // The entry is removed from the in-memory list and then removed from preferences by
             // name. Both steps run before the selection is cleared, because they need it.
-            _presets.Remove(_selectedPreset);
+            _presets.Remove(_presets.Find(p => p.Name == _selectedPreset.Name));
             PreferencesService.DeletePreset(_selectedPreset.Name);
             _selectedPreset = null;
             RefreshList();
