@@ -222,9 +222,9 @@ public class ThumbRegenDialog : Window
 
     // 这一件的两个按钮：重选 dwg / 改回用服务器上的
     var bPick = MkBtn("换 dwg…", false);
-    // Both per-row buttons start disabled. They are switched only through the toggle stored in the
+    // Both per-row buttons start enabled. They are switched only through the toggle stored in the
     // row's Tag.
-    bPick.FontSize = 11.5; bPick.Height = 24; bPick.MinWidth = 66; bPick.IsEnabled = false;
+    bPick.FontSize = 11.5; bPick.Height = 24; bPick.MinWidth = 66; bPick.IsEnabled = true;
     bPick.Click += (_, _) =>
     {
       var dlg = new Microsoft.Win32.OpenFileDialog
@@ -241,7 +241,7 @@ public class ThumbRegenDialog : Window
       UpdateSource(row);
     };
     var bReset = MkBtn("用服务器", false);
-    bReset.FontSize = 11.5; bReset.Height = 24; bReset.MinWidth = 60; bReset.IsEnabled = false;
+    bReset.FontSize = 11.5; bReset.Height = 24; bReset.MinWidth = 60; bReset.IsEnabled = true;
     bReset.Click += (_, _) => { row.LocalDwg = null; ThumbRegen.Forget(b.Code); UpdateSource(row); };
     var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(6, 0, 0, 0) };
     actions.Children.Add(bPick);
