@@ -1478,7 +1478,7 @@ namespace Peltaren.Palette
                 // Writing box.Text from the slider raises TextChanged. _sync stops that from
                 // moving the slider again. The TextChanged still bubbles to OnAnyEdit, so dragging
                 // saves.
-                if (_sync) return; _sync = true;
+                if (_sync || _loading) return; _sync = true;
                 // Integer rows are formatted with the invariant culture. The box then always shows
                 // a plain whole number while dragging.
                 try { box.Text = isInt ? ((int)Math.Round(bar.Value)).ToString(System.Globalization.CultureInfo.InvariantCulture)
@@ -1529,7 +1529,7 @@ namespace Peltaren.Palette
             else host.Children.Add(bar);
             bar.ValueChanged += (ss, ee) =>
             {
-                if (_sync) return; _sync = true;
+                if (_sync || _loading) return; _sync = true;
                 // Four decimals are kept so that steps such as 0.05 do not collapse to a rounded
                 // value in the box.
                 try { box.Text = bar.Value.ToString("0.####"); }
