@@ -192,10 +192,10 @@ namespace Peltaren
                 try { prev3dOsMode = Convert.ToInt32(Application.GetSystemVariable("3DOSMODE")); }
                 catch { }
                 // 开端点(1)/中点(2)/中心(4)/交点(512)；保留原有的其它 bit
-                try { Application.SetSystemVariable("OSMODE", (prevOsMode < 0 ? 0 : prevOsMode) | 1 | 2 | 4 | 512); }
+                try { Application.SetSystemVariable("OSMODE", ((prevOsMode < 0 ? 0 : prevOsMode) & ~16384) | 1 | 2 | 4 | 512); }
                 catch { }
-                // 3DOSMODE 置位 63，保留原有的其它 bit
-                try { Application.SetSystemVariable("3DOSMODE", (prev3dOsMode < 0 ? 0 : prev3dOsMode) | 63); }
+                // 3DOSMODE 清除总关闭位(1)、置位 2~32，保留原有的其它 bit
+                try { Application.SetSystemVariable("3DOSMODE", ((prev3dOsMode < 0 ? 0 : prev3dOsMode) & ~1) | 62); }
                 catch { }
                 // 先把焦点还给 AutoCAD 制图区，否则点击会被拿去激活面板。
                 try { Autodesk.AutoCAD.Internal.Utils.SetFocusToDwgView(); } catch { }

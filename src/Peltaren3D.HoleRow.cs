@@ -43,9 +43,9 @@ namespace Peltaren
                 try { savedOsmode = Convert.ToInt32(AcAp.GetSystemVariable("OSMODE")); } catch { }
                 try { saved3dSnap = Convert.ToInt32(AcAp.GetSystemVariable("3DOSMODE")); } catch { }
                 // 自动开：端点 | 中点 | 圆心 | 最近点
-                try { AcAp.SetSystemVariable("OSMODE", savedOsmode < 0 ? 0 | 1 | 2 | 4 | 512 : savedOsmode | 1 | 2 | 4 | 512); } catch { }
-                // 3D 捕捉：补开低六位
-                try { AcAp.SetSystemVariable("3DOSMODE", saved3dSnap < 0 ? 0 | 1 | 2 | 4 | 8 | 16 | 32 : saved3dSnap | 1 | 2 | 4 | 8 | 16 | 32); } catch { }
+                try { AcAp.SetSystemVariable("OSMODE", savedOsmode < 0 ? 0 | 1 | 2 | 4 | 512 : (savedOsmode & ~16384) | 1 | 2 | 4 | 512); } catch { }
+                // 3D 捕捉：清除总关闭位，补开 2~32 各位
+                try { AcAp.SetSystemVariable("3DOSMODE", saved3dSnap < 0 ? 0 | 2 | 4 | 8 | 16 | 32 : (saved3dSnap & ~1) | 2 | 4 | 8 | 16 | 32); } catch { }
                 // 聚焦绘图区，否则 GetPoint 会落空
                 try { Autodesk.AutoCAD.Internal.Utils.SetFocusToDwgView(); } catch { }
 
@@ -72,11 +72,11 @@ namespace Peltaren
                 // Both Z values near zero on a line longer than LabelMaxH suggests the picks hit
                 // the ground plane; shorter lines are left out of this hint.
                 bool zFlat = System.Math.Abs(p0.Z) < 0.01 && System.Math.Abs(p1.Z) < 0.01 && midLen > LabelMaxH;
-                // The snap counts as "was on" only if the saved OSMODE could be read and had
-                // endpoint, midpoint or nearest set; a failed read counts as off, so the hint is
-                // shown.
-                bool snapWasOff = !((savedOsmode >= 0) && ((savedOsmode & (1 | 2 | 512)) != 0));
-                bool snap3dWasOff = !((saved3dSnap >= 0) && ((saved3dSnap & (1 | 2)) != 0));
+                // The snap counts as "was on" only if the saved OSMODE could be read, was not
+                // suppressed (16384) and had endpoint, midpoint or nearest set; a failed read
+                // counts as off, so the hint is shown.
+                bool snapWasOff = !((savedOsmode >= 0) && (savedOsmode & 16384) == 0 && ((savedOsmode & (1 | 2 | 512)) != 0));
+                bool snap3dWasOff = !((saved3dSnap >= 0) && (saved3dSnap & 1) == 0 && ((saved3dSnap & (2 | 4)) != 0));
                 string diag = string.Format("拾取结果：起点({0:F1},{1:F1},{2:F1}) → 终点({3:F1},{4:F1},{5:F1})，长 {6:F0} mm",
                     p0.X, p0.Y, p0.Z, p1.X, p1.Y, p1.Z, midLen);
                 if (snapWasOff)
