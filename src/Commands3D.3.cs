@@ -339,6 +339,7 @@ public partial class Commands3D
         try
         {
             var crv = edge.Curve;
+            if (crv is ExternalCurve3d xc && xc.IsNativeCurve) crv = xc.NativeCurve;
 
             if (crv is LineSegment3d ls)
             {

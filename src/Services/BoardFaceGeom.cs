@@ -284,6 +284,11 @@ namespace Peltaren.Services
                             {
                                 bf.EdgeCount++;
                                 Curve3d c = e.Curve;
+                                ExternalCurve3d xc = c as ExternalCurve3d;
+                                if (xc != null && xc.IsNativeCurve)
+                                {
+                                    c = xc.NativeCurve;
+                                }
                                 // A null curve is not counted as an arc; any curve type other than
                                 // a line segment is.
                                 if (c != null && !(c is LineSegment3d))

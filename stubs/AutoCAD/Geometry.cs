@@ -337,6 +337,17 @@ namespace Autodesk.AutoCAD.Geometry
         public override Interval GetInterval() => new Interval(StartAngle, EndAngle, 0);
     }
 
+    // A curve of the solid modeller, wrapping the Geometry curve it is equal to. The stand-in's Brep edges give
+    // their native curves directly; src only unwraps this type.
+    public class ExternalCurve3d : Curve3d
+    {
+        internal ExternalCurve3d(Curve3d nativeCurve) { NativeCurve = nativeCurve; }
+        public bool IsNativeCurve => NativeCurve != null;
+        public Curve3d NativeCurve { get; }
+        internal override Point3d PointAt(double t) => NativeCurve.PointAt(t);
+        public override Interval GetInterval() => NativeCurve.GetInterval();
+    }
+
     // No edge of the stand-in's solids is elliptical; src only tests for this type.
     public abstract class EllipticalArc3d : Curve3d { }
 
