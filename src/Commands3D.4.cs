@@ -401,7 +401,7 @@ namespace Peltaren
                 double maxLen = -1;
                 foreach (BoundaryLoop loop in face.Loops)
                 {
-                    double len = LoopLength(loop);
+                    double len = BrepGeom.SampledLoopLength(loop);
                     if (len > maxLen) { maxLen = len; outerLoop = loop; }
                 }
                 // A face with no loops scores (0, 0, 0), and any exception also scores zero. Such

@@ -117,7 +117,7 @@ namespace Peltaren.Services
                                 {
                                     fpts.AddRange(lp);
                                 }
-                                double len = BrepGeom.LoopLength(loop);
+                                double len = BrepGeom.SampledLoopLength(loop);
                                 if (len > floopLen)
                                 {
                                     floopLen = len;

@@ -21,7 +21,7 @@ namespace Peltaren.Services
         public const int SampleCount = 17; // 弧边采样点数
 
         /// <summary>
-        /// 面法向 = 环内前两条非零边方向的叉积；失败返回零向量。
+        /// 面法向 = 环内前两条不共线边方向的叉积；失败返回零向量。
         /// </summary>
         public static Vector3d FaceNormal(Face face)
         {
@@ -30,30 +30,57 @@ namespace Peltaren.Services
             Vector3d d;
             Vector3d cross;
             Vector3d normal;
+            Point3d a, b, start, end;
+            int walked;
             directions = null;
             try
             {
                 foreach (BoundaryLoop loop in face.Loops)
                 {
                     directions = new List<Vector3d>();
+                    start = end = Point3d.Origin;
+                    walked = 0;
                     foreach (Edge edge in loop.Edges)
                     {
                         e = edge;
+                        a = e.Vertex1.Point;
+                        b = e.Vertex2.Point;
+                        if (a.DistanceTo(b) <= 1e-9)
+                        {
+                            continue;
+                        }
+                        // Edges may be stored against the loop direction, so each is turned to
+                        // continue from the end of the one before.
+                        if (walked == 1 && a.DistanceTo(end) > 1e-9 && b.DistanceTo(end) > 1e-9
+                            && (a.DistanceTo(start) <= 1e-9 || b.DistanceTo(start) <= 1e-9))
+                        {
+                            directions[0] = directions[0].Negate();
+                            end = start;
+                        }
+                        if (walked > 0 && b.DistanceTo(end) <= 1e-9)
+                        {
+                            b = a;
+                            a = end;
+                        }
+                        if (walked++ == 0)
+                        {
+                            start = a;
+                        }
+                        end = b;
                         // Only the chord between the vertices is used, so an arc edge contributes
                         // its chord direction.
-                        d = e.Vertex2.Point - e.Vertex1.Point;
-                        if (d.Length > 1e-9)
+                        d = b - a;
+                        if (directions.Count == 0 || directions[0].CrossProduct(d.GetNormal()).Length > 1e-9)
                         {
                             directions.Add(d.GetNormal());
                         }
-                        // Stop after two usable directions; the normal only needs the first pair.
+                        // Stop after two usable, non-collinear directions; the normal only needs that pair.
                         if (directions.Count >= 2)
                         {
                             break;
                         }
                     }
-                    // If the first two directions are collinear, the next loop is tried and not
-                    // later edges of this one.
+                    // If no two non-collinear directions are found, the next loop is tried.
                     if (directions != null && directions.Count >= 2)
                     {
                         normal = directions[0];
@@ -91,6 +118,38 @@ namespace Peltaren.Services
             return total;
         }
 
+        /// <summary>
+        /// Each edge is measured along its own samples, so the length does not depend on the
+        /// direction the edges are stored in.
+        /// </summary>
+        public static double SampledLoopLength(BoundaryLoop loop)
+        {
+            double total = 0;
+            try
+            {
+                foreach (Edge edge in loop.Edges)
+                {
+                    try
+                    {
+                        PointOnCurve3d[] pts = edge.Curve.GetSamplePoints(SampleCount);
+                        for (int i = 1; i < pts.Length; i++)
+                        {
+                            total += pts[i].Point.DistanceTo(pts[i - 1].Point);
+                        }
+                    }
+                    catch
+                    {
+                        // An edge without a usable curve adds its chord.
+                        total += (edge.Vertex2.Point - edge.Vertex1.Point).Length;
+                    }
+                }
+            }
+            catch
+            {
+            }
+            return total;
+        }
+
         public static BoundaryLoop OuterLoop(Face face)
         {
             BoundaryLoop best = null;
@@ -99,8 +158,8 @@ namespace Peltaren.Services
             {
                 foreach (BoundaryLoop loop in face.Loops)
                 {
-                    double len = LoopLength(loop);
-                    // The loop with the longest chord perimeter is taken as the outer loop; with
+                    double len = SampledLoopLength(loop);
+                    // The loop with the longest sampled perimeter is taken as the outer loop; with
                     // equal lengths the first one wins.
                     if (len > bestLen)
                     {
@@ -184,9 +243,9 @@ namespace Peltaren.Services
                 {
                     return (0.0, 0.0);
                 }
-                // The outer loop uses vertices only while holes use arc samples, so a round outer
-                // edge is measured by its chords.
-                double outerArea = LoopPolygonArea(outer, normal);
+                // The outer loop and the holes both use arc samples, so round edges are measured
+                // alike.
+                double outerArea = SampledLoopArea(outer, normal);
                 double holes = 0;
                 foreach (BoundaryLoop loop in face.Loops)
                 {
@@ -210,7 +269,7 @@ namespace Peltaren.Services
         public static double FaceRemainingArea(Face face, Vector3d normal)
         {
             (double, double) f = FaceAreaParts(face, normal);
-            // Clamped at 0 so that holes measured larger than a chord-approximated outer loop
+            // Clamped at 0 so that holes measured larger than the outer loop
             // cannot give a negative area.
             return Math.Max(0, f.Item1 - f.Item2);
         }
