@@ -66,10 +66,10 @@ namespace Peltaren.Services
             {
                 case 1: offs = t / 2.0; break;   // 上尺寸/外层：半径内缩半厚
                 case 0: offs = 0.0; break;       // 板材中心线：不偏移
-                default: offs = t; break;        // 其他：半径内缩整厚 t
+                default: offs = -t / 2.0; break; // 其他：下尺寸/内层：半径外扩半厚
             }
-            // The offset is taken off both radii. Basis 1 moves in by t/2 and other values move in
-            // by t; for example, D=200 and t=4 give r=98 for basis 1.
+            // The offset is taken off both radii. Basis 1 moves in by t/2 and other values move out
+            // by t/2; for example, D=200 and t=4 give r=98 for basis 1.
             double rB = D1 / 2.0 - offs, rS = D2 / 2.0 - offs;
             if (rB <= 0 || rS <= 0) { r.Error = "板厚/基准层过大，半径已非正"; return r; }
 
