@@ -207,6 +207,7 @@ public static class DetailRegion
             try
             {
                 for (int i = 0; i + 1 < pl.NumberOfVertices; i++) { if (SegmentTouchesCircle(pl.GetPoint3dAt(i), pl.GetPoint3dAt(i + 1), shape)) { return true; } }
+                if (pl.Closed && pl.NumberOfVertices > 1 && SegmentTouchesCircle(pl.GetPoint3dAt(pl.NumberOfVertices - 1), pl.GetPoint3dAt(0), shape)) { return true; }
             }
             catch { return false; }
             return false;
