@@ -391,7 +391,15 @@ namespace Peltaren.Services
                         }
                         else
                         {
-                            MeasureBox(en, rec);
+                            try
+                            {
+                                Extents3d ext = en.GeometricExtents;
+                                ext.TransformBy(xform);
+                                rec.Pos = ext.MinPoint;
+                                rec.W = ext.MaxPoint.X - ext.MinPoint.X;
+                                rec.H = ext.MaxPoint.Y - ext.MinPoint.Y;
+                            }
+                            catch { }
                         }
                         outList.Add(rec);
                     }
