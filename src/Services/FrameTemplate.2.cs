@@ -748,6 +748,7 @@ namespace Peltaren.Services
                         var oldF = oldFrames[i];
                         var t = new TargetBox();
                         t.Group = oldF.Meta != null ? (oldF.Meta.Group ?? "") : "";
+                        t.OldId = oldF.Id;
                         // Prefer the content area recorded in the old frame's stamp. Only when Cw
                         // or Ch is not positive is the frame's own entity extents used as the
                         // target.
@@ -946,8 +947,8 @@ namespace Peltaren.Services
                         // The old frame is deleted before the new entities get their identity
                         // stamp. FrameBox gathers every entity carrying this group, and after
                         // stamping the new frame would join that group and widen the box.
-                        // DeleteOldFrame also skips t.NewIds explicitly.
-                        if (r.HadOldFrame) r.Deleted += DeleteOldFrame(db, tr, t);
+                        // DeleteOldFrame also skips every target's NewIds explicitly.
+                        if (r.HadOldFrame) r.Deleted += DeleteOldFrame(db, tr, t, targets);
                         // A target with no group (a fresh frame, or an old one without metadata)
                         // gets the next free G-number. It is taken after the old frame is deleted,
                         // so numbering counts only what remains.
@@ -1189,11 +1190,23 @@ namespace Peltaren.Services
         }
 
         /// <summary>删掉老图框：老框这一组包围盒（放大 5%）内、图框相关图层上的实体，新插进来的不算。返回删掉的个数。</summary>
-        private static int DeleteOldFrame(Database db, Transaction tr, TargetBox t)
+        private static int DeleteOldFrame(Database db, Transaction tr, TargetBox t, List<TargetBox> all)
         {
-            if (t == null || string.IsNullOrEmpty(t.Group)) return 0;
+            if (t == null) return 0;
             Extents3d fb;
-            if (!FrameBox(db, tr, t.Group, out fb)) return 0;
+            if (string.IsNullOrEmpty(t.Group))
+            {
+                // 没有身份牌的老框 ⇒ 按它自己的包围盒
+                if (t.OldId.IsNull) return 0;
+                fb = new Extents3d();
+                bool ohas = false;
+                Entity oe = null;
+                try { oe = tr.GetObject(t.OldId, OpenMode.ForRead, false) as Entity; }
+                catch { }
+                AddBox(oe, ref fb, ref ohas);
+                if (!ohas) return 0;
+            }
+            else if (!FrameBox(db, tr, t.Group, out fb)) return 0;
             // 按老框的包围盒再放大一点点（+5%）算「附近」
             double cx = 0.5 * (fb.MinPoint.X + fb.MaxPoint.X), cy = 0.5 * (fb.MinPoint.Y + fb.MaxPoint.Y);
             // The half-extents are widened by 5%. For example, an old frame spanning 0..200 by
@@ -1223,7 +1236,7 @@ namespace Peltaren.Services
                 bool isNew = false;
                 // New entities are excluded by id, because they may sit on the same layers and
                 // inside the same box as the old frame.
-                for (int k = 0; k < t.NewIds.Count; k++) if (t.NewIds[k] == ids[i]) { isNew = true; break; }
+                for (int a = 0; a < all.Count && !isNew; a++) isNew = all[a].NewIds.Contains(ids[i]);
                 if (isNew) continue;
 
                 string lay = "";
@@ -1233,7 +1246,7 @@ namespace Peltaren.Services
                              || string.Equals(lay, "LORVITOR_FIELDMARK", StringComparison.OrdinalIgnoreCase);
                 // Only entities on the frame, info or field-mark layers can be removed here.
                 // Drawing content on other layers is never touched, even inside the box.
-                if (!frameCtx) continue;
+                if (!frameCtx && ids[i] != t.OldId) continue;
 
                 Extents3d eb;
                 try { eb = ent.GeometricExtents; }
@@ -1381,6 +1394,7 @@ namespace Peltaren.Services
             public double FrameW;
             public int Page;
             public string Group = "";
+            public ObjectId OldId = ObjectId.Null;
             public List<ObjectId> NewIds = new List<ObjectId>();
             /// <summary>
             /// The scale starts at 1 and is set per target before any transform is applied.
