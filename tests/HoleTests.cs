@@ -166,6 +166,35 @@ namespace Peltaren.Tests
         }
 
         [Fact]
+        public void AHoleWhollyInAPocketIsReportedButOneInTheBoardInANotchIsNot()
+        {
+            Document doc = TestHost.Open("Pocket.dwg");
+            Database db = doc.Database;
+            ObjectId board = TestHost.Box(db, new Point3d(0, 0, 0), new Point3d(600, 400, 18));
+            // an L-shaped board (1000..1600 x 0..400 without 1300..1600 x 0..200) and a board in its notch
+            ObjectId lLong = TestHost.Box(db, new Point3d(1000, 200, 0), new Point3d(1600, 400, 18));
+            ObjectId lShort = TestHost.Box(db, new Point3d(1000, 0, 0), new Point3d(1300, 200, 18));
+            TestHost.Box(db, new Point3d(1300, 0, 0), new Point3d(1600, 200, 18));
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var s = (Solid3d)tr.GetObject(board, OpenMode.ForWrite);
+                var pocket = new Solid3d();
+                pocket.CreateBox(100, 80, 6);
+                pocket.TransformBy(Matrix3d.Displacement(new Vector3d(100, 330, 15)));
+                s.BooleanOperation(BooleanOperationType.BoolSubtract, pocket);
+                ((Solid3d)tr.GetObject(lLong, OpenMode.ForWrite)).BooleanOperation(BooleanOperationType.BoolUnite, (Solid3d)tr.GetObject(lShort, OpenMode.ForWrite));
+                string blk = HoleLibrary.EnsureHoleBlock(db, tr, 8, false, 5);
+                var at = new[] { new Point3d(100, 330, 18), new Point3d(1450, 100, 18) };
+                var probes = at.Select((c, i) => HoleConflict.MakeProbe(db, tr, i + 1, blk, "盲孔", c, -Vector3d.ZAxis, Vector3d.ZAxis, false)).ToList();
+                HoleConflict.Report rep = HoleConflict.Check(db, tr, probes, true);
+                Assert.Equal(new[] { (1, HoleConflict.Kind.DeepHollow) }, rep.Hits.Select(h => (h.Index, h.Kind)));
+                Assert.Equal(100, rep.Hits[0].Overlap, 6);
+                tr.Commit();
+            }
+            TestHost.Close(doc);
+        }
+
+        [Fact]
         public void HoleRowConflictsAreFoundPerHoleBeforeDrilling()
         {
             Document doc = TestHost.Open("Row.dwg");

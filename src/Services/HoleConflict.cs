@@ -554,15 +554,19 @@ namespace Peltaren.Services
                         rep.DeepFailed++;
                         continue;
                     }
-                    // A hole that does not reach into the board solid at all is left to the
-                    // OffBoard check rather than reported here.
-                    if (vol <= 1e-6)
+                    // A hole that does not reach into this board but into another board's solid
+                    // is that board's hole, not one in this board's hollow.
+                    if (vol <= 1e-6 && InOtherBoard(db, tr, p, boards, bd))
                         continue;
                     Solid3d boxSolid = GetBoxSolid(bd);
                     if (boxSolid == null)
                         continue;
                     bool okb;
                     double volb = HoleVolumeIn(db, tr, p, boxSolid, out okb);
+                    // A hole that does not reach into the board's bounding box at all is left to
+                    // the OffBoard check rather than reported here.
+                    if (okb && vol <= 1e-6 && volb <= 1e-6)
+                        continue;
                     if (!okb || volb <= 1e-6)
                     {
                         rep.DeepFailed++;
@@ -588,6 +592,19 @@ namespace Peltaren.Services
                     });
                 }
             }
+        }
+
+        private static bool InOtherBoard(Database db, Transaction tr, Probe p, List<BoardInfo> boards, BoardInfo self)
+        {
+            foreach (BoardInfo ob in boards)
+            {
+                if (ob == self || !AabbOverlap(p.Ext, ob.Ext))
+                    continue;
+                bool ok;
+                if (HoleVolumeIn(db, tr, p, ob.Solid, out ok) > 1e-6)
+                    return true;
+            }
+            return false;
         }
 
         /// <summary>
@@ -644,6 +661,8 @@ namespace Peltaren.Services
                         try { w.Dispose(); } catch { }
                 }
             }
+            foreach (Solid3d bx in boxes)
+                try { bx.Dispose(); } catch { }
             ok = any;
             return total;
         }
