@@ -1,4 +1,6 @@
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -38,6 +40,36 @@ namespace Peltaren.Tests
                 Assert.Equal(300, meta.StepX);
                 Assert.Equal(2300, meta.OrigPos.X);
             }
+            TestHost.Close(doc);
+        }
+
+        // Job 25's record read back on a machine whose culture writes a comma as the decimal sign.
+        [Fact]
+        public void ExplodeRecordKeepsFractionsUnderACommaDecimalCulture()
+        {
+            Document doc = TestHost.Open();
+            Database db = doc.Database;
+            ObjectId id = TestHost.Box(db, new Point3d(0, 0, 0), new Point3d(600, 400, 18));
+            CultureInfo old = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    ModelMeta.EnsureRegApp(db, tr);
+                    ModelMeta.WriteMeta((Entity)tr.GetObject(id, OpenMode.ForWrite), new ModelMeta.PanelMeta
+                        { Exploded = true, ExplodeVec = new Vector3d(0.5, 0, 1), OrigPos = new Point3d(2300.5, 0, 9), StepX = 12.5 });
+                    tr.Commit();
+                }
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    var meta = ModelMeta.ReadMeta((Entity)tr.GetObject(id, OpenMode.ForRead)).Value;
+                    Assert.Equal(new Vector3d(0.5, 0, 1), meta.ExplodeVec);
+                    Assert.Equal(new Point3d(2300.5, 0, 9), meta.OrigPos);
+                    Assert.Equal(12.5, meta.StepX);
+                }
+            }
+            finally { Thread.CurrentThread.CurrentCulture = old; }
             TestHost.Close(doc);
         }
     }

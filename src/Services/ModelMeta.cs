@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 
@@ -97,9 +98,9 @@ namespace Peltaren.Services
                 new TypedValue(RxString, "HW"),      new TypedValue(RxString, m.HwCode ?? ""),
                 new TypedValue(RxString, "EXVEC"),   new TypedValue(RxString, FormatVec(m.ExplodeVec)),
                 new TypedValue(RxString, "ORIG"),    new TypedValue(RxString, FormatPoint(m.OrigPos)),
-                new TypedValue(RxString, "SX"),      new TypedValue(RxString, m.StepX.ToString("R")),
-                new TypedValue(RxString, "SY"),      new TypedValue(RxString, m.StepY.ToString("R")),
-                new TypedValue(RxString, "SZ"),      new TypedValue(RxString, m.StepZ.ToString("R")),
+                new TypedValue(RxString, "SX"),      new TypedValue(RxString, m.StepX.ToString("R", CultureInfo.InvariantCulture)),
+                new TypedValue(RxString, "SY"),      new TypedValue(RxString, m.StepY.ToString("R", CultureInfo.InvariantCulture)),
+                new TypedValue(RxString, "SZ"),      new TypedValue(RxString, m.StepZ.ToString("R", CultureInfo.InvariantCulture)),
                 new TypedValue(RxString, "MAT"),     new TypedValue(RxString, m.Material ?? ""),
                 new TypedValue(RxString, "EXP"),     new TypedValue(RxLong, m.Exploded ? 1 : 0),
                 new TypedValue(RxString, "EB"),      new TypedValue(RxString, m.EdgeBand ?? ""));
@@ -183,12 +184,13 @@ namespace Peltaren.Services
         /// Uses round-trip formatting so the value parses back exactly, for example (1, 0, 0.5)
         /// becomes "1,0,0.5".
         /// </summary>
-        private static string FormatVec(Vector3d v) { return "" + v.X.ToString("R") + "," + v.Y.ToString("R") + "," + v.Z.ToString("R"); }
-        private static string FormatPoint(Point3d p) { return "" + p.X.ToString("R") + "," + p.Y.ToString("R") + "," + p.Z.ToString("R"); }
+        private static string FormatVec(Vector3d v) { return "" + v.X.ToString("R", CultureInfo.InvariantCulture) + "," + v.Y.ToString("R", CultureInfo.InvariantCulture) + "," + v.Z.ToString("R", CultureInfo.InvariantCulture); }
+        private static string FormatPoint(Point3d p) { return "" + p.X.ToString("R", CultureInfo.InvariantCulture) + "," + p.Y.ToString("R", CultureInfo.InvariantCulture) + "," + p.Z.ToString("R", CultureInfo.InvariantCulture); }
         /// <summary>
-        /// Null, empty or unparsable text reads as 0.
+        /// Null, empty or unparsable text reads as 0. Text that is not invariant, such as "1,5" written
+        /// under a comma-decimal culture before, is read with the machine culture.
         /// </summary>
-        private static double ParseDbl(string s) { if (string.IsNullOrEmpty(s)) return 0; double v; return double.TryParse(s, out v) ? v : 0; }
+        private static double ParseDbl(string s) { if (string.IsNullOrEmpty(s)) return 0; double v; return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v) || double.TryParse(s, out v) ? v : 0; }
         /// <summary>
         /// The string must have exactly three comma-separated numbers. Anything else, including
         /// null or empty, falls back to the Z axis.
@@ -198,7 +200,7 @@ namespace Peltaren.Services
             if (string.IsNullOrEmpty(s)) return Vector3d.ZAxis;
             string[] p = s.Split(',');
             double x, y, z;
-            if (p.Length == 3 && double.TryParse(p[0], out x) && double.TryParse(p[1], out y) && double.TryParse(p[2], out z))
+            if (p.Length == 3 && double.TryParse(p[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x) && double.TryParse(p[1], NumberStyles.Float, CultureInfo.InvariantCulture, out y) && double.TryParse(p[2], NumberStyles.Float, CultureInfo.InvariantCulture, out z))
                 return new Vector3d(x, y, z);
             return Vector3d.ZAxis;
         }
@@ -210,7 +212,7 @@ namespace Peltaren.Services
             if (string.IsNullOrEmpty(s)) return Point3d.Origin;
             string[] p = s.Split(',');
             double x, y, z;
-            if (p.Length == 3 && double.TryParse(p[0], out x) && double.TryParse(p[1], out y) && double.TryParse(p[2], out z))
+            if (p.Length == 3 && double.TryParse(p[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x) && double.TryParse(p[1], NumberStyles.Float, CultureInfo.InvariantCulture, out y) && double.TryParse(p[2], NumberStyles.Float, CultureInfo.InvariantCulture, out z))
                 return new Point3d(x, y, z);
             return Point3d.Origin;
         }
