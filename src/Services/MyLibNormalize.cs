@@ -88,7 +88,7 @@ namespace Peltaren.Services
             if (usedIso)
             {
                 px2 = (x, y, z) => (x - y) * (Math.Sqrt(3) / 2.0);
-                py2 = (x, y, z) => (x + y) * 0.5 - z;
+                py2 = (x, y, z) => z - (x + y) * 0.5;
             }
             else if (sheet != null)
             {
