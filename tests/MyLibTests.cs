@@ -184,5 +184,27 @@ namespace Peltaren.Tests
             Assert.Equal(5, back.BaseX);
             Assert.True(MyLibraryPreview.Rebuild(back.Id));
         }
+
+        // An index file that cannot be read: the next change is still written, and the unreadable file is kept in backup/ first.
+        [Fact]
+        public void UnreadableIndexIsBackedUpBeforeTheNextChangeIsWritten()
+        {
+            MyLibrary.EnsureLoaded();
+            string keep = File.Exists(MyLibrary.IndexPath) ? File.ReadAllText(MyLibrary.IndexPath) : null;
+            try
+            {
+                Directory.CreateDirectory(MyLibrary.Dir);
+                File.WriteAllText(MyLibrary.IndexPath, "{ broken");
+                MyLibrary.Load();
+                Assert.NotNull(MyLibrary.LastError);
+                Assert.True(MyLibrary.AddGroup("损坏后新建", out string err), err);
+                Assert.Contains(Directory.GetFiles(Path.Combine(MyLibrary.Dir, "backup")), f => File.ReadAllText(f) == "{ broken");
+            }
+            finally
+            {
+                if (keep != null) File.WriteAllText(MyLibrary.IndexPath, keep); else File.Delete(MyLibrary.IndexPath);
+                MyLibrary.Load();
+            }
+        }
     }
 }

@@ -40,6 +40,7 @@ namespace Peltaren.Services
         {
             LastError = null;
             Loaded = true;
+            _loadFailed = false;
             try
             {
                 if (!File.Exists(IndexPath))
@@ -56,7 +57,8 @@ namespace Peltaren.Services
             catch (Exception ex)
             {
                 _index = new IndexFile();
-                LastError = "本地图库索引读不出来（已按空的处理，不会覆盖原文件）：" + ex.Message;
+                _loadFailed = true;
+                LastError = "本地图库索引读不出来（已按空的处理，写入前会先把原文件备份到 backup）：" + ex.Message;
             }
         }
         public static void EnsureLoaded()
@@ -71,6 +73,13 @@ namespace Peltaren.Services
         {
             try
             {
+                // The unreadable index is copied to backup/ before the first write replaces it.
+                if (_loadFailed && File.Exists(IndexPath) && BackupIndex() == null)
+                {
+                    LastError = "本地图库索引读不出来，原文件没备份成，为保留原文件暂不写入";
+                    return false;
+                }
+                _loadFailed = false;
                 if (!Directory.Exists(Dir)) { Directory.CreateDirectory(Dir); }
                 // Every write stamps the current format version, whatever version was read.
                 _index.Version = IndexVersion;
@@ -792,6 +801,7 @@ namespace Peltaren.Services
             }
         }
         private static IndexFile _index = new IndexFile();
+        private static bool _loadFailed;
         /// <summary>
         /// On-disk shape of my_library.json. The defaults let a file missing any property still
         /// load.
