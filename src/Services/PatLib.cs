@@ -17,7 +17,7 @@ namespace Peltaren.Services
 
         private static readonly Dictionary<string, List<PatLine>> Map = new(StringComparer.OrdinalIgnoreCase);
         private static readonly List<string> Ordered = new();
-        private static bool _loaded;
+        private static volatile bool _loaded;
 
         // 常用图案优先展示
         private static readonly string[] Common = {
@@ -30,7 +30,7 @@ namespace Peltaren.Services
         internal static List<PatLine> Get(string name) { Ensure(); return string.IsNullOrEmpty(name) ? null : (Map.TryGetValue(name.Trim(), out var v) ? v : null); }
 
         /// <summary>
-        /// Loads all pattern files once, on first use. The flag is set before loading, so a failed
+        /// Loads all pattern files once, on first use. The flag is set after loading, so a failed
         /// or empty load is never retried; only an empty map falls back to the built-in set.
         /// </summary>
         private static void Ensure()
@@ -39,9 +39,6 @@ namespace Peltaren.Services
             lock (Map)
             {
                 if (_loaded) return;
-                // The flag is set inside the lock before loading, so later callers see it true
-                // even while this thread is still filling the map.
-                _loaded = true;
                 try
                 {
                     // 先在全部支持路径导入 acadiso.pat，再导入 acad.pat 及其余 .pat；同名图案先到先得
@@ -71,6 +68,9 @@ namespace Peltaren.Services
                 foreach (var k in Map.Keys) if (!Ordered.Contains(k)) rest.Add(k);
                 rest.Sort(StringComparer.OrdinalIgnoreCase);
                 Ordered.AddRange(rest);
+                // The flag is set inside the lock only after loading, so later callers see it true
+                // only once the map and list are complete.
+                _loaded = true;
             }
         }
 
