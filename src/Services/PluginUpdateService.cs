@@ -284,6 +284,7 @@ public class PluginUpdateService
             if (File.Exists(InstallPath))
             {
                 File.Copy(InstallPath, InstallPath + ".old", true);
+                File.Delete(InstallPath);
             }
 
             File.Move(StagingPath, InstallPath);
