@@ -243,13 +243,16 @@ namespace Peltaren.Services
             Point3dCollection pts = SampleCurve(cv, segments);
             if (pts.Count < 2) return null;
             var pl = new Polyline();
-            pl.Normal = Vector3d.ZAxis;
+            Vector3d nrm = xp.CrossProduct(yp).GetNormal();
+            pl.Normal = nrm;
+            Matrix3d toOcs = Matrix3d.WorldToPlane(nrm);
             for (int j = 0; j < pts.Count; j++)
             {
-                Point3d proj = ProjectPoint(pts[j], xp, yp, origin);
-                // Only the X and Y of the projected point are kept, so the polyline is flattened
-                // onto world XY.
+                Point3d proj = ProjectPoint(pts[j], xp, yp, origin).TransformBy(toOcs);
+                // The projected point is taken into the polyline's own coordinate system, so the
+                // polyline lies on the projection plane.
                 pl.AddVertexAt(j, new Point2d(proj.X, proj.Y), 0, 0, 0);
+                pl.Elevation = proj.Z;
             }
             pl.Closed = false;
             return pl;
@@ -268,9 +271,15 @@ namespace Peltaren.Services
                 pts.Add(ProjectPoint(p, xp, yp, origin));
             }
             var pl = new Polyline();
-            pl.Normal = Vector3d.ZAxis;
+            Vector3d nrm = xp.CrossProduct(yp).GetNormal();
+            pl.Normal = nrm;
+            Matrix3d toOcs = Matrix3d.WorldToPlane(nrm);
             for (int j = 0; j < pts.Count; j++)
-                pl.AddVertexAt(j, new Point2d(pts[j].X, pts[j].Y), 0, 0, 0);
+            {
+                Point3d q = pts[j].TransformBy(toOcs);
+                pl.AddVertexAt(j, new Point2d(q.X, q.Y), 0, 0, 0);
+                pl.Elevation = q.Z;
+            }
             pl.Closed = true;
             return pl;
         }

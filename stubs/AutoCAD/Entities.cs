@@ -570,7 +570,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Closed { get => _closed; set => _closed = value; }
         internal override bool IsClosed => _closed;
         public Vector3d Normal { get => _n; set => _n = value.GetNormal(); }
-        internal double Elevation { get => _elev; set => _elev = value; }
+        public double Elevation { get => _elev; set => _elev = value; }
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth)
         {
             if (index < 0 || index > _pts.Count) throw Err("eInvalidIndex");

@@ -161,6 +161,10 @@ namespace Autodesk.AutoCAD.Geometry
             Point3d toOrigin, Vector3d toX, Vector3d toY, Vector3d toZ)
             => Cols(toX, toY, toZ, toOrigin.GetAsVector()) * Cols(fromX, fromY, fromZ, fromOrigin.GetAsVector()).Inverse();
 
+        // World to the object coordinate system of a plane normal (arbitrary axis algorithm).
+        public static Matrix3d WorldToPlane(Vector3d normal)
+            => Cols(Autodesk.AutoCAD.DatabaseServices.Ocs.X(normal), Autodesk.AutoCAD.DatabaseServices.Ocs.Y(normal), normal.GetNormal(), new Vector3d(0, 0, 0)).Inverse();
+
         public CoordinateSystem3d CoordinateSystem3d => new CoordinateSystem3d(new Vector3d(E(0, 0), E(1, 0), E(2, 0)), new Vector3d(E(0, 2), E(1, 2), E(2, 2)));
         public Vector3d Translation => new Vector3d(E(0, 3), E(1, 3), E(2, 3));
 
