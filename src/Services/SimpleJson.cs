@@ -49,13 +49,13 @@ public static class SimpleJson
             var regex = new Regex(pattern);
             var matches = regex.Matches(json);
             if (matches.Count == 0) continue;
-            foreach (Match m in matches)
+            for (var i = matches.Count - 1; i >= 0; i--)
             {
+                var m = matches[i];
                 if (m.Index < 0) continue;
                 var val = m.Groups[1].Value;
                 var replacement = "\"" + fieldName + "\":[\"" + val.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"]";
                 json = json.Substring(0, m.Index) + replacement + json.Substring(m.Index + m.Length);
-                break;
             }
         }
         return json;
