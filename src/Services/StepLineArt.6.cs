@@ -107,9 +107,9 @@ namespace Peltaren.Services
                                 wipe.Layer = LineLayer;
                                 created.Add(wipe.ObjectId);
                                 var odt = (DrawOrderTable)tr.GetObject(ms.DrawOrderTableId, OpenMode.ForWrite);
-                                // The wipeout goes to the bottom of the draw order so it masks
+                                // The wipeout goes just below the ring in the draw order so it masks
                                 // lines drawn earlier but never covers the ring or its number.
-                                odt.MoveToBottom(new ObjectIdCollection { wipe.ObjectId });
+                                odt.MoveBelow(new ObjectIdCollection { wipe.ObjectId }, nc.ObjectId);
                             }
                             catch { }
                         }
@@ -143,6 +143,16 @@ namespace Peltaren.Services
                 }
                 catch { }
             }
+            // Key texts go to the top so a ring wipeout added after them does not cover them.
+            try
+            {
+                var keyIds = new ObjectIdCollection();
+                foreach (var id in created)
+                    if (tr.GetObject(id, OpenMode.ForRead) is DBText kt && IsKeyText(kt.TextString)) keyIds.Add(id);
+                if (rings > 0 && keyIds.Count > 0)
+                    ((DrawOrderTable)tr.GetObject(ms.DrawOrderTableId, OpenMode.ForWrite)).MoveToTop(keyIds);
+            }
+            catch { }
             return created;
         }
 
