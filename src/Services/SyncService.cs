@@ -62,9 +62,9 @@ namespace Peltaren.Services
             {
                 var dir = Path.GetDirectoryName(_statePath);
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
-                // The version is always written as "1.0.0"; the time falls back to the current UTC
-                // time in round-trip format when the manifest gives none.
-                var state = new SyncState { Version = "1.0.0", LastSyncTime = latestBlockAt ?? DateTime.UtcNow.ToString("o") };
+                // The version is written from the manifest, or as "1.0.0" when none is loaded; the
+                // time falls back to the current UTC time in round-trip format when the manifest gives none.
+                var state = new SyncState { Version = Manifest?.Version ?? "1.0.0", LastSyncTime = latestBlockAt ?? DateTime.UtcNow.ToString("o") };
                 File.WriteAllText(_statePath, SimpleJson.Serialize(state));
             }
             catch { }
