@@ -102,6 +102,24 @@ namespace Peltaren.Tests
             Assert.Contains("?v=", (string)manifest["blocks"][0]["thumb_2d_url"]);
         }
 
+        // A drawing converted into a folder with Chinese characters in its name, such as a Chinese user's %TEMP% or a block code.
+        [Fact]
+        public void ConvertWritesTheDxfIntoAFolderWithChineseCharacters()
+        {
+            string pf = Path.Combine(TestEnv.Root, "pf"), exe = Path.Combine(pf, "Autodesk", "AutoCAD 2099", "accoreconsole.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(exe));
+            File.Copy(Path.Combine(TestEnv.RepoRoot, "stubs", "AcCoreConsole", "accoreconsole.sh"), exe, true);
+            Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
+            string dir = Path.Combine(TestEnv.Root, "用户", "铰链-01"), dwg = Path.Combine(dir, "铰链-01.dwg"), dxf = Path.Combine(dir, "铰链-01.dxf");
+            Directory.CreateDirectory(dir);
+            File.WriteAllBytes(dwg, _f.Block2d);
+            string oldPf = Environment.GetEnvironmentVariable("ProgramFiles");
+            Environment.SetEnvironmentVariable("ProgramFiles", pf);
+            try { Assert.True(ThumbRegen.DwgToDxf(dwg, dxf, out string msg), msg); }
+            finally { Environment.SetEnvironmentVariable("ProgramFiles", oldPf); }
+            Assert.Equal(_f.Block2d, File.ReadAllBytes(dxf));
+        }
+
         [Fact]
         public async Task UpdateCheckDownloadsAndStagesTheBundle()
         {

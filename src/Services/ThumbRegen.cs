@@ -158,7 +158,7 @@ namespace Peltaren.Services
             sb.AppendLine("(write-line \"DONE\" fp)");
             sb.AppendLine("(close fp)");
             sb.AppendLine("(princ)");
-            File.WriteAllText(scr, sb.ToString(), System.Text.Encoding.ASCII);
+            File.WriteAllText(scr, sb.ToString(), System.Text.Encoding.Default);
 
             try
             {
