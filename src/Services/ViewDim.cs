@@ -493,7 +493,7 @@ namespace Peltaren.Services
                     if (ch.Inside) continue;
                     // Uses the staggered position of short-segment chains so the outline also
                     // clears the outer tier.
-                    double reach = Math.Max(ch.LineAt, ChainReach(ch, th));
+                    double reach = Math.Min(ch.LineAt, ChainReach(ch, th));
                     if (ch.Horizontal)
                     {
                         if (reach < cp.Bb.MinY)
@@ -815,7 +815,7 @@ namespace Peltaren.Services
                     sb.Append("\n   ⚠ 有 ").Append(SlotLegacy).Append(" 条槽记录是**老格式**（`SLOT1`），本版记录格式已升到 `SLOT2`（多了「通槽」标志）→ 已全部忽略不标。")
                       .Append("\n      补救：把那批槽**重挖一遍**即可自动补成新格式（同一把刀、同一套余量 ⇒ 几何一模一样，不会重复记）。");
                 int skipped = 0;
-                foreach (string s in Skips) if (s.StartsWith("孔", StringComparison.Ordinal)) skipped++;
+                foreach (string s in Skips) if (s.StartsWith("孔", StringComparison.Ordinal) && !s.StartsWith("孔位链", StringComparison.Ordinal)) skipped++;
                 if (skipped > 0) sb.Append("\n   ⚠ 有 ").Append(skipped).Append(" 个孔没进任何视图（没有正对它的正交视图），孔位没标");
                 if (Skips.Count > 0)
                 {
