@@ -246,7 +246,13 @@ namespace Peltaren.Services
             int v = (int)Math.Round(mm * 100);
             if (v < (int)LineWeight.LineWeight000) return LineWeight.ByLayer;
             if (v > (int)LineWeight.LineWeight211) v = (int)LineWeight.LineWeight211;
-            return (LineWeight)v;
+            int best = (int)LineWeight.LineWeight000;
+            foreach (LineWeight lw in Enum.GetValues(typeof(LineWeight)))
+            {
+                int w = (int)lw;
+                if (w >= 0 && Math.Abs(w - v) < Math.Abs(best - v)) best = w;
+            }
+            return (LineWeight)best;
         }
     }
 }

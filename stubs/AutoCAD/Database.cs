@@ -51,7 +51,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum DxfCode { Operator = -4, Start = 0, Text = 1, ExtendedDataAsciiString = 1000, ExtendedDataRegAppName = 1001 }
     public enum DwgVersion { AC1032 = 33, Current = 33 }
     public enum DuplicateRecordCloning { Ignore = 1, Replace = 2 }
-    public enum LineWeight { LineWeight000 = 0, LineWeight009 = 9, LineWeight211 = 211, ByLayer = -1, ByBlock = -2, ByLineWeightDefault = -3 }
+    public enum LineWeight
+    {
+        LineWeight000 = 0, LineWeight005 = 5, LineWeight009 = 9, LineWeight013 = 13, LineWeight015 = 15, LineWeight018 = 18,
+        LineWeight020 = 20, LineWeight025 = 25, LineWeight030 = 30, LineWeight035 = 35, LineWeight040 = 40, LineWeight050 = 50,
+        LineWeight053 = 53, LineWeight060 = 60, LineWeight070 = 70, LineWeight080 = 80, LineWeight090 = 90, LineWeight100 = 100,
+        LineWeight106 = 106, LineWeight120 = 120, LineWeight140 = 140, LineWeight158 = 158, LineWeight200 = 200, LineWeight211 = 211,
+        ByLayer = -1, ByBlock = -2, ByLineWeightDefault = -3
+    }
     public enum UnitsValue { Millimeters = 4 }
 
     public struct Handle : IEquatable<Handle>
