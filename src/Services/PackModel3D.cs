@@ -471,17 +471,17 @@ namespace Peltaren.Services
             }
 
             // 护角/EVA 块数：上下泡沫之间有高度时，每角护角 1~2 块、EVA 按边长 0~2 块
-            bool rogad = b.InnerH - FoamOf(b, Kind.BottomFoam) - FoamOf(b, Kind.TopFoam) > Eps;
+            bool hasMidHeight = b.InnerH - FoamOf(b, Kind.BottomFoam) - FoamOf(b, Kind.TopFoam) > Eps;
             double eG = b.PackCornerArmW - b.PackCornerThk;   // 护角腿宽 − 护角厚
             int wantC = 0, wantE = 0;
-            if (rogad && b.PackCornerThk > Eps)
+            if (hasMidHeight && b.PackCornerThk > Eps)
             {
                 wantC += 4;
                 // The second set of four corner pieces exists only when the arm is wider than the
                 // guard thickness, matching vArmW in Build.
                 if (eG > Eps) wantC += 4;
             }
-            if (rogad && b.PackEvaThk > Eps)
+            if (hasMidHeight && b.PackEvaThk > Eps)
             {
                 if (b.PackEvaLen2 > Eps) wantE += 4;
                 if (b.PackEvaLen1 > Eps) wantE += 4;
@@ -492,7 +492,7 @@ namespace Peltaren.Services
                 bad.Add(string.Format("纸护角块数 {0} ≠ 期望 {1}（四角 × 每根块数）", haveC, wantC));
             if (haveE != wantE)
                 bad.Add(string.Format("EVA 块数 {0} ≠ 期望 {1}（四角 × 每角 2 块）", haveE, wantE));
-            if (rogad)
+            if (hasMidHeight)
             {
                 double yBot = b.CavityZ0 + FoamOf(b, Kind.BottomFoam);   // 箱底泡沫顶面
                 double yTop = b.CavityZ1 - FoamOf(b, Kind.TopFoam);      // 箱面泡沫底面
