@@ -462,9 +462,9 @@ public static class PackLayout
             if (area > L * W + Eps) return gi;             // 面积不够
             var probe = new Layer { Index = gi + 1 };
             probe.Height = bucket.Max(x => x.P.T);
-            int nuk = 0;
+            int slivers = 0;
             // Foams are skipped because only the placed count matters.
-            if (PackLayer(probe, bucket, L, W, opt, ref nuk, false).Count != bucket.Count) return gi;
+            if (PackLayer(probe, bucket, L, W, opt, ref slivers, false).Count != bucket.Count) return gi;
         }
         return -1;
     }
