@@ -82,10 +82,10 @@ namespace Peltaren.Services
             r.ChordSmall = 2.0 * r.RSmall * Math.Sin(sweepRad / 2.0);
 
             double dR = r.RBig - r.RSmall;                 // Δr(中面半径差)
-            const double chenIgnore = 1e-9;
+            const double cylinderTol = 1e-9;
             // Below 1e-9 the apex radius H0·R/ΔR would blow up, so the part is unrolled as a
             // rectangle. In that case the lap is added to the width instead of to the angle.
-            if (dR < chenIgnore)
+            if (dR < cylinderTol)
             {
                 // 能力 C：圆柱直通分支 —— unwrapped = π·D·(sweep/360)+搭接, stacked = H
                 r.IsCylinder = true;
