@@ -568,9 +568,9 @@ namespace Peltaren.Services
                 {
                     Block m = b.Blocks[i];
                     if (m.Kind != Kind.Corner) continue;
-                    bool aloX = Math.Abs(m.X - b.CavityX0) <= ZEps || Math.Abs(m.MaxX - b.CavityX1) <= ZEps;
-                    bool aloY = Math.Abs(m.Y - b.CavityY0) <= ZEps || Math.Abs(m.MaxY - b.CavityY1) <= ZEps;
-                    if (!aloX && !aloY)
+                    bool atWallX = Math.Abs(m.X - b.CavityX0) <= ZEps || Math.Abs(m.MaxX - b.CavityX1) <= ZEps;
+                    bool atWallY = Math.Abs(m.Y - b.CavityY0) <= ZEps || Math.Abs(m.MaxY - b.CavityY1) <= ZEps;
+                    if (!atWallX && !atWallY)
                         bad.Add(string.Format("纸护角没贴住纸箱内壁：X[{0:0.###},{1:0.###}] Y[{2:0.###},{3:0.###}]（腔壁 X[{4:0.###},{5:0.###}] Y[{6:0.###},{7:0.###}]）",
                             m.X, m.MaxX, m.Y, m.MaxY, b.CavityX0, b.CavityX1, b.CavityY0, b.CavityY1));
                 }
