@@ -1531,7 +1531,7 @@ namespace Peltaren.Services
             Func<Point2d, double> along = p => horizontal ? p.X : p.Y;
             Func<Point2d, double> rep = p => horizontal ? p.Y : p.X;
             double lo = horizontal ? bb.MinX : bb.MinY, hi = horizontal ? bb.MaxX : bb.MaxY;
-            double alloMin = horizontal ? bb.MinY : bb.MinX, alloMax = horizontal ? bb.MaxY : bb.MaxX;
+            double crossMin = horizontal ? bb.MinY : bb.MinX, crossMax = horizontal ? bb.MaxY : bb.MaxX;
             List<KeyValuePair<double, List<Point2d>>> bands = new List<KeyValuePair<double, List<Point2d>>>();
             foreach (KeyValuePair<ViewMarker.HoleSnap, Point2d> pr in cp.Pairs)
             {
@@ -1583,7 +1583,7 @@ namespace Peltaren.Services
                 {
                     Horizontal = horizontal,
                     Stations = all,
-                    AnchorAt = (alloMin + alloMax) * 0.5,
+                    AnchorAt = (crossMin + crossMax) * 0.5,
                     Tag = (horizontal ? "行" : "列") + "（整板合并）"
                 };
                 PickChainLine(cp, horizontal, ch.AnchorAt, th, false, out ch.LineAt, out ch.Inside);
