@@ -416,7 +416,7 @@ namespace Peltaren.Services
             {
                 // Entries with another type code or a non-string value are skipped, not treated as
                 // errors.
-                if ((int)tv.TypeCode != (int)DxfCode.ExtendedDataAsciiString || !(tv.Value is string s)) continue;
+                if (tv.TypeCode != (int)DxfCode.ExtendedDataAsciiString || !(tv.Value is string s)) continue;
                 string[] f = s.Split('|');
                 // A string with no '|' is kept only as the first head. The stamp itself splits
                 // into two fields, and its first field matches no case below, so it falls through.
