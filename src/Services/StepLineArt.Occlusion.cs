@@ -127,10 +127,10 @@ namespace Peltaren.Services
                         if (br == null) continue;
                         ObjectId btrId = br.BlockTableRecord;
                         string hostLayer = br.Layer ?? "";
-                        ((DBObject)br).Erase();
+                        br.Erase();
                         var btr = tr.GetObject(btrId, OpenMode.ForWrite, false) as BlockTableRecord;
                         if (btr != null && (btr.Name ?? "").StartsWith("*", StringComparison.Ordinal))
-                            ((DBObject)btr).Erase();
+                            btr.Erase();
                         // Helper PH layers are switched off rather than deleted.
                         if (hostLayer.StartsWith("PH", StringComparison.OrdinalIgnoreCase))
                         {
