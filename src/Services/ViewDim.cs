@@ -247,8 +247,7 @@ namespace Peltaren.Services
             // Distance from a view edge to the outside of its outline dimension, in text heights.
             // With default tunables (each step 2.15625) and chainEstimate 1.5: 2.15625 + 1.078125
             // + 2 + 2.15625 + 0.5 = 7.890625. Estimates below 1 count as one chain.
-            double neededK = ChainOutK + ChainStepK * (extraChains - 1.0) + TextEscapeK + LevelStepK + 0.5;
-            return neededK;
+            return ChainOutK + ChainStepK * (extraChains - 1.0) + TextEscapeK + LevelStepK + 0.5;
         }
 
         public static double BandKOutOfViews(double chainEstimate = 1.5, double marginK = 6.0)
