@@ -337,7 +337,6 @@ namespace Peltaren.Services
             }
             double halfW = TextHalfW(text);
             double halfH = 11.0;
-            const double gap = 7.0;  // 字与板身之间的间距
 
             for (int si = 0; si < 8; si++)
             {
@@ -346,7 +345,7 @@ namespace Peltaren.Services
                 // axis, plus the 7 gap, plus half the text (half height when |uy| > 0.5, else half
                 // width). For box 100×40 (bw 50, bh 20) and direction (0,1): d = 20 + 7 + 11 = 38.
                 double d = Math.Max(Math.Abs(ux) * bw, Math.Abs(uy) * bh)
-                         + gap + (Math.Abs(uy) > 0.5 ? halfH : halfW);
+                         + HwLetterGap + (Math.Abs(uy) > 0.5 ? halfH : halfW);
                 double tx = px + ux * d, ty = py + uy * d;
                 // With no segments to avoid, the first direction is always taken.
                 if (segs == null || segs.Count == 0) return new[] { tx, ty };
@@ -368,7 +367,7 @@ namespace Peltaren.Services
             }
             // Same as the straight-up case of PickSpot: half box height, plus gap 7, plus half
             // text height 11.
-            return new[] { px, py + bh + 7.0 + 11.0 };
+            return new[] { px, py + bh + HwLetterGap + 11.0 };
         }
 
         /// <summary>矩形与任一线段是否相交（先比外包盒，再 Liang-Barsky 裁剪）。</summary>
