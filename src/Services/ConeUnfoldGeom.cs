@@ -36,7 +36,7 @@ namespace Peltaren.Services
             public double ChordBig;    // 大端弦长 = 2·R_big·sin(sweep/2)
             public double ChordSmall;  // 小端弦长 = 2·R_small·sin(sweep/2)
 
-            // 能力 C 圆柱直通分支（ΔD≡0）：RhoOuter/RhoInner=∞,AngleDeg=0,ArcOuter/ArcInner=周长·(sweep/360),
+            // 圆柱直通分支（ΔD≡0）：RhoOuter/RhoInner=∞,AngleDeg=0,ArcOuter/ArcInner=周长·(sweep/360),
             // RectWidth = π·D·(sweep/360)+搭接, RectHeight = H
             public bool IsCylinder;
             public double RectWidth;   // π·D·(sweepDeg/360) + 搭接余量（退化时）
@@ -87,7 +87,7 @@ namespace Peltaren.Services
             // rectangle. In that case the lap is added to the width instead of to the angle.
             if (dR < cylinderTol)
             {
-                // 能力 C：圆柱直通分支 —— unwrapped = π·D·(sweep/360)+搭接, stacked = H
+                // 圆柱直通分支 —— unwrapped = π·D·(sweep/360)+搭接, stacked = H
                 r.IsCylinder = true;
                 r.Busbar = H;                              // H0 = H
                 r.RectWidth = r.CircBig * (sweepDeg / 360.0) + lap;
@@ -111,7 +111,7 @@ namespace Peltaren.Services
             double rhoInner = rhoOuter - H0;                 // ρ2 = ρ1 - H0
             double thetaRaw = sweepRad * dR / H0;            // 不含搭接 θ = sweepRad·L/H0
             double theta = thetaRaw;
-            // 能力 A：搭接扩弧 —— θ' = θ + lap/ρ1
+            // 搭接扩弧 —— θ' = θ + lap/ρ1
             if (lap > 0) theta += lap / rhoOuter;
 
             r.Busbar = H0;
