@@ -8,9 +8,9 @@ using Autodesk.AutoCAD.Runtime;
 namespace Peltaren.Services
 {
     /// <summary>
-    /// 安装顺序演示（新流程：模型 + 表 + 临时演示图形 + 单步 NEXT + BACK + CLEAR）。
+    /// 安装顺序演示（流程：模型 + 表 + 临时演示图形 + 单步 NEXT + BACK + CLEAR）。
     ///
-    ///  规则（按需求）：
+    ///  规则：
     ///   · 第一步的板 + 全部五金：建模型（Step=1 的板 + COMP），拼装位，在图纸上随便
     ///     摆开（不用阵列、也不用“我先接组成排队队形”）
     ///   · 第二步起：原模型板 + 它自己的五金：每步各平移 6cm（比“能拆开”的间隔大）
