@@ -230,7 +230,7 @@ namespace Peltaren.Services
                     {
                         if (StepIndexOf(t.TextString) > 0)
                         {
-                            double gm2 = t.Height * 1.5;
+                            double minOff = t.Height * 1.5;
                             double tx = tagAnchor.X, ty = tagAnchor.Y, tz = tagAnchor.Z;
                             if (hasBox)
                             {
@@ -239,7 +239,7 @@ namespace Peltaren.Services
                                 // than 1.5 text heights. For example, a span of 1000 gives 400;
                                 // with height 20 the minimum is 30.
                                 double off = span * 0.40;
-                                if (off < gm2) off = gm2;
+                                if (off < minOff) off = minOff;
                                 tx = (bMn.X + bMx.X) / 2.0;
                                 ty = bMn.Y - off;
                                 tz = (bMn.Z + bMx.Z) / 2.0;
