@@ -20,7 +20,7 @@ namespace Peltaren.Palette
     /// </summary>
     public partial class StepPanel : UserControl
     {
-        #region q1080e — 前置步骤开关
+        #region 前置步骤开关
 
         /// <summary>「分步出图」那张卡底下的□ 行：开关本身 + 一句白话 + ⓘ 逐条说明。</summary>
         private FrameworkElement BuildPreStepRow()
@@ -143,7 +143,7 @@ namespace Peltaren.Palette
         }
         #endregion
 
-        #region q1025h — 选款：搬到「五金定义」面板，这里只剩一句说明
+        #region 选款：搬到「五金定义」面板，这里只剩一句说明
 
         /// <summary>选款这一行：只显示当前用哪一款，右边的按钮打开五金定义面板。</summary>
         private FrameworkElement BuildHwPickNoteRow()
@@ -185,13 +185,13 @@ namespace Peltaren.Palette
                 string t = HwPickStore.Describe(HwPartLibrary.RoleReady);
                 var stale = HwPickStore.SelectedButNotReady();
                 if (stale.Count > 0)
-                    t += "（其中 " + string.Join("、", stale.ToArray()) + " 这版还生成不了）";   // q1024d：选了但这版生成不了
+                    t += "（其中 " + string.Join("、", stale.ToArray()) + " 这版还生成不了）";   // 选了但这版生成不了
                 _hwPickNote.Text = t;
             }
             catch { }
         }
 
-        /// <summary>q1025h：打开五金定义面板 —— 选款 ＋ 选板 ＋ 回填五金 都在那一块面板里。</summary>
+        /// <summary>打开五金定义面板 —— 选款 ＋ 选板 ＋ 回填五金 都在那一块面板里。</summary>
         private void OpenHwDefinePanel()
         {
             try
@@ -205,10 +205,10 @@ namespace Peltaren.Palette
         private HwPartLibrary.Pick ReadHwPick() => HwPickStore.Read();
         #endregion
 
-        #region q1000c — 调序条（做在板上，不再指路走设置页）
+        #region 调序条（做在板上，不再指路走设置页）
 
         /// <summary>
-        /// q1000c：「换序 / 插入」原先做在「设置 → 设计」页里，那只是
+        /// 「换序 / 插入」原先做在「设置 → 设计」页里，那只是
         /// 一次「点击 → 新开一页」的**指路**。分步出图必定会有板不合装配师预期、
         /// 必定要换顺序，要他每换一次序跑回设置页再跳一次，是反直觉的。
         /// 现在做在这里，作用于下面那张**同份**表格。
@@ -348,7 +348,7 @@ namespace Peltaren.Palette
             b.Click += (s, e) => { try { onClick?.Invoke(); } catch { } };
             return b;
         }
-        /// <summary>q1045：干活的按钮（调序 / 诊断 / 预览 等）—— 收进 _actBtns，
+        /// <summary>干活的按钮（调序 / 诊断 / 预览 等）—— 收进 _actBtns，
         /// 有命令在跑的时候一起锁掉，免得「撞命令」。</summary>
         private Button MakeActBtn(string text, double width, Action onClick)
         {
@@ -380,7 +380,7 @@ namespace Peltaren.Palette
                     return;
                 }
                 List<StepAssembly.StepMark> done = StepAssembly.ScanStepsOnDrawing(doc.Database);
-                // q1067a：读数只用**独立读取**（不碰命令壳里那份共享缓存、不写回）。
+                // 读数只用**独立读取**（不碰命令壳里那份共享缓存、不写回）。
                 StepPlanData fileData = StepPlan.LoadStandalone(doc.Database);
                 // A non-empty LastReadError marks the table as unreadable; in that case only steps
                 // found on the drawing are listed and the file data is ignored.
@@ -410,7 +410,7 @@ namespace Peltaren.Palette
                         {
                             v.Plan = true;
                             if (v.Keys.Length == 0) v.Keys = keys;
-                            if (v.Note.Length == 0) v.Note = r.Note ?? "";   // q1068c：图上没有备注信息 ⇒ 读表
+                            if (v.Note.Length == 0) v.Note = r.Note ?? "";   // 图上没有备注信息 ⇒ 读表
                         }
                         else byNo[r.No] = new StepView { No = r.No, Keys = keys, Plan = true, Note = r.Note ?? "" };
                     }
@@ -454,7 +454,7 @@ namespace Peltaren.Palette
                     v.Pos = i + 1;
                     // A blank row is a planned, undrawn step with no keys, such as the empty slot
                     // left by Insert.
-                    v.Blank = v.Plan && !v.Done && string.IsNullOrEmpty(v.Keys);   // q1076
+                    v.Blank = v.Plan && !v.Done && string.IsNullOrEmpty(v.Keys);
                     _tblHost.Children.Add(MakeStepRow(v));
                 }
                 MarkStepRows();
@@ -467,7 +467,7 @@ namespace Peltaren.Palette
             }
         }
 
-        /// <summary>q1067a：「转 X / 转 Y」：每点一次把这一步整体转 90°，
+        /// <summary>「转 X / 转 Y」：每点一次把这一步整体转 90°，
         /// 连点回原位。</summary>
         /// <param name="axisName">图纸上的旋转轴（供人读）。</param>
         /// <param name="whichEdge">转的是哪一条折线（供人读）。</param>
@@ -486,7 +486,7 @@ namespace Peltaren.Palette
                 : "图上还没有第 " + v.No + " 步的产物 —— 按下去只会告诉你这件事，不会发命令、也不会写坏任何东西。";
             // Flip buttons are kept in _rowBtns so they are locked along with the other row
             // buttons during generate/retry.
-            _rowBtns.Add(b);            // q1060c：生成/重试时连二排一起锁
+            _rowBtns.Add(b);            // 生成/重试时连二排一起锁
             return b;
         }
         #endregion
