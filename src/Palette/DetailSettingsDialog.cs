@@ -49,7 +49,7 @@ namespace Peltaren.Palette
 
         private void BuildUi()
         {
-            Background = LorvitorPaletteKit.Br("#212830");
+            Background = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexBg);
 
             var rootGrid = new Grid();
             rootGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -109,7 +109,7 @@ namespace Peltaren.Palette
                 Text = "只作用于区域放大自己画的虚线（连接线 + 边框）；不动图纸的全局线型比例。",
                 FontSize = 11,
                 TextWrapping = TextWrapping.Wrap,
-                Foreground = LorvitorPaletteKit.Br("#9AA5B0"),
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim),
                 Margin = new Thickness(1, 3, 0, 0),
             });
 
@@ -122,7 +122,7 @@ namespace Peltaren.Palette
             _cvHost = new Border
             {
                 Background = LorvitorPaletteKit.Br("#1E2530"),
-                BorderBrush = LorvitorPaletteKit.Br("#3A4450"),
+                BorderBrush = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexBorder),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(6),
                 Padding = new Thickness(0),
@@ -134,7 +134,7 @@ namespace Peltaren.Palette
             _tbPreviewLabel = new TextBlock
             {
                 FontSize = 11.5,
-                Foreground = LorvitorPaletteKit.Br("#9AA5B0"),
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim),
                 Margin = new Thickness(1, 4, 0, 0),
             };
             sp.Children.Add(_tbPreviewLabel);
@@ -144,7 +144,7 @@ namespace Peltaren.Palette
                 Text = "★ 设置只对之后新做的放大图生效（已有的连接线不会被动改动）。",
                 FontSize = 11,
                 TextWrapping = TextWrapping.Wrap,
-                Foreground = LorvitorPaletteKit.Br("#9AA5B0"),
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim),
                 Margin = new Thickness(0, 8, 0, 0),
             });
 
@@ -164,7 +164,7 @@ namespace Peltaren.Palette
             _tbSaved = new TextBlock
             {
                 FontSize = 11.5,
-                Foreground = LorvitorPaletteKit.Br("#9AA5B0"),
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim),
                 Margin = new Thickness(14, 2, 16, 10),
                 Text = "改动会立刻保存 —— 直接关掉本面板即可",
             };
@@ -182,7 +182,7 @@ namespace Peltaren.Palette
             {
                 Content = text,
                 IsChecked = init,
-                Foreground = LorvitorPaletteKit.Br("#E6EDF3"),
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText),
                 FontSize = 12.0,
                 Margin = new Thickness(2, 4, 0, 2),
                 VerticalContentAlignment = VerticalAlignment.Center,
@@ -314,14 +314,14 @@ namespace Peltaren.Palette
                 Width = 64,
                 Height = 24,
                 FontSize = 12,
-                Foreground = LorvitorPaletteKit.Br("#E6EDF3"),
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText),
                 Background = LorvitorPaletteKit.Br("#1E2530"),
-                BorderBrush = LorvitorPaletteKit.Br("#3A4450"),
+                BorderBrush = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexBorder),
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(4, 0, 4, 0),
                 Margin = new Thickness(5, 0, 5, 0),
                 VerticalContentAlignment = VerticalAlignment.Center,
-                CaretBrush = LorvitorPaletteKit.Br("#E6EDF3"),
+                CaretBrush = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText),
                 ToolTip = LorvitorPaletteKit.MakeTip(tip),
             };
             // The value is committed both on losing focus and on Enter. Either way it runs through
@@ -346,7 +346,7 @@ namespace Peltaren.Palette
             {
                 Text = "倍",
                 FontSize = 12,
-                Foreground = LorvitorPaletteKit.Br("#9AA5B0"),
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim),
                 Margin = new Thickness(7, 0, 0, 0),
                 VerticalAlignment = VerticalAlignment.Center,
             });
@@ -368,9 +368,9 @@ namespace Peltaren.Palette
                 Width = w,
                 Height = 24,
                 FontSize = 12,
-                Foreground = LorvitorPaletteKit.Br("#E6EDF3"),
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText),
                 Background = LorvitorPaletteKit.Br("#1E2530"),
-                BorderBrush = LorvitorPaletteKit.Br("#3A4450"),
+                BorderBrush = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexBorder),
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(0),
                 Cursor = System.Windows.Input.Cursors.Hand,
@@ -383,11 +383,11 @@ namespace Peltaren.Palette
             }
             b.MouseEnter += (_, __) =>
             {
-                try { b.BorderBrush = LorvitorPaletteKit.Br("#2DD4BF"); } catch { }
+                try { b.BorderBrush = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexAccent); } catch { }
             };
             b.MouseLeave += (_, __) =>
             {
-                try { b.BorderBrush = LorvitorPaletteKit.Br("#3A4450"); } catch { }
+                try { b.BorderBrush = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexBorder); } catch { }
             };
             return b;
         }
@@ -422,8 +422,8 @@ namespace Peltaren.Palette
                 // stored 10 plus a note.
                 var visK = Math.Min(Math.Max(rawK, PvKMin), PvKMax);
 
-                var fg = LorvitorPaletteKit.Br("#E6EDF3");
-                var thin = LorvitorPaletteKit.Br("#9AA5B0");
+                var fg = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText);
+                var thin = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim);
 
                 // 两个圆（原圆小，放大框大），让两块虚线（连接线 + 边框）都看得出来
                 const double cyCircle = PvCy;

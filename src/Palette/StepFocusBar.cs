@@ -78,7 +78,7 @@ namespace Peltaren.Palette {
         private void EnsureWindow() {
             if (_w != null) return;
             _cap = new TextBlock {
-                Text = "", FontSize = 11, Foreground = LorvitorPaletteKit.Br("#9AA5B0"),
+                Text = "", FontSize = 11, Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim),
                 VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(2, 0, 6, 0)
             };
             StackPanel bar = new StackPanel { Orientation = Orientation.Horizontal };
@@ -92,8 +92,8 @@ namespace Peltaren.Palette {
             _sepBox = new TextBox {
                 Width = 58, FontSize = 11, Padding = new Thickness(2, 1, 2, 1), Margin = new Thickness(2, 0, 2, 0),
                 TextAlignment = System.Windows.TextAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center,
-                Foreground = LorvitorPaletteKit.Br("#E6EDF3"), Background = LorvitorPaletteKit.Br("#1E2530"),
-                BorderBrush = LorvitorPaletteKit.Br("#3A4450"), BorderThickness = new Thickness(1),
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText), Background = LorvitorPaletteKit.Br("#1E2530"),
+                BorderBrush = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexBorder), BorderThickness = new Thickness(1),
                 ToolTip = "这一步的板件让开距离（mm）。改完按回车、或点到别处就立刻按新距离重做这一步。\n下限 1mm；留空 / 看不懂的数字会退回原值，图上什么都不动。",
                 Focusable = true
             };
@@ -111,7 +111,7 @@ namespace Peltaren.Palette {
             bar.Children.Add(MkBtn("×", "收起这条悬浮条（原面板行末的按钮一个都没少，随时还能用）", "close"));
 
             _root = new Border {
-                Background = LorvitorPaletteKit.Br("#212830"), BorderBrush = LorvitorPaletteKit.Br("#2DD4BF"),
+                Background = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexBg), BorderBrush = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexAccent),
                 BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(4),
                 Padding = new Thickness(6, 3, 4, 3), Opacity = 0.96
             };
@@ -152,8 +152,8 @@ namespace Peltaren.Palette {
         private Button MkBtn(string text, string tip, string kind) {
             Button b = new Button {
                 Content = text, FontSize = 11, Padding = new Thickness(7, 2, 7, 2), Margin = new Thickness(2, 0, 2, 0),
-                MinWidth = 0, Foreground = LorvitorPaletteKit.Br("#E6EDF3"), Background = LorvitorPaletteKit.Br("#1E2530"),
-                BorderBrush = LorvitorPaletteKit.Br("#3A4450"), BorderThickness = new Thickness(1),
+                MinWidth = 0, Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText), Background = LorvitorPaletteKit.Br("#1E2530"),
+                BorderBrush = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexBorder), BorderThickness = new Thickness(1),
                 ToolTip = tip, Cursor = System.Windows.Input.Cursors.Hand, Focusable = false
             };
             b.Click += (s, e) => {

@@ -208,7 +208,7 @@ namespace Peltaren.Palette
             Wc.Border bar = new Wc.Border
             {
                 Width = 3,
-                Background = LorvitorPaletteKit.Br("#2DD4BF"),
+                Background = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexAccent),
                 Visibility = System.Windows.Visibility.Collapsed,
                 Margin = new System.Windows.Thickness(0, 1, 0, 1)
             };
@@ -217,7 +217,7 @@ namespace Peltaren.Palette
                 Text = r.Key,
                 FontSize = 11.5,
                 FontWeight = System.Windows.FontWeights.Normal,
-                Foreground = LorvitorPaletteKit.Br("#E6EDF3"),
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText),
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
                 VerticalAlignment = System.Windows.VerticalAlignment.Center
             };
@@ -226,7 +226,7 @@ namespace Peltaren.Palette
             {
                 Text = detail,
                 FontSize = 11.5,
-                Foreground = LorvitorPaletteKit.Br("#9AA5B0"),
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim),
                 TextTrimming = System.Windows.TextTrimming.CharacterEllipsis,
                 VerticalAlignment = System.Windows.VerticalAlignment.Center
             };

@@ -59,7 +59,7 @@ namespace Peltaren.Palette
             ghost.Children.Add(new System.Windows.Shapes.Rectangle
             {
                 Width = Math.Max(0, _dragRowW - 1), Height = Math.Max(0, _dragRowH - 1),
-                Stroke = LorvitorPaletteKit.Br("#2DD4BF"), StrokeThickness = 1, StrokeDashArray = new DoubleCollection { 3, 2 },
+                Stroke = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexAccent), StrokeThickness = 1, StrokeDashArray = new DoubleCollection { 3, 2 },
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
                 VerticalAlignment = System.Windows.VerticalAlignment.Top,
             });
@@ -310,14 +310,14 @@ namespace Peltaren.Palette
                     ResizeMode = ResizeMode.NoResize,
                     WindowStartupLocation = WindowStartupLocation.CenterScreen,
                     ShowInTaskbar = false,
-                    Background = LorvitorPaletteKit.Br("#212830"),
+                    Background = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexBg),
                     FontFamily = new System.Windows.Media.FontFamily("Microsoft YaHei UI, Segoe UI, Arial"),
                 };
                 var root = new StackPanel { Margin = new Thickness(14, 12, 14, 12) };
                 root.Children.Add(new TextBlock
                 {
                     Text = "第 " + no + " 步 · 装哪几件",
-                    FontSize = 12.5, FontWeight = FontWeights.Bold, Foreground = LorvitorPaletteKit.Br("#E6EDF3"),
+                    FontSize = 12.5, FontWeight = FontWeights.Bold, Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText),
                 });
                 root.Children.Add(new TextBlock
                 {
@@ -325,7 +325,7 @@ namespace Peltaren.Palette
                          + (multiKeys > 0 ? "（同号多块时只挑一块）" : "")
                          + "。\n勾选只写进步骤表（跟着 dwg 走），图上不加标记、不显示。",
                     FontSize = 11, Margin = new Thickness(0, 4, 0, 8),
-                    Foreground = LorvitorPaletteKit.Br("#9AA5B0"), TextWrapping = System.Windows.TextWrapping.Wrap,
+                    Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim), TextWrapping = System.Windows.TextWrapping.Wrap,
                 });
                 var box = new StackPanel();
                 var order = new List<string>();
@@ -346,7 +346,7 @@ namespace Peltaren.Palette
                     {
                         Text = "「" + k + "」图上 " + grp.Count + " 块" + (grp.Count > 1 ? " —— 勾要装的那几件：" : "（只有一块）"),
                         FontSize = 11.5, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 8, 0, 3),
-                        Foreground = LorvitorPaletteKit.Br("#E6EDF3"),
+                        Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText),
                     });
                     foreach (var p in grp)
                     {
@@ -354,7 +354,7 @@ namespace Peltaren.Palette
                         {
                             Content = "件 " + p.Index + "/" + p.Count + "　句柄 " + (p.Handle.Length > 0 ? p.Handle : "(读不到)") + "　中心 X=" + StepPanel.Num(p.Cx) + " Y=" + StepPanel.Num(p.Cy),
                             IsChecked = p.Checked, FontSize = 11.5, Margin = new Thickness(10, 2, 0, 2),
-                            Foreground = LorvitorPaletteKit.Br("#E6EDF3"), Tag = p,
+                            Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText), Tag = p,
                         };
                         boxes.Add(cb);
                         box.Children.Add(cb);
@@ -364,7 +364,7 @@ namespace Peltaren.Palette
                 _state = new TextBlock
                 {
                     Text = "改完按「确 定」。", FontSize = 11, Margin = new Thickness(0, 8, 0, 6),
-                    TextWrapping = System.Windows.TextWrapping.Wrap, Foreground = LorvitorPaletteKit.Br("#9AA5B0"),
+                    TextWrapping = System.Windows.TextWrapping.Wrap, Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim),
                 };
                 root.Children.Add(_state);
                 var opt = new StackPanel
@@ -446,7 +446,7 @@ namespace Peltaren.Palette
                     ResizeMode = ResizeMode.NoResize,
                     WindowStartupLocation = WindowStartupLocation.CenterScreen,
                     ShowInTaskbar = false,
-                    Background = LorvitorPaletteKit.Br("#212830"),
+                    Background = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexBg),
                     FontFamily = new System.Windows.Media.FontFamily("Microsoft YaHei UI, Segoe UI, Arial"),
                 };
                 var root = new StackPanel { Margin = new Thickness(14, 12, 14, 12) };
@@ -454,13 +454,13 @@ namespace Peltaren.Palette
                 {
                     Text = "给第 " + no + " 步单独设参数 —— 框里留空 = 跟全局走。",
                     FontSize = 12.5, FontWeight = FontWeights.Bold,
-                    TextWrapping = System.Windows.TextWrapping.Wrap, Foreground = LorvitorPaletteKit.Br("#E6EDF3"),
+                    TextWrapping = System.Windows.TextWrapping.Wrap, Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText),
                 });
                 root.Children.Add(new TextBlock
                 {
                     Text = "只影响这一步。分离距离 / 步骤间距 / 虚线周期 在生成这一步时用；行距 / 留白 / 标记间距 在出线稿时用。存进图纸（键 LORVITOR_STEPPLAN），换电脑跟着 dwg 走。",
                     FontSize = 11, Margin = new Thickness(0, 4, 0, 8),
-                    TextWrapping = System.Windows.TextWrapping.Wrap, Foreground = LorvitorPaletteKit.Br("#9AA5B0"),
+                    TextWrapping = System.Windows.TextWrapping.Wrap, Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim),
                 });
                 // The last four slots start at 0 (empty box, following global) because the row
                 // values for them are not read here.
@@ -483,7 +483,7 @@ namespace Peltaren.Palette
                 _state = new TextBlock
                 {
                     FontSize = 11, Margin = new Thickness(0, 10, 0, 0),
-                    TextWrapping = System.Windows.TextWrapping.Wrap, Foreground = LorvitorPaletteKit.Br("#9AA5B0"),
+                    TextWrapping = System.Windows.TextWrapping.Wrap, Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim),
                     Text = "改完按「确 定」；框里留空的那几项 = 这一步跟全局走。",
                 };
                 root.Children.Add(_state);
@@ -505,12 +505,12 @@ namespace Peltaren.Palette
                 panel.Children.Add(new TextBlock
                 {
                     Text = PNames[i], Width = 100, FontSize = 12, VerticalAlignment = VerticalAlignment.Center,
-                    Foreground = LorvitorPaletteKit.Br("#E6EDF3"),
+                    Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText),
                 });
                 var box = new TextBox
                 {
                     Width = 64, FontSize = 12, Background = LorvitorPaletteKit.Br("#1E2530"),
-                    Foreground = LorvitorPaletteKit.Br("#E6EDF3"), BorderBrush = LorvitorPaletteKit.Br("#3A4450"),
+                    Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText), BorderBrush = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexBorder),
                     BorderThickness = new Thickness(1), VerticalContentAlignment = VerticalAlignment.Center,
                     Text = cur > 0 ? StepPanel.Num(cur) : "",
                 };
@@ -518,13 +518,13 @@ namespace Peltaren.Palette
                 panel.Children.Add(box);
                 panel.Children.Add(new TextBlock  // lint:allow-raw
                 {
-                    Text = "mm", FontSize = 11, Margin = new Thickness(4, 0, 0, 0), Foreground = LorvitorPaletteKit.Br("#9AA5B0"),
+                    Text = "mm", FontSize = 11, Margin = new Thickness(4, 0, 0, 0), Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim),
                     VerticalAlignment = VerticalAlignment.Center,
                 });
                 var hint = new TextBlock // lint:allow-raw
                 {
                     FontSize = 11, Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
-                    Foreground = LorvitorPaletteKit.Br("#9AA5B0"),
+                    Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim),
                     Text = (cur > 0 ? "本步 " + StepPanel.Num(cur) + "；" : "")
                          + "全局 " + StepPanel.Num(_glob[i])
                          + "（范围 " + StepPanel.Num(PLo[i]) + " ~ " + StepPanel.Num(PHi[i]) + "）",
@@ -543,7 +543,7 @@ namespace Peltaren.Palette
                     {
                         _hint[i].Text = "跟全局 " + StepPanel.Num(_glob[i])
                                       + "（范围 " + StepPanel.Num(PLo[i]) + " ~ " + StepPanel.Num(PHi[i]) + "）";
-                        _hint[i].Foreground = LorvitorPaletteKit.Br("#9AA5B0");
+                        _hint[i].Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim);
                     }
                 }
                 _state.Text = "所有的框都清空了 = 这一步完全跟全局走。按「确 定」保存这个状态。";

@@ -42,16 +42,16 @@ namespace Peltaren.Palette {
                 _w = new Window {
                     Title = "第 " + no + " 步 · 五  金", Width = 470, SizeToContent = SizeToContent.Height,
                     ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                    ShowInTaskbar = false, Background = LorvitorPaletteKit.Br("#212830"),
+                    ShowInTaskbar = false, Background = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexBg),
                     FontFamily = new FontFamily("Microsoft YaHei UI, Segoe UI, Arial")
                 };
                 StackPanel panel = new StackPanel { Margin = new Thickness(14, DragGapPx, 14, DragGapPx) };
                 panel.Children.Add(new TextBlock { Text = "第 " + no + " 步 —— 显示哪几样五金。",
                     FontSize = 12.5, FontWeight = FontWeights.Bold, TextWrapping = TextWrapping.Wrap,
-                    Foreground = LorvitorPaletteKit.Br("#E6EDF3") });
+                    Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText) });
                 panel.Children.Add(new TextBlock { Text = "三样本来就都画在这一步里（跟着板件一起转 / 翻 / 换序 / 删除），这里只决定哪几样看得见。勾回来立刻出来，不会重画成另一根。",
                     FontSize = 11, Margin = new Thickness(0, 4, 0, 8), TextWrapping = TextWrapping.Wrap,
-                    Foreground = LorvitorPaletteKit.Br("#9AA5B0") });
+                    Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim) });
 
                 StackPanel row = new StackPanel { Orientation = Orientation.Horizontal };
                 // Checkbox slot i is bound to AllKeys[i]. RefreshState and Accept look up the key
@@ -74,7 +74,7 @@ namespace Peltaren.Palette {
                 }
                 panel.Children.Add(row);
                 _hint = new TextBlock { FontSize = 11, Margin = new Thickness(0, 8, 0, 0), TextWrapping = TextWrapping.Wrap,
-                    Foreground = LorvitorPaletteKit.Br("#9AA5B0") };
+                    Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim) };
                 panel.Children.Add(_hint);
                 // Called once here to fill the hint. The Checked/Unchecked handlers above may fire
                 // while the boxes are built, before _hint exists, which is why RefreshState
@@ -153,12 +153,12 @@ namespace Peltaren.Palette {
                 _w = new Window {
                     Title = "删除 " + what, Width = 430, SizeToContent = SizeToContent.Height,
                     ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                    ShowInTaskbar = false, Background = LorvitorPaletteKit.Br("#212830"),
+                    ShowInTaskbar = false, Background = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexBg),
                     FontFamily = new FontFamily("Microsoft YaHei UI, Segoe UI, Arial")
                 };
                 StackPanel panel = new StackPanel { Margin = new Thickness(14, DragGapPx, 14, DragGapPx) };
                 panel.Children.Add(new TextBlock { Text = body, FontSize = 12.5, LineHeight = 19,
-                    TextWrapping = TextWrapping.Wrap, Foreground = LorvitorPaletteKit.Br("#E6EDF3") });
+                    TextWrapping = TextWrapping.Wrap, Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText) });
                 StackPanel bar = new StackPanel { Orientation = Orientation.Horizontal,
                     HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 14, 0, 0) };
                 Button cancel = MakeBtn("取 消", 72, () => { try { _w.DialogResult = false; } catch { } });

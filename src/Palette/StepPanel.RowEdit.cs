@@ -589,7 +589,7 @@ namespace Peltaren.Palette
                 FontSize = 11.5,
                 Margin = new System.Windows.Thickness(2, 6, 0, 6),
                 TextWrapping = System.Windows.TextWrapping.Wrap,
-                Foreground = LorvitorPaletteKit.Br("#E6EDF3")
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText)
             };
             root.Children.Add(_bdState);
             _bdHost = new StackPanel { Orientation = System.Windows.Controls.Orientation.Vertical };

@@ -43,11 +43,11 @@ namespace Peltaren.Palette
         {
             var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(2, 4, 0, 0) };
             row.Children.Add(new TextBlock { Text = label, Width = 112, FontSize = 12, VerticalAlignment = VerticalAlignment.Center,
-                Foreground = LorvitorPaletteKit.Br("#E6EDF3") });
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText) });
             TextBox box = MakeInput(64, tip);
             _pBox[idx] = box;
             row.Children.Add(box);
-            _pHint[idx] = new TextBlock { FontSize = 11, VerticalAlignment = VerticalAlignment.Center, Foreground = LorvitorPaletteKit.Br("#9AA5B0"),
+            _pHint[idx] = new TextBlock { FontSize = 11, VerticalAlignment = VerticalAlignment.Center, Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim),
                 Text = "mm（出厂 " + Num(def) + "，范围 " + Num(min) + " ~ " + Num(max) + "）" };
             row.Children.Add(_pHint[idx]);
             row.Children.Add(LorvitorPaletteKit.HelpIcon(tip));
@@ -77,12 +77,12 @@ namespace Peltaren.Palette
         {
             var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(2, 6, 0, 0) };
             row.Children.Add(new TextBlock { Text = "五金字母", Width = 112, FontSize = 12, VerticalAlignment = VerticalAlignment.Center,
-                Foreground = LorvitorPaletteKit.Br("#E6EDF3") });
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText) });
             for (int i = 0; i < _hwNoBtn.Length; i++)
             {
                 int mode = i;
                 var rb = new RadioButton { Content = HwNoText[i], GroupName = "StepHwNo", FontSize = 12, Margin = new Thickness(0, 0, 10, 0),
-                    VerticalAlignment = VerticalAlignment.Center, Foreground = LorvitorPaletteKit.Br("#E6EDF3") };
+                    VerticalAlignment = VerticalAlignment.Center, Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText) };
                 rb.Checked += (s, e) =>
                 {
                     if (_sync) return;
@@ -122,7 +122,7 @@ namespace Peltaren.Palette
               + "拖行首的「≡」换顺序；每个动作都是一次可撤销操作，按 U 回去。", null, 12.5));
             var gen = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0) };
             gen.Children.Add(new TextBlock { Text = "编 号", Width = 44, FontSize = 11.5, VerticalAlignment = VerticalAlignment.Center,
-                Foreground = LorvitorPaletteKit.Br("#9AA5B0") });
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim) });
             _inKeys = MakeInput(160, "这一步要装的板件编号，空格分开（如 1 2 3）。");
             gen.Children.Add(_inKeys);
             gen.Children.Add(MakeActBtn("点 选", 56, PickKeysFromModel));
@@ -131,15 +131,15 @@ namespace Peltaren.Palette
 
             var hw = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(26, 4, 0, 0) };
             hw.Children.Add(new TextBlock { Text = "五 金", FontSize = 11.5, Margin = new Thickness(0, 0, 6, 0),
-                VerticalAlignment = VerticalAlignment.Center, Foreground = LorvitorPaletteKit.Br("#9AA5B0") });
+                VerticalAlignment = VerticalAlignment.Center, Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim) });
             for (int i = 0; i < _hwNew.Length; i++)
             {
                 _hwNew[i] = new CheckBox { Content = StepHardware.AllKeys[i], IsChecked = true, FontSize = 11.5, Margin = new Thickness(0, 0, 10, 0),
-                    VerticalAlignment = VerticalAlignment.Center, Foreground = LorvitorPaletteKit.Br("#E6EDF3") };
+                    VerticalAlignment = VerticalAlignment.Center, Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText) };
                 _hwNew[i].Click += (s, e) => RefreshHwNewState();
                 hw.Children.Add(_hwNew[i]);
             }
-            _hwNewState = new TextBlock { FontSize = 10.5, VerticalAlignment = VerticalAlignment.Center, Foreground = LorvitorPaletteKit.Br("#9AA5B0") };
+            _hwNewState = new TextBlock { FontSize = 10.5, VerticalAlignment = VerticalAlignment.Center, Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim) };
             hw.Children.Add(_hwNewState);
             RefreshHwNewState();
             page.Children.Add(hw);
@@ -148,7 +148,7 @@ namespace Peltaren.Palette
             page.Children.Add(BuildStepOrderBar());
 
             _tblState = new TextBlock { FontSize = 11.5, Margin = new Thickness(2, 6, 0, 6), TextWrapping = TextWrapping.Wrap,
-                Foreground = LorvitorPaletteKit.Br("#E6EDF3") };
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText) };
             page.Children.Add(_tblState);
             // 清单上面叠一层透明画布：拖拽时的幽灵和落点缝都画在这层上
             _tblHost = new StackPanel { Orientation = Orientation.Vertical, AllowDrop = true, Background = Brushes.Transparent };
@@ -246,7 +246,7 @@ namespace Peltaren.Palette
         static UIElement WrapDashed(StackPanel inner)
         {
             var g = new Grid();
-            g.Children.Add(new System.Windows.Shapes.Rectangle { Stroke = LorvitorPaletteKit.Br("#9AA5B0"), StrokeThickness = 1,
+            g.Children.Add(new System.Windows.Shapes.Rectangle { Stroke = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim), StrokeThickness = 1,
                 StrokeDashArray = new DoubleCollection { 4, 3 }, RadiusX = 3, RadiusY = 3 });
             inner.Margin = new Thickness(4, 2, 4, 2);
             g.Children.Add(inner);
@@ -283,7 +283,7 @@ namespace Peltaren.Palette
                     row.Opacity = DragSourceOpacity;
                     _dragGhost = MakeDragGhost(row);
                     if (_dragGhost != null) _dragLayer.Children.Add(_dragGhost);
-                    _dragSlot = new Border { Background = LorvitorPaletteKit.Br("#2DD4BF"), Opacity = 0.5, CornerRadius = new CornerRadius(2),
+                    _dragSlot = new Border { Background = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexAccent), Opacity = 0.5, CornerRadius = new CornerRadius(2),
                         Visibility = Visibility.Collapsed };
                     _dragLayer.Children.Add(_dragSlot);
                     _dragVisualsOk = true;

@@ -32,7 +32,7 @@ public partial class StepPanel : UserControl
             var handle = new TextBlock
             {
                 Text = "≡", Width = 12, FontSize = 12,
-                Foreground = LorvitorPaletteKit.Br("#9AA5B0"),
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim),
                 VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                 Margin = new System.Windows.Thickness(0, 0, 2, 0), Cursor = Cursors.SizeAll,
                 ToolTip = "拖这一格 = 换顺序（把这一步拖到别处）。\n" +
@@ -47,7 +47,7 @@ public partial class StepPanel : UserControl
             // 当前行 / 空位行的小记号（见 MarkStepRows）。
             var arrow = new TextBlock
             {
-                Text = "", Width = 10, FontSize = 9, Foreground = LorvitorPaletteKit.Br("#2DD4BF"),
+                Text = "", Width = 10, FontSize = 9, Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexAccent),
                 VerticalAlignment = VerticalAlignment.Center,
             };
             grip.Children.Add(arrow);
@@ -56,7 +56,7 @@ public partial class StepPanel : UserControl
             var stripe = new Border
             {
                 Width = 3, MinHeight = 16,
-                Background = v.Done ? LorvitorPaletteKit.Br("#2DD4BF") : Brushes.Transparent,
+                Background = v.Done ? LorvitorPaletteKit.Br(LorvitorPaletteKit.HexAccent) : Brushes.Transparent,
                 VerticalAlignment = VerticalAlignment.Stretch, Margin = new System.Windows.Thickness(0, 0, 6, 0),
             };
             grip.Children.Add(stripe);
@@ -64,14 +64,14 @@ public partial class StepPanel : UserControl
             var seq = new TextBlock
             {
                 Text = "第 " + v.No + " 步", Width = 46, FontSize = 12, FontWeight = FontWeights.SemiBold,
-                Foreground = LorvitorPaletteKit.Br("#E6EDF3"), VerticalAlignment = VerticalAlignment.Center,
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText), VerticalAlignment = VerticalAlignment.Center,
             };
             grip.Children.Add(seq);
 
             var keysTb = new TextBlock
             {
                 Text = string.IsNullOrEmpty(v.Keys) ? "(没写板件)" : v.Keys,
-                FontSize = 12, TextTrimming = System.Windows.TextTrimming.CharacterEllipsis, Foreground = LorvitorPaletteKit.Br("#E6EDF3"),
+                FontSize = 12, TextTrimming = System.Windows.TextTrimming.CharacterEllipsis, Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText),
                 VerticalAlignment = VerticalAlignment.Center,
             };
 
@@ -156,13 +156,13 @@ public partial class StepPanel : UserControl
                 outer.Children.Add(new TextBlock
                 {
                     Text = "备注：" + v.Note, FontSize = 11, Margin = new System.Windows.Thickness(9, 2, 0, 0), TextWrapping = System.Windows.TextWrapping.Wrap,
-                    Foreground = LorvitorPaletteKit.Br("#9AA5B0"),
+                    Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim),
                 });
 
             // 整行做成一个「点下去就聚焦它画的那些线」的目标 —— 按钮和拖动手柄另算，由 HitInsideButton 挡掉。
             var row = new Border
             {
-                Background = LorvitorPaletteKit.Br("#1E2530"), BorderBrush = LorvitorPaletteKit.Br("#3A4450"),
+                Background = LorvitorPaletteKit.Br("#1E2530"), BorderBrush = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexBorder),
                 BorderThickness = new System.Windows.Thickness(1), CornerRadius = new System.Windows.CornerRadius(4),
                 Padding = new System.Windows.Thickness(6, 4, 6, 4), Margin = new System.Windows.Thickness(0, 0, 0, 4),
                 Cursor = Cursors.Hand, ToolTip = v.Done

@@ -33,7 +33,7 @@ namespace Peltaren.Palette
                 FontSize = 11.5,
                 Margin = new Thickness(0, 0, 6, 0),
                 VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                Foreground = LorvitorPaletteKit.Br("#9AA5B0"),
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim),
             });
             _chkPre = new CheckBox
             {
@@ -43,7 +43,7 @@ namespace Peltaren.Palette
                 IsChecked = false,
                 VerticalAlignment = System.Windows.VerticalAlignment.Center,
                 VerticalContentAlignment = System.Windows.VerticalAlignment.Center,
-                Foreground = LorvitorPaletteKit.Br("#E6EDF3"),
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText),
             };
             // 手动改过的值记在按步号记的字典里。
             // 改完顺手刷一遍状态行 —— 不等下一次「出图」，用户立刻看见「这一步算前置还是组合」。
@@ -56,7 +56,7 @@ namespace Peltaren.Palette
                 Margin = new Thickness(6, 0, 0, 0),
                 VerticalAlignment = System.Windows.VerticalAlignment.Center,
                 TextWrapping = System.Windows.TextWrapping.Wrap,
-                Foreground = LorvitorPaletteKit.Br("#9AA5B0"),
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim),
             };
             row.Children.Add(_preState);
             row.Children.Add(LorvitorPaletteKit.HelpIcon(
@@ -156,7 +156,7 @@ namespace Peltaren.Palette
                 FontSize = 11.5,
                 Margin = new Thickness(0, 0, 6, 0),
                 VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                Foreground = LorvitorPaletteKit.Br("#9AA5B0"),
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim),
             });
             _hwPickNote = new TextBlock
             {
@@ -164,7 +164,7 @@ namespace Peltaren.Palette
                 VerticalAlignment = System.Windows.VerticalAlignment.Center,
                 TextWrapping = System.Windows.TextWrapping.Wrap,
                 MaxWidth = 330,
-                Foreground = LorvitorPaletteKit.Br("#E6EDF3"),
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText),
             };
             note.Children.Add(_hwPickNote);
             RefreshHwPickNote();
@@ -222,7 +222,7 @@ namespace Peltaren.Palette
                 Text = "调 序",
                 Width = 44,
                 FontSize = 11.5,
-                Foreground = LorvitorPaletteKit.Br("#9AA5B0"),
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim),
                 VerticalAlignment = System.Windows.VerticalAlignment.Center,
             });
             stk.Children.Add(MakeActBtn("↑ 上移", 56, () => MoveActiveStep(-1)));
@@ -250,7 +250,7 @@ namespace Peltaren.Palette
                 FontSize = 11.5,
                 Margin = new Thickness(2, 6, 0, 4),
                 TextWrapping = System.Windows.TextWrapping.Wrap,
-                Foreground = LorvitorPaletteKit.Br("#E6EDF3"),
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText),
             };
             stk.Children.Add(_actState);
             _receipt = new TextBox
@@ -264,8 +264,8 @@ namespace Peltaren.Palette
                 FontSize = 11.5,
                 FontFamily = new FontFamily("Consolas"),
                 Background = LorvitorPaletteKit.Br("#1E2530"),
-                Foreground = LorvitorPaletteKit.Br("#E6EDF3"),
-                BorderBrush = LorvitorPaletteKit.Br("#3A4450"),
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText),
+                BorderBrush = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexBorder),
                 BorderThickness = new Thickness(1),
                 Text = "（还没做过动作。完整回执会显示在这里，同时写进命令行。）",
             };
@@ -304,25 +304,25 @@ namespace Peltaren.Palette
             var badge = new Border
             {
                 Width = 18, Height = 18, CornerRadius = new CornerRadius(3),
-                Background = LorvitorPaletteKit.Br("#1E2530"), BorderBrush = LorvitorPaletteKit.Br("#2DD4BF"),
+                Background = LorvitorPaletteKit.Br("#1E2530"), BorderBrush = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexAccent),
                 BorderThickness = new Thickness(1), Margin = new Thickness(2, 0, 6, 0),
                 VerticalAlignment = System.Windows.VerticalAlignment.Center,
                 Child = new TextBlock { Text = no, FontSize = 11, FontWeight = System.Windows.FontWeights.Bold,
-                    Foreground = LorvitorPaletteKit.Br("#2DD4BF"),
+                    Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexAccent),
                     HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                     VerticalAlignment = System.Windows.VerticalAlignment.Center },
             };
             line.Children.Add(badge);
             line.Children.Add(new TextBlock { Text = name, Width = 88, FontSize = 12,
                 FontWeight = System.Windows.FontWeights.SemiBold,
-                Foreground = LorvitorPaletteKit.Br("#E6EDF3"),
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText),
                 VerticalAlignment = System.Windows.VerticalAlignment.Center,
                 TextWrapping = System.Windows.TextWrapping.Wrap });
             line.Children.Add(right);
             box.Children.Add(line);
             box.Children.Add(new TextBlock { Text = desc, FontSize = 11,
                 Margin = new Thickness(26, 1, 0, 0), TextWrapping = System.Windows.TextWrapping.Wrap,
-                Foreground = LorvitorPaletteKit.Br("#9AA5B0") });
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim) });
             return box;
         }
         #endregion
@@ -333,16 +333,16 @@ namespace Peltaren.Palette
         {
             return new TextBox { Width = width, FontSize = 12, Margin = new Thickness(0, 0, 6, 0),
                 VerticalContentAlignment = System.Windows.VerticalAlignment.Center,
-                Background = LorvitorPaletteKit.Br("#1E2530"), Foreground = LorvitorPaletteKit.Br("#E6EDF3"),
-                BorderBrush = LorvitorPaletteKit.Br("#3A4450"), BorderThickness = new Thickness(1),
+                Background = LorvitorPaletteKit.Br("#1E2530"), Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText),
+                BorderBrush = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexBorder), BorderThickness = new Thickness(1),
                 ToolTip = string.IsNullOrEmpty(tip) ? null : tip };
         }
         private static Button MakeBtn(string text, double width, Action onClick)
         {
             var b = new Button { Content = text, Width = width, Height = 24, FontSize = 12,
                 Cursor = System.Windows.Input.Cursors.Hand,
-                Background = LorvitorPaletteKit.Br("#1E2530"), Foreground = LorvitorPaletteKit.Br("#E6EDF3"),
-                BorderBrush = LorvitorPaletteKit.Br("#3A4450"), BorderThickness = new Thickness(1) };
+                Background = LorvitorPaletteKit.Br("#1E2530"), Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText),
+                BorderBrush = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexBorder), BorderThickness = new Thickness(1) };
             // Exceptions from the click action are swallowed, so a failing action leaves the panel
             // running but shows nothing unless the action reports it itself.
             b.Click += (s, e) => { try { onClick?.Invoke(); } catch { } };

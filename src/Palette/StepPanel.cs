@@ -133,7 +133,7 @@ namespace Peltaren.Palette {
         readonly Dictionary<int, bool> _preUser = new Dictionary<int, bool>();
 
         public StepPanel() {
-            Background = LorvitorPaletteKit.Br("#212830");
+            Background = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexBg);
             UseLayoutRounding = true;
             var root = new Grid { Margin = new Thickness(10, 8, 10, 8) };
             root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });   // 标题
@@ -145,7 +145,7 @@ namespace Peltaren.Palette {
             var head = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 6) };
             head.Children.Add(new TextBlock {
                 Text = "步骤定义", FontSize = 13.5, FontWeight = FontWeights.Bold,
-                Foreground = LorvitorPaletteKit.Br("#E6EDF3"), VerticalAlignment = VerticalAlignment.Center
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText), VerticalAlignment = VerticalAlignment.Center
             });
             head.Children.Add(LorvitorPaletteKit.HelpIcon(
                 "把装配过程编排成「第 N 步要做哪几块板」，并从这里生成每一步的演示件、出线稿、翻页往下做。\n"
@@ -159,8 +159,8 @@ namespace Peltaren.Palette {
 
             // 页面区：四页同占，只切可见性
             var area = new Border {
-                MinHeight = 440, Background = LorvitorPaletteKit.Br("#212830"),
-                BorderBrush = LorvitorPaletteKit.Br("#3A4450"), BorderThickness = new Thickness(1),
+                MinHeight = 440, Background = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexBg),
+                BorderBrush = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexBorder), BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(6), Padding = new Thickness(8, 6, 8, 6)
             };
             var pages = new Grid();
@@ -185,7 +185,7 @@ namespace Peltaren.Palette {
                 Text = "面板只写「计划表」与参数，绝不删图上已经生成的产物；"
                      + "「板 件」页的黄框与半透是临时显示状态，切页或关面板自动恢复",
                 FontSize = 11, Margin = new Thickness(2, 6, 0, 0), TextWrapping = TextWrapping.Wrap,
-                Foreground = LorvitorPaletteKit.Br("#9AA5B0")
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim)
             };
             root.Children.Add(note); Grid.SetRow(note, 4);
 
@@ -206,12 +206,12 @@ namespace Peltaren.Palette {
                 // than the final value of i.
                 int idx = i;
                 var under = new Border {
-                    Width = 3, Background = LorvitorPaletteKit.Br("#2DD4BF"), Visibility = Visibility.Collapsed,
+                    Width = 3, Background = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexAccent), Visibility = Visibility.Collapsed,
                     VerticalAlignment = VerticalAlignment.Stretch, Margin = new Thickness(0, 2, 6, 2)
                 };
                 var txt = new TextBlock {
                     Text = TabNames[i], FontSize = 12.5, FontWeight = FontWeights.Normal,
-                    Foreground = LorvitorPaletteKit.Br("#9AA5B0"), VerticalAlignment = VerticalAlignment.Center
+                    Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexDim), VerticalAlignment = VerticalAlignment.Center
                 };
                 var inner = new StackPanel { Orientation = Orientation.Horizontal };
                 inner.Children.Add(under);
@@ -245,7 +245,7 @@ namespace Peltaren.Palette {
             for (int k = 0; k < TabCount; k++) {
                 bool on = k == i;
                 _tabBar[k].Visibility = on ? Visibility.Visible : Visibility.Collapsed;
-                _tabUnder[k].Background = on ? (Brush)LorvitorPaletteKit.Br("#2DD4BF") : Brushes.Transparent;
+                _tabUnder[k].Background = on ? (Brush)LorvitorPaletteKit.Br(LorvitorPaletteKit.HexAccent) : Brushes.Transparent;
                 _tabText[k].FontWeight = on ? FontWeights.Bold : FontWeights.Normal;
                 _tabText[k].Foreground = LorvitorPaletteKit.Br(on ? "#E6EDF3" : "#9AA5B0");
                 _pages[k].Visibility = on ? Visibility.Visible : Visibility.Collapsed;
@@ -310,7 +310,7 @@ namespace Peltaren.Palette {
             var axisRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(2, 10, 0, 0) };
             _cAxisX = new CheckBox {
                 Content = "步骤往右排（沿 X：第 1 步在模型右边，第 2 步再往右）", FontSize = 12,
-                Foreground = LorvitorPaletteKit.Br("#E6EDF3"), VerticalAlignment = VerticalAlignment.Center
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText), VerticalAlignment = VerticalAlignment.Center
             };
             _cAxisX.Click += (s, e) => {
                 // When _sync is set, the checkbox is being changed by code, so the click must not
@@ -335,7 +335,7 @@ namespace Peltaren.Palette {
             var padRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(2, 12, 0, 0) };
             _cPad = new CheckBox {
                 Content = "编号补零（10 以下显示成 01 / 02）", FontSize = 12,
-                Foreground = LorvitorPaletteKit.Br("#E6EDF3"), VerticalAlignment = VerticalAlignment.Center
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText), VerticalAlignment = VerticalAlignment.Center
             };
             _cPad.Click += (s, e) => {
                 // Same _sync guard as the axis checkbox, for the same reason.
@@ -385,7 +385,7 @@ namespace Peltaren.Palette {
 
             _paramState = new TextBlock {
                 FontSize = 11, Margin = new Thickness(2, 10, 0, 0), TextWrapping = TextWrapping.Wrap,
-                Foreground = LorvitorPaletteKit.Br("#E6EDF3")
+                Foreground = LorvitorPaletteKit.Br(LorvitorPaletteKit.HexText)
             };
             page.Children.Add(_paramState);
             // Before any edit is made, the state line shows the factory summary.
