@@ -695,7 +695,7 @@ namespace Peltaren.Palette
         {
             var btn = sender as Button;
             if (!GatePassed(btn)) return;
-            SendCmdSafe((btn as FrameworkElement)?.Tag as string);
+            SendCmdSafe(btn?.Tag as string);
         }
 
         private void BtnSlotCut_Click(object sender, RoutedEventArgs e)

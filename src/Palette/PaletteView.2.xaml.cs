@@ -402,7 +402,7 @@ namespace Peltaren.Palette
         {
             // Returns silently when no card is under the menu or its DataContext is not a
             // BlockCardViewModel.
-            var bvm = ((FrameworkElement)_menuCardBorder)?.DataContext as BlockCardViewModel;
+            var bvm = _menuCardBorder?.DataContext as BlockCardViewModel;
             if (bvm == null) return;
             FavQuickForCard(bvm);
         }
