@@ -171,9 +171,9 @@ namespace Peltaren.Palette
         {
             try
             {
-                string lad = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                if (string.IsNullOrEmpty(lad)) return null;
-                return System.IO.Path.Combine(System.IO.Path.Combine(lad, "lorvitor"), "webview2");
+                string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                if (string.IsNullOrEmpty(localAppData)) return null;
+                return System.IO.Path.Combine(System.IO.Path.Combine(localAppData, "lorvitor"), "webview2");
             }
             catch { return null; }
         }
