@@ -30,26 +30,26 @@ namespace Peltaren.Palette
                 string _how = "";
                 if (r == null)
                 {
-                    var _k = MarkKeysOf(db, no);
-                    if (_k.Count > 0)
+                    var _keys = MarkKeysOf(db, no);
+                    if (_keys.Count > 0)
                     {
                         // The new row goes into the loaded plan, or into a fresh plan when none
                         // was stored. It must be saved before the angle is written, or the angle
                         // would land on a row that only exists in memory.
-                        var _np = plan ?? new StepPlanData();
-                        if (StepPlan.EnsureRowAt(_np, no, _k, "q1099 转这一步时自动补行") > 0)
+                        var _plan = plan ?? new StepPlanData();
+                        if (StepPlan.EnsureRowAt(_plan, no, _keys, "q1099 转这一步时自动补行") > 0)
                         {
-                            if (!StepPlan.SaveStandalone(db, _np))
+                            if (!StepPlan.SaveStandalone(db, _plan))
                             {
-                                string _be = StepPlan.LastReadError ?? "";
+                                string _saveError = StepPlan.LastReadError ?? "";
                                 return "★ 这一步不在步骤表里，想按图上标记补一行也**存不进图纸**"
-                                    + (_be.Length > 0 ? "：" + _be : "")
+                                    + (_saveError.Length > 0 ? "：" + _saveError : "")
                                     + "\n  ⇒ 这次旋转**没记住**，改板距重做时会被冲掉。";
                             }
                             // From here on, the plan that was just saved is the one that gets the
                             // angle, so both changes end up in one stored table.
-                            plan = _np;
-                            r = _np.Find(no);
+                            plan = _plan;
+                            r = _plan.Find(no);
                             _how = "（第 " + no + " 步原本不在步骤表里，已按图上标记里的板号自动补了一行）";
                         }
                     }
