@@ -80,9 +80,9 @@ public class PaletteHost
     /// <summary>刷新所有选项卡上的底栏</summary>
     public static void RefreshAllFooters()
     {
-        for (int _fi = 0; _fi < _footers.Count; _fi++)
+        for (int _i = 0; _i < _footers.Count; _i++)
         {
-            try { if (_footers[_fi] != null) _footers[_fi].Refresh(); } catch { }
+            try { if (_footers[_i] != null) _footers[_i].Refresh(); } catch { }
         }
     }
 
@@ -185,25 +185,25 @@ public class PaletteHost
                 LastOverlayNote = "面板吸附（" + _dock.ToString() + "）⇒ 绘图区已让位，不扣";
                 return false;
             }
-            var _r = Instance.Bounds;
-            var _sc = System.Drawing.Rectangle.Empty;
-            try { _sc = System.Windows.Forms.Screen.FromControl(_hostControl).WorkingArea; }
+            var _bounds = Instance.Bounds;
+            var _workArea = System.Drawing.Rectangle.Empty;
+            try { _workArea = System.Windows.Forms.Screen.FromControl(_hostControl).WorkingArea; }
             catch { }
-            if (_r.Width <= 0) { LastOverlayNote = "拿不到面板矩形"; return false; }
+            if (_bounds.Width <= 0) { LastOverlayNote = "拿不到面板矩形"; return false; }
             // When the host handle is not yet created, Bounds falls back to the whole working
             // area, so a rectangle nearly as wide as the screen (within 8px) is not taken as the
             // panel's width.
-            if (_sc.Width > 0 && _r.Width >= _sc.Width - 8)
+            if (_workArea.Width > 0 && _bounds.Width >= _workArea.Width - 8)
             {
                 // 宿主句柄还没建出来时 Bounds 回退成整块 WorkingArea，不能当成面板真有那么宽。
                 LastOverlayNote = "面板矩形等于整屏（宿主句柄还没建）⇒ 不扣";
                 return false;
             }
             // Adds 22px for margin, shadow and DPI rounding; a 660px-wide panel reports 682px.
-            widthPx = _r.Width + 22;  // 边距 + 阴影 + DPI 舍入缓冲
+            widthPx = _bounds.Width + 22;  // 边距 + 阴影 + DPI 舍入缓冲
             // Without a screen rectangle the panel counts as left; otherwise the side follows its
             // centre, e.g. centre 300 on a 1920-wide screen is left.
-            onLeft = _sc.Width <= 0 || _r.Left + _r.Width / 2 < _sc.Left + _sc.Width / 2;
+            onLeft = _workArea.Width <= 0 || _bounds.Left + _bounds.Width / 2 < _workArea.Left + _workArea.Width / 2;
             // Anything over 4000px is treated as a bad reading and reported as no overlay.
             if (widthPx > 4000) { widthPx = 0; LastOverlayNote = "面板宽异常 ⇒ 不扣"; return false; }  // 防止异常大值
             LastOverlayNote = "面板浮动（Dock=" + _dock.ToString() + "）在" + (onLeft ? "左" : "右") + "侧，让位 " + widthPx.ToString() + "px";
@@ -283,10 +283,10 @@ public class PaletteHost
     /// <summary>状态条应占的设备像素高度：内容 DIP 高 × 折算系数。</summary>
     private static int FooterHeightPx(ElementHost host, StatusFooter footer)
     {
-        double _k = FooterScale(host, footer);
+        double _scale = FooterScale(host, footer);
 
         double _wDip = 0;
-        try { _wDip = host.ClientSize.Width / _k; } catch { _wDip = 0; }
+        try { _wDip = host.ClientSize.Width / _scale; } catch { _wDip = 0; }
 
         double _hDip = 0;
         try
@@ -301,20 +301,20 @@ public class PaletteHost
         if (_hDip <= 1) _hDip = FooterFallbackDip;
 
         // Example: 52 DIP at scale 1.25 gives ceil(65)+6 = 71px; the result is never below 20px.
-        int _ph = (int)Math.Ceiling(_hDip * _k) + 6;  // 向上取整再留 6px 余量
-        if (_ph < 20) _ph = 20;
+        int _heightPx = (int)Math.Ceiling(_hDip * _scale) + 6;  // 向上取整再留 6px 余量
+        if (_heightPx < 20) _heightPx = 20;
         try
         {
             int _dpi = 96;
             try { _dpi = host.DeviceDpi; } catch { }
-            int _cw = 0;
-            try { _cw = host.ClientSize.Width; } catch { }
-            double _fw = 0;
-            try { _fw = footer.ActualWidth; } catch { }
-            _lastFooterNote = "内容 " + _hDip.ToString("0.#") + " DIP × 缩放 " + _k.ToString("0.###") + "（客户宽 " + _cw.ToString() + "px ÷ 状态条宽 " + _fw.ToString("0.#") + "DIP；DeviceDpi=" + _dpi.ToString() + "） ⇒ 应占 " + _ph.ToString() + "px";
+            int _clientWidthPx = 0;
+            try { _clientWidthPx = host.ClientSize.Width; } catch { }
+            double _footerWidthDip = 0;
+            try { _footerWidthDip = footer.ActualWidth; } catch { }
+            _lastFooterNote = "内容 " + _hDip.ToString("0.#") + " DIP × 缩放 " + _scale.ToString("0.###") + "（客户宽 " + _clientWidthPx.ToString() + "px ÷ 状态条宽 " + _footerWidthDip.ToString("0.#") + "DIP；DeviceDpi=" + _dpi.ToString() + "） ⇒ 应占 " + _heightPx.ToString() + "px";
         }
         catch { }
-        return _ph;
+        return _heightPx;
     }
 
     /// <summary>折算系数 = 宿主客户宽 / 状态条实际宽；拿不到时退回 DeviceDpi/96。</summary>
@@ -323,11 +323,11 @@ public class PaletteHost
         double _scale = 0;
         try
         {
-            double _aw = host.ClientSize.Width;
-            double _dw = footer.ActualWidth;
+            double _hostWidthPx = host.ClientSize.Width;
+            double _footerWidthDip = footer.ActualWidth;
             // The ratio of device pixels to DIP across the actual width captures the effective
             // scale even when DeviceDpi does not match the WPF scaling.
-            if (_aw > 8 && _dw > 8) _scale = _aw / _dw;
+            if (_hostWidthPx > 8 && _footerWidthDip > 8) _scale = _hostWidthPx / _footerWidthDip;
         }
         catch { }
         // Ratios outside (0.5, 4] are taken as a half-laid-out control and replaced by
@@ -350,16 +350,16 @@ public class PaletteHost
         catch { return; }
         // At most three passes: setting the height can change the footer's width and scale, so the
         // target is recomputed after each relayout.
-        for (int _lk = 0; _lk < 3; _lk++)
+        for (int _pass = 0; _pass < 3; _pass++)
         {
-            int _ph = FooterHeightPx(host, footer);
-            int _cur;
-            try { _cur = host.Height; }
+            int _targetPx = FooterHeightPx(host, footer);
+            int _currentPx;
+            try { _currentPx = host.Height; }
             catch { return; }
             // Stops when the host is at most 1px short of the target or no more than 10px taller,
             // so a slightly tall footer is left alone rather than shrunk back and forth.
-            if (_ph - _cur < 2 && _cur - _ph <= 10) break;
-            try { host.Height = _ph; host.PerformLayout(); footer.UpdateLayout(); }
+            if (_targetPx - _currentPx < 2 && _currentPx - _targetPx <= 10) break;
+            try { host.Height = _targetPx; host.PerformLayout(); footer.UpdateLayout(); }
             catch { break; }
         }
         // 按最新尺寸再复算一次
@@ -640,12 +640,12 @@ public class PaletteHost
         {
             bool _open = false;
             try { _open = _paletteSet != null && _paletteSet.Visible; } catch { }
-            var _pf = Peltaren.Services.PreferencesService.Current;
-            if (_pf == null) return;
-            _pf.PanelVisibleOnExit = _open;
+            var _prefs = Peltaren.Services.PreferencesService.Current;
+            if (_prefs == null) return;
+            _prefs.PanelVisibleOnExit = _open;
             // Saves -1 when no tab was ever activated in this session, which later restores with
             // no tab change.
-            _pf.LastPaletteTabIndex = _lastActivatedTabIndex;
+            _prefs.LastPaletteTabIndex = _lastActivatedTabIndex;
             Peltaren.Services.PreferencesService.Save();
         }
         catch { }
@@ -683,11 +683,11 @@ public class PaletteHost
             _startupWantShow = false;
             _startupWantTab = -1;
             _idleSince = DateTime.MinValue;
-            var _pf = Peltaren.Services.PreferencesService.Current;
-            if (_pf == null) return;
-            if (!_pf.PanelVisibleOnExit) return;
+            var _prefs = Peltaren.Services.PreferencesService.Current;
+            if (_prefs == null) return;
+            if (!_prefs.PanelVisibleOnExit) return;
             _startupWantShow = true;
-            _startupWantTab = _pf.LastPaletteTabIndex;
+            _startupWantTab = _prefs.LastPaletteTabIndex;
         }
         catch { }
     }
@@ -699,8 +699,8 @@ public class PaletteHost
             bool _docUp = false;
             try
             {
-                var _dm = Application.DocumentManager;
-                _docUp = _dm != null && _dm.MdiActiveDocument != null;
+                var _docs = Application.DocumentManager;
+                _docUp = _docs != null && _docs.MdiActiveDocument != null;
             }
             catch { }
             // The 20-second wait counts from the first Idle tick, not from the call to
