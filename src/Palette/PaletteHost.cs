@@ -557,7 +557,7 @@ public class PaletteHost
                 _lastActivatedTabIndex = _idx;
                 // Leaving index 3, the 3D host is told it is hidden; OnHidden is called even if
                 // that tab was not the one shown before.
-                if (_idx != 3)
+                if (_idx != Hw3DTabIndex)
                 {
                     try { if (_hw3dTab != null) _hw3dTab.OnHidden(); } catch { }
                 }
@@ -570,13 +570,13 @@ public class PaletteHost
     /// <summary>切页时通知需要懒加载的选项卡：1=我的图库，3=三维五金</summary>
     private static void NotifyTabShown(int idx)
     {
-        if (idx == 1)   // 第 2 页：我的图库
+        if (idx == MyLibTabIndex)   // 第 2 页：我的图库
         {
             try { if (_myLibView != null) _myLibView.OnShown(); }
             catch { }
             return;
         }
-        if (idx == 3)   // 第 4 页：三维五金
+        if (idx == Hw3DTabIndex)   // 第 4 页：三维五金
         {
             try { if (_hw3dTab != null) _hw3dTab.OnShown(); }
             catch { }
@@ -592,9 +592,9 @@ public class PaletteHost
             // Matching by reference comes first; the name comparison below is used only when no
             // reference matches.
             if (_tabLibrary != null && ReferenceEquals(p, _tabLibrary)) return 0;
-            if (_tabMyLib != null && ReferenceEquals(p, _tabMyLib)) return 1;
-            if (_tabFunction != null && ReferenceEquals(p, _tabFunction)) return 2;
-            if (_tabHw3D != null && ReferenceEquals(p, _tabHw3D)) return 3;
+            if (_tabMyLib != null && ReferenceEquals(p, _tabMyLib)) return MyLibTabIndex;
+            if (_tabFunction != null && ReferenceEquals(p, _tabFunction)) return FunctionTabIndex;
+            if (_tabHw3D != null && ReferenceEquals(p, _tabHw3D)) return Hw3DTabIndex;
         }
         catch { }
         string? _nm = null;
@@ -602,9 +602,9 @@ public class PaletteHost
         if (!string.IsNullOrEmpty(_nm))
         {
             try { if (_tabLibrary != null && _tabLibrary.Name == _nm) return 0; } catch { }
-            try { if (_tabMyLib != null && _tabMyLib.Name == _nm) return 1; } catch { }
-            try { if (_tabFunction != null && _tabFunction.Name == _nm) return 2; } catch { }
-            try { if (_tabHw3D != null && _tabHw3D.Name == _nm) return 3; } catch { }
+            try { if (_tabMyLib != null && _tabMyLib.Name == _nm) return MyLibTabIndex; } catch { }
+            try { if (_tabFunction != null && _tabFunction.Name == _nm) return FunctionTabIndex; } catch { }
+            try { if (_tabHw3D != null && _tabHw3D.Name == _nm) return Hw3DTabIndex; } catch { }
         }
         return -1;
     }
