@@ -190,19 +190,19 @@ namespace Peltaren
                 catch { }
 
                 // 再反射查一遍 DetailCommands 的命令数，单独拎出来看最直观
-                int dc_cnt = -1;
+                int detailCmdCount = -1;
                 try
                 {
                     var dt = asm.GetType("Peltaren.DetailCommands");
                     // -2 means the type was not found; -1 stays only when reflection threw before
                     // the count started.
-                    if (dt == null) dc_cnt = -2;
+                    if (dt == null) detailCmdCount = -2;
                     else
                     {
-                        dc_cnt = 0;
+                        detailCmdCount = 0;
                         foreach (var m in dt.GetMethods())
                             foreach (var attr in m.GetCustomAttributes(false))
-                                if (attr.GetType().Name == "CommandMethodAttribute") { dc_cnt++; break; }
+                                if (attr.GetType().Name == "CommandMethodAttribute") { detailCmdCount++; break; }
                     }
                 }
                 catch { }
@@ -212,7 +212,7 @@ namespace Peltaren
                 ed.WriteMessage("\n[诊断] dll = " + loc);
                 ed.WriteMessage("\n[诊断] 版本 = " + ver + " ；CommandMethod 总数 = " + cnt);
                 ed.WriteMessage("\n[诊断] ★lorvitor 程序集共 " + others_cnt + " 份：" + others);
-                ed.WriteMessage("\n[诊断] ★DetailCommands 可见命令数 = " + dc_cnt + " （-1=反射异常　-2=找不到该类型）");
+                ed.WriteMessage("\n[诊断] ★DetailCommands 可见命令数 = " + detailCmdCount + " （-1=反射异常　-2=找不到该类型）");
                 if (loadFail.Length > 0)
                     ed.WriteMessage("\n[诊断] ★加载异常的类型：" + loadFail);
 
