@@ -439,20 +439,20 @@ namespace Peltaren
                 if (r2.Status == PromptStatus.Cancel) return null; if (r2.Status == PromptStatus.OK && r2.Value > 0) mfRodDep = r2.Value;
                 var r3 = ed.GetDouble("\n锁扣孔直径(mm) <15>: ");
                 if (r3.Status == PromptStatus.Cancel) return null; if (r3.Status == PromptStatus.OK && r3.Value > 0) mfLockD = r3.Value;
-                var r4 = new PromptKeywordOptions("\n板厚（决定锁扣孔开口与板面平齐；12/15/18 → 锁深 10/13/14，或直输） <15>: ", "12 15 18") { AllowNone = true };
-                var r4r = ed.GetKeywords(r4);
-                if (r4r.Status == PromptStatus.Cancel) return null;
-                if (r4r.Status == PromptStatus.OK)
+                var thickOpts = new PromptKeywordOptions("\n板厚（决定锁扣孔开口与板面平齐；12/15/18 → 锁深 10/13/14，或直输） <15>: ", "12 15 18") { AllowNone = true };
+                var thickRes = ed.GetKeywords(thickOpts);
+                if (thickRes.Status == PromptStatus.Cancel) return null;
+                if (thickRes.Status == PromptStatus.OK)
                 {
                     // Each of the three listed board thicknesses sets both the lock depth and the
                     // board height; any other numeric entry changes only the lock depth and keeps
                     // the board height at 15.
-                    if (r4r.StringResult == "12") { mfLockDep = 10.0; mfBoardH = LabelHardMinH; }
-                    else if (r4r.StringResult == "15") { mfLockDep = 13.0; mfBoardH = 15.0; }
-                    else if (r4r.StringResult == "18") { mfLockDep = 14.0; mfBoardH = LabelMinH; }
-                    else { double d; if (double.TryParse(r4r.StringResult, out d) && d > 0) mfLockDep = d; }
+                    if (thickRes.StringResult == "12") { mfLockDep = 10.0; mfBoardH = LabelHardMinH; }
+                    else if (thickRes.StringResult == "15") { mfLockDep = 13.0; mfBoardH = 15.0; }
+                    else if (thickRes.StringResult == "18") { mfLockDep = 14.0; mfBoardH = LabelMinH; }
+                    else { double d; if (double.TryParse(thickRes.StringResult, out d) && d > 0) mfLockDep = d; }
                 }
-                else { double d8; if (r4r.Status == PromptStatus.None && !string.IsNullOrEmpty(r4r.StringResult) && double.TryParse(r4r.StringResult, out d8) && d8 > 0) mfLockDep = d8; }
+                else { double d8; if (thickRes.Status == PromptStatus.None && !string.IsNullOrEmpty(thickRes.StringResult) && double.TryParse(thickRes.StringResult, out d8) && d8 > 0) mfLockDep = d8; }
             }
 
             // Only the block for the chosen type is built; values asked for other types are
