@@ -748,7 +748,7 @@ namespace Peltaren
         private static List<BomRow> BuildPackRows(PackModel3D.Box3D b)
         {
             var rows = new List<BomRow>();
-            var k2i = new Dictionary<string, int>(StringComparer.Ordinal);
+            var rowIndexByKey = new Dictionary<string, int>(StringComparer.Ordinal);
 
             // ── 纸箱（单件）──
             rows.Add(new BomRow
@@ -782,10 +782,10 @@ namespace Peltaren
                 string key = ((int)k.Kind).ToString() + "|" + spec
                               + "|" + k.LayerIndex;
                 int idx;
-                if (!k2i.TryGetValue(key, out idx))
+                if (!rowIndexByKey.TryGetValue(key, out idx))
                 {
                     idx = rows.Count;
-                    k2i[key] = idx;
+                    rowIndexByKey[key] = idx;
                     var bomR = new BomRow
                     {
                         Seq = string.IsNullOrEmpty(k.Code) ? "—" : k.Code,
