@@ -110,14 +110,14 @@ namespace Peltaren
             // This is the half size of the enlarged region. For a circle of radius 10 and k = 3 it
             // is 30, and it is used for both half width and half height.
             double outHalf = OutHalf(shape) * k;
-            double rhxNew = outHalf, halfWNew = outHalf;
+            double halfHNew = outHalf, halfWNew = outHalf;
             // A rectangle keeps its own aspect ratio. A 40 × 20 box at k = 2 gives halfWNew 40 and
-            // rhxNew 20.
+            // halfHNew 20.
             if (shape.Kind == ShapeKind.Rectangle)
             {
                 Point3d r1, r2; shape.Bounds(out r1, out r2);
                 halfWNew = Math.Abs(r2.X - r1.X) * 0.5 * k;
-                rhxNew = Math.Abs(r2.Y - r1.Y) * 0.5 * k;
+                halfHNew = Math.Abs(r2.Y - r1.Y) * 0.5 * k;
             }
 
             // The source is scaled by k about basePt, and the copy is then shifted by -basePt, so
@@ -196,10 +196,10 @@ namespace Peltaren
                     if (shape.Kind == ShapeKind.Rectangle)
                     {
                         Polyline prec = new Polyline();
-                        prec.AddVertexAt(0, new Point2d(-halfWNew, -rhxNew), 0, 0, 0);
-                        prec.AddVertexAt(1, new Point2d(halfWNew, -rhxNew), 0, 0, 0);
-                        prec.AddVertexAt(2, new Point2d(halfWNew, rhxNew), 0, 0, 0);
-                        prec.AddVertexAt(3, new Point2d(-halfWNew, rhxNew), 0, 0, 0);
+                        prec.AddVertexAt(0, new Point2d(-halfWNew, -halfHNew), 0, 0, 0);
+                        prec.AddVertexAt(1, new Point2d(halfWNew, -halfHNew), 0, 0, 0);
+                        prec.AddVertexAt(2, new Point2d(halfWNew, halfHNew), 0, 0, 0);
+                        prec.AddVertexAt(3, new Point2d(-halfWNew, halfHNew), 0, 0, 0);
                         prec.Closed = true;
                         frame = prec;
                     }
@@ -231,7 +231,7 @@ namespace Peltaren
                     // With outHalf 30 it is 9.6, and the text sits 5.376 below the frame's lower
                     // edge.
                     double ts = Math.Max(3.5, outHalf * 0.32);
-                    Point3d tp = new Point3d(0, -(rhxNew + ts * 0.56), 0);
+                    Point3d tp = new Point3d(0, -(halfHNew + ts * 0.56), 0);
                     DBText txt = new DBText();
                     // With centre and middle alignment the text is placed by AlignmentPoint, so
                     // both points are set to the same location.
