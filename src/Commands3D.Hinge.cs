@@ -87,11 +87,10 @@ namespace Peltaren
             var ya = yp.GetNormal();
             // 孔轴：第 4 点在开孔面哪一侧，孔就朝哪一侧钻；分不出时退回兜底轴。
             Vector3d za; bool axisFromPick = false;
-            var pb2 = edgeDist;                                       // 杯心距板边
             // The bore side is judged from an approximate cup centre, the edge midpoint pushed
             // edgeDist into the board, so a fourth point lying near the hole face still gives a
             // clear sign along nHole.
-            var cupApprox = p0 + xa * (d.Length * 0.5) + inBoard * pb2; // 边线中点向板内偏移距板边
+            var cupApprox = p0 + xa * (d.Length * 0.5) + inBoard * edgeDist; // 边线中点向板内偏移距板边
             var toBoreDir = pb - cupApprox;
             var proj = toBoreDir.DotProduct(nHole);
             // A projection within 1e-6 of zero counts as lying on the hole face, and the axis then
