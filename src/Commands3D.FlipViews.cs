@@ -122,7 +122,7 @@ namespace Peltaren
                 // unit; other Latin-1 characters use LblAsciiK and everything else LblCjkK. The
                 // result is only an estimate of text width in units of the height h.
                 if (ch == 0x00D7 /*×*/ || ch == 0x00D8 /*Ø*/ || ch == 0x00B0 /*°*/ || ch == 0x2212 /*−*/ || (ch >= 0x0391 && ch <= 0x03C9))
-                    k += 1.0;
+                    k += LblSymbolK;
                 else if (ch < 0x100)
                     k += LblAsciiK;
                 else
@@ -148,7 +148,7 @@ namespace Peltaren
             txt.HorizontalMode = TextHorizontalMode.TextCenter;
             // The gap is at least 8 even for small text; the baseline then sits one text height
             // below that gap, so the whole text stays below the board's bottom edge.
-            double gap = Math.Max(8, h * 1.0);              // 离板件留安全距离
+            double gap = Math.Max(LabelGap, h * LabelGapK);             // 离板件留安全距离
             double pos = boardBottomY - gap - h;
             // The label takes the board's top Z so it lies in the same plane as the board top.
             var txtBase = new Point3d(centerX, pos, boardTopZ);
