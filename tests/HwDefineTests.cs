@@ -42,7 +42,7 @@ namespace Peltaren.Tests
             TestHost.Close(doc);
         }
 
-        // Issue 20's cabinet numbered 1-5 in 板件定义, then PELTAREN_HW_DEFINE_HOLES after the guard on side 1, then bottom 3.
+        // A five-board cabinet numbered 1-5 in 板件定义, then PELTAREN_HW_DEFINE_HOLES after the guard on side 1, then bottom 3.
         internal static Document HoledCabinet(out ObjectId side, out ObjectId bottom)
         {
             var doc = TestHost.Open("Cabinet.dwg");
