@@ -107,9 +107,9 @@ namespace Peltaren
                         continue;
                     }
 
-                    var es3 = holeEnt as Solid3d;
-                    if (es3 != null)
-                        SolidList.Add(new SolidInfo { Id = es, Solid = es3, Ext = es3.GeometricExtents, Vol = GetVolume(es3), ForcedHole = false });
+                    var solid = holeEnt as Solid3d;
+                    if (solid != null)
+                        SolidList.Add(new SolidInfo { Id = es, Solid = solid, Ext = solid.GeometricExtents, Vol = GetVolume(solid), ForcedHole = false });
                 }
                 // The commit still runs on this early exit so that hole blocks already erased
                 // above stay erased.
