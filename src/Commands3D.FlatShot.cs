@@ -338,8 +338,7 @@ public partial class Commands3D
     {
         try
         {
-            var crv = edge.Curve;
-            if (crv is ExternalCurve3d xc && xc.IsNativeCurve) crv = xc.NativeCurve;
+            var crv = Peltaren.Services.BrepGeom.NativeCurve(edge);
 
             if (crv is LineSegment3d ls)
             {

@@ -470,8 +470,7 @@ public partial class Commands3D
                         {
                             // Only full-circle edges count, so round holes and bores become part
                             // of the shape while arcs and fillets do not split groups.
-                            var crv = edge.Curve is ExternalCurve3d xc && xc.IsNativeCurve ? xc.NativeCurve : edge.Curve;
-                            if (crv is CircularArc3d arc && IsFullCircle(arc))
+                            if (BrepGeom.NativeCurve(edge) is CircularArc3d arc && IsFullCircle(arc))
                                 circles.Add((Math.Round(arc.Center.X - min.X, 3),
                                              Math.Round(arc.Center.Y - min.Y, 3),
                                              Math.Round(arc.Center.Z - min.Z, 3),

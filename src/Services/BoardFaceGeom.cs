@@ -283,12 +283,7 @@ namespace Peltaren.Services
                             foreach (Edge e in bestOuter.Edges)
                             {
                                 bf.EdgeCount++;
-                                Curve3d c = e.Curve;
-                                ExternalCurve3d xc = c as ExternalCurve3d;
-                                if (xc != null && xc.IsNativeCurve)
-                                {
-                                    c = xc.NativeCurve;
-                                }
+                                Curve3d c = BrepGeom.NativeCurve(e);
                                 // A null curve is not counted as an arc; any curve type other than
                                 // a line segment is.
                                 if (c != null && !(c is LineSegment3d))

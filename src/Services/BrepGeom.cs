@@ -100,6 +100,16 @@ namespace Peltaren.Services
             return default(Vector3d);
         }
 
+        /// <summary>
+        /// The host gives a Brep edge's curve wrapped as an external curve; the Geometry curve it
+        /// stands for is used.
+        /// </summary>
+        public static Curve3d NativeCurve(Edge edge)
+        {
+            Curve3d c = edge.Curve;
+            return c is ExternalCurve3d xc && xc.IsNativeCurve ? xc.NativeCurve : c;
+        }
+
         public static double LoopLength(BoundaryLoop loop)
         {
             double total = 0;

@@ -140,7 +140,7 @@ namespace Peltaren.Services
 
                         try
                         {
-                            Curve3d cv = NativeCurve(edge);
+                            Curve3d cv = BrepGeom.NativeCurve(edge);
                             if (cv == null) continue;
 
                             Entity projEnt = CreateProjectedEntity(cv, xp, yp, projOrigin);
@@ -282,13 +282,6 @@ namespace Peltaren.Services
             }
             pl.Closed = true;
             return pl;
-        }
-
-        // The host gives a Brep edge's curve wrapped as an external curve; the Geometry curve it stands for is used.
-        static Curve3d NativeCurve(Edge edge)
-        {
-            Curve3d c = edge.Curve;
-            return c is ExternalCurve3d xc && xc.IsNativeCurve ? xc.NativeCurve : c;
         }
 
         static bool IsFullCircle(CircularArc3d circ)
@@ -1516,7 +1509,7 @@ namespace Peltaren.Services
             foreach (Edge edge in brep.Edges)
             {
                 CircularArc3d circ = null;
-                try { circ = NativeCurve(edge) as CircularArc3d; } catch { }
+                try { circ = BrepGeom.NativeCurve(edge) as CircularArc3d; } catch { }
                 if (circ == null) continue;
 
                 Vector3d n;
@@ -1876,7 +1869,7 @@ namespace Peltaren.Services
 
                         try
                         {
-                            Curve3d cv = NativeCurve(edge);
+                            Curve3d cv = BrepGeom.NativeCurve(edge);
                             if (cv == null) continue;
 
                             CircularArc3d circ = cv as CircularArc3d;
@@ -1923,7 +1916,7 @@ namespace Peltaren.Services
             var result = new List<(Point3d c, double r, Vector3d n)>();
             foreach (Edge edge in brep.Edges)
             {
-                CircularArc3d circ = NativeCurve(edge) as CircularArc3d;
+                CircularArc3d circ = BrepGeom.NativeCurve(edge) as CircularArc3d;
                 if (circ != null && IsFullCircle(circ))
                     result.Add((circ.Center, circ.Radius, circ.Normal.GetNormal()));
             }
