@@ -428,62 +428,11 @@ namespace Peltaren.Palette
         }
 
         /// <summary>
-        /// The normal is the cross product of the first two non-degenerate edge directions of a
-        /// loop. Its sign follows the order those edges have in the loop. If the two directions are
-        /// parallel, the next loop is tried. If no loop yields a direction, a zero vector is
-        /// returned.
+        /// The normal is the cross product of the first two non-collinear edge directions of a
+        /// loop, the edges taken in the loop's order. If no loop yields a direction, a zero vector
+        /// is returned.
         /// </summary>
-        private static Vector3d FaceNormal(Autodesk.AutoCAD.BoundaryRepresentation.Face face)
-        {
-            try
-            {
-                using (var loops = face.Loops.GetEnumerator())
-                {
-                    while (loops.MoveNext())
-                    {
-                        var loop = loops.Current;
-                        var dirs = new List<Vector3d>();
-                        Point3d prevStart = Point3d.Origin, prevEnd = Point3d.Origin;
-                        using (var edges = loop.Edges.GetEnumerator())
-                        {
-                            while (edges.MoveNext())
-                            {
-                                var e = edges.Current;
-                                var a = e.Vertex1.Point;
-                                var b = e.Vertex2.Point;
-                                // Edges may be stored against the loop direction, so the two edges
-                                // are turned to follow each other end to start.
-                                if (dirs.Count == 1)
-                                {
-                                    if (!a.IsEqualTo(prevEnd) && !b.IsEqualTo(prevEnd)
-                                        && (a.IsEqualTo(prevStart) || b.IsEqualTo(prevStart)))
-                                    {
-                                        dirs[0] = -dirs[0];
-                                        prevEnd = prevStart;
-                                    }
-                                    if (b.IsEqualTo(prevEnd) && !a.IsEqualTo(prevEnd)) { var t = a; a = b; b = t; }
-                                }
-                                var d = b - a;
-                                if (d.Length > 1e-9) { dirs.Add(d.GetNormal()); prevStart = a; prevEnd = b; }
-                                // Only two directions are needed for the cross product, so the
-                                // rest of the loop is not walked.
-                                if (dirs.Count >= 2) break;
-                            }
-                        }
-                        if (dirs.Count >= 2)
-                        {
-                            var cross = dirs[0].CrossProduct(dirs[1]);
-                            if (cross.Length > 1e-9)
-                            {
-                                return cross.GetNormal();
-                            }
-                        }
-                    }
-                }
-            }
-            catch { }
-            return default(Vector3d);
-        }
+        private static Vector3d FaceNormal(Autodesk.AutoCAD.BoundaryRepresentation.Face face) => Peltaren.Services.BrepGeom.FaceNormal(face);
 
         public void Dispose()
         {

@@ -1600,46 +1600,8 @@ namespace Peltaren.Services
             return false;
         }
 
-        /// <summary>由面的一个环上前两条非退化边的叉积求面法向；求不出返回零向量。</summary>
-        static Vector3d FaceNormal(Face face)
-        {
-            try
-            {
-                foreach (BoundaryLoop loop in face.Loops)
-                {
-                    var dirs = new List<Vector3d>();
-                    Point3d prevStart = Point3d.Origin, prevEnd = Point3d.Origin;
-                    foreach (Edge edge in loop.Edges)
-                    {
-                        // The normal comes from the chord of the first two non-degenerate edges,
-                        // so on curved faces it is only an estimate, and its sign follows the loop
-                        // direction.
-                        Point3d a = edge.Vertex1.Point, b = edge.Vertex2.Point;
-                        // Edges may be stored against the loop direction, so the two edges are
-                        // turned to follow each other end to start.
-                        if (dirs.Count == 1)
-                        {
-                            if (!a.IsEqualTo(prevEnd) && !b.IsEqualTo(prevEnd) && (a.IsEqualTo(prevStart) || b.IsEqualTo(prevStart)))
-                            {
-                                dirs[0] = -dirs[0];
-                                prevEnd = prevStart;
-                            }
-                            if (b.IsEqualTo(prevEnd) && !a.IsEqualTo(prevEnd)) { Point3d t = a; a = b; b = t; }
-                        }
-                        Vector3d d = b - a;
-                        if (d.Length > 1e-9) { dirs.Add(d.GetNormal()); prevStart = a; prevEnd = b; }
-                        if (dirs.Count >= 2) break;
-                    }
-                    if (dirs.Count >= 2)
-                    {
-                        Vector3d n = dirs[0].CrossProduct(dirs[1]);
-                        if (n.Length > 1e-9) return n.GetNormal();
-                    }
-                }
-            }
-            catch { }
-            return default(Vector3d);
-        }
+        /// <summary>由面的一个环上前两条不共线边的叉积求面法向；求不出返回零向量。</summary>
+        static Vector3d FaceNormal(Face face) => BrepGeom.FaceNormal(face);
 
         #endregion
 

@@ -49,7 +49,6 @@ namespace Autodesk.AutoCAD.Geometry
         public static Point3d Origin => new Point3d(0, 0, 0);
         public double DistanceTo(Point3d p) => (this - p).Length;
         public Vector3d GetAsVector() => new Vector3d(_x, _y, _z);
-        public bool IsEqualTo(Point3d p) => DistanceTo(p) <= Tolerance.Global.EqualPoint;
         public Point3d TransformBy(Matrix3d m) => m.Apply(this);
         public bool Equals(Point3d o) => _x == o._x && _y == o._y && _z == o._z;
         public override bool Equals(object o) => o is Point3d p && Equals(p);
