@@ -436,6 +436,16 @@ namespace Peltaren.Palette
 
  private static bool TryNum(string s, out double v)
  {
+  if (!TryAng(s, out v)) return false;
+  // Every size and scale box must parse to a finite value above zero. Zero, negatives, NaN and infinity
+  // all count as unreadable, so callers either show a warning or fall back to a stored value.
+  if (v <= 0) return false;
+  return true;
+ }
+
+ // Angles read like TryNum, but zero and negative values are allowed; only NaN and infinity are rejected.
+ private static bool TryAng(string s, out double v)
+ {
   v = 0;
   if (string.IsNullOrWhiteSpace(s)) return false;
   // Full-width and ideographic full stops typed from a Chinese IME become ASCII '.', so "12．5" and
@@ -448,23 +458,7 @@ namespace Peltaren.Palette
   // and a group separator such as "1,5" fails instead of being read as 15.
   if (!double.TryParse(sb.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out v))
    return false;
-  // Every size and scale box must parse to a finite value above zero. Zero, negatives, NaN and infinity
-  // all count as unreadable, so callers either show a warning or fall back to a stored value.
-  if (double.IsNaN(v) || double.IsInfinity(v) || v <= 0) return false;
-  return true;
- }
-
- // Angles read like TryNum, but zero and negative values are allowed; only NaN and infinity are rejected.
- private static bool TryAng(string s, out double v)
- {
-  v = 0;
-  if (string.IsNullOrWhiteSpace(s)) return false;
-  s = s.Trim().Replace('．', '.').Replace('。', '.');
-  var sb = new StringBuilder(s.Length);
-  foreach (char c in s)
-   sb.Append(c >= '\uff10' && c <= '\uff19' ? (char)('0' + (c - '\uff10')) : c);
-  return double.TryParse(sb.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out v)
-      && !double.IsNaN(v) && !double.IsInfinity(v);
+  return !double.IsNaN(v) && !double.IsInfinity(v);
  }
 
  private Peltaren.Services.PackLayout.Options Snapshot()
