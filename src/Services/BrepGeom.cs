@@ -342,25 +342,22 @@ namespace Peltaren.Services
         }
 
         /// <summary>
-        /// 圆环判定：最远两端点距离与各点到该轴的最大距离之比小于 1.6。
+        /// 圆环判定：环的采样点里最远两点的中点为圆心、半距为半径，各点离该圆都不超过半径的 1.5%。
         /// </summary>
         public static bool IsRoundLoop(BoundaryLoop loop)
         {
             try
             {
-                var pts = new List<Point3d>();
-                foreach (Edge edge in loop.Edges)
-                {
-                    pts.Add(edge.Vertex1.Point);
-                    pts.Add(edge.Vertex2.Point);
-                }
-                // Fewer than three edges (six endpoints) is not treated as round.
+                // Arc edges are sampled, so a round hole of one closed circle edge or of two arcs
+                // gives points all round its rim.
+                var pts = LoopPoints(loop, true);
+                // Fewer than six points is not treated as round.
                 if (pts.Count < 6)
                 {
                     return false;
                 }
                 double maxDiameter = 0;
-                Vector3d axis = Vector3d.XAxis;
+                Point3d centre = pts[0];
                 for (int i = 0; i < pts.Count; i++)
                 {
                     for (int j = i + 1; j < pts.Count; j++)
@@ -369,7 +366,7 @@ namespace Peltaren.Services
                         if (d > maxDiameter)
                         {
                             maxDiameter = d;
-                            axis = (pts[j] - pts[i]) / d;
+                            centre = pts[i] + (pts[j] - pts[i]) / 2;
                         }
                     }
                 }
@@ -377,26 +374,19 @@ namespace Peltaren.Services
                 {
                     return false;
                 }
-                double maxRadius = 0;
-                Point3d origin = pts[0];
+                double maxOff = 0;
                 foreach (Point3d p in pts)
                 {
-                    Vector3d r = p - origin;
-                    // This is the component of r perpendicular to the axis, measured from the
-                    // first point and not from the centre.
-                    Vector3d cross = r - axis * r.DotProduct(axis);
-                    if (cross.Length > maxRadius)
+                    // How far the point stands off the circle through the farthest two points.
+                    double off = Math.Abs(p.DistanceTo(centre) - maxDiameter / 2);
+                    if (off > maxOff)
                     {
-                        maxRadius = cross.Length;
+                        maxOff = off;
                     }
                 }
-                if (maxRadius < 1e-6)
-                {
-                    return false;
-                }
-                // A ratio below 1.6 counts as round: a diameter of 10 with a radius reach of 7
-                // gives about 1.43, which is round.
-                return maxDiameter / maxRadius < 1.6;
+                // The tolerance is 1.5 percent of the radius: with a radius of 10, every point lies
+                // between 9.85 and 10.15 from the centre. A square's corners and edge middles do not.
+                return maxOff <= maxDiameter / 2 * 1.5e-2;
             }
             catch
             {
