@@ -120,11 +120,11 @@ public partial class Commands3D
 
             var dlg = new PanelMetaDialog(idx + 1, ids.Count, prefix, number, letter);
             bool? res = Core.ShowModalWindow(dlg);
-            // The dialog returning false skips this panel and moves on. Null (closed) stops the
+            // Skip moves on to the next panel. Cancel, Esc or closing the window stops the
             // whole loop, but panels already committed keep their meta.
             if (res != true)
             {
-                if (res == null)
+                if (!dlg.Skipped)
                 {
                     ed.WriteMessage("\n已取消，未写入任何板件。");
                     break;

@@ -14,6 +14,8 @@ namespace Peltaren
         public string ResultPrefix { get; private set; } = "P";
         public string ResultNumber { get; private set; } = "01";
         public string ResultLetter { get; private set; } = "A";
+        /// <summary>True only when the Skip button closed the dialog.</summary>
+        public bool Skipped { get; private set; }
 
         private readonly TextBox _prefixBox;
         private readonly TextBox _numBox;
@@ -115,10 +117,9 @@ namespace Peltaren
             okBtn.Click += (s, e) => Confirm();
             var skipBtn = new Button { Content = "跳过", Height = 34, Margin = new Thickness(4, 0, 4, 0) };
             UiButton.Skin(skipBtn, UiBtnKind.Secondary);
-            // False means skip this panel, null means cancel the whole run, and true comes only
-            // from Confirm. The caller tells these three outcomes apart, so they must stay
-            // distinct.
-            skipBtn.Click += (s, e) => { DialogResult = false; Close(); };
+            // True comes only from Confirm. A window closed without a result also returns false,
+            // so Skipped tells a skip of this panel apart from a cancel of the whole run.
+            skipBtn.Click += (s, e) => { Skipped = true; DialogResult = false; Close(); };
             var cancelBtn = new Button { Content = "取消", Height = 34, Margin = new Thickness(4, 0, 0, 0) };
             UiButton.Skin(cancelBtn, UiBtnKind.Secondary);
             cancelBtn.Click += (s, e) => { DialogResult = null; Close(); };
@@ -155,8 +156,8 @@ namespace Peltaren
                 else if (e.Key == System.Windows.Input.Key.Escape)
                 {
                     e.Handled = true;
-                    // Esc means the same as the Cancel button: null, not false, so the whole run
-                    // stops rather than just this panel.
+                    // Esc means the same as the Cancel button: Skipped stays false, so the whole
+                    // run stops rather than just this panel.
                     DialogResult = null;
                     Close();
                 }
