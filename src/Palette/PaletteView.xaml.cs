@@ -277,11 +277,12 @@ namespace Peltaren.Palette
                                         var ent = srcTr.GetObject(eid, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.Entity;
                                         if (ent != null)
                                         {
-                                            // Clone gives a copy that is not in any database. That
-                                            // copy can outlive srcDb and be appended to the
-                                            // current drawing.
+                                            // Clone gives a copy that is not in any database, but
+                                            // its layer, linetype and other table ids still point
+                                            // into srcDb. The current drawing's defaults replace
+                                            // them before srcDb goes; the colour is kept.
                                             var c = ent.Clone() as Autodesk.AutoCAD.DatabaseServices.Entity;
-                                            if (c != null) extractedEntities.Add(c);
+                                            if (c != null) { var color = c.Color; c.SetDatabaseDefaults(db); c.Color = color; extractedEntities.Add(c); }
                                         }
                                     }
                                     Log("PartCard", $"源DWG中找到F面块 [{fName}], {extractedEntities.Count}个实体");
